@@ -14,7 +14,7 @@ using Unity.Netcode;
 [BepInDependency("com.github.teamxiaolan.dawnlib.dusk", BepInDependency.DependencyFlags.SoftDependency)]
 public sealed class Plugin : BaseUnityPlugin
 {
-    public const string Guid = "WelreBex.DraneNex";
+    public const string Guid = "AWelreBex.DraneNex";
     public const string Name = "CYVETIA's Modpack Integration";
     public const string Version = "1.5.1";
 

@@ -1,0 +1,74 @@
+// The start: does the host's part and no more. BepInEx loads the plug-in beside DawnLib and the
+// other mods, the game loads its lobby, DawnLib freezes its content, and a few seconds of frames run.
+// The tests start the plug-in through the same Host.
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+
+namespace DraneNex.Example
+{
+    public static class Host
+    {
+        /// <summary>What BepInEx does at game start: the config folder, then every plugin in its order.</summary>
+        public static void StartBepInEx(string gameFolder)
+        {
+            Paths.ConfigPath = Path.Combine(gameFolder, "BepInEx", "config");
+            Chainloader.Load(typeof(Dawn.LethalContent).Assembly, typeof(DraneNex.Plugin).Assembly, typeof(CodeRebirth.src.Plugin).Assembly);
+        }
+
+        /// <summary>The lobby as the host sees it: network, round, terminal, the moons and the local player.</summary>
+        public static PlayerControllerB LoadLobby()
+        {
+            new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
+            new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+            new GameObject("HUDManager").AddComponent<HUDManager>();
+            var time = new GameObject("TimeOfDay").AddComponent<TimeOfDay>();
+            time.sunDirect = new GameObject("SunDirect").AddComponent<Light>();
+            var round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
+            round.mapScreen = new GameObject("MapScreen").AddComponent<ManualCameraRenderer>();
+            round.levels = new[] { Moon(0, "41 Experimentation", "D"), Moon(1, "220 Assurance", "D"), Moon(2, "56 Vow", "C"),
+                Moon(3, "21 Offense", "B"), Moon(4, "61 March", "B"), Moon(5, "85 Rend", "A"), Moon(6, "7 Dine", "S") };
+            round.currentLevel = round.levels[0];
+            var manager = new GameObject("RoundManager").AddComponent<RoundManager>();
+            manager.currentLevel = round.currentLevel;
+            new GameObject("Terminal").AddComponent<Terminal>();
+
+            var body = new GameObject("Player");
+            body.AddComponent<NetworkObject>().Spawn();
+            var player = body.AddComponent<PlayerControllerB>();
+            player.playerUsername = "Host";
+            player.gameplayCamera = new GameObject("Camera").AddComponent<Camera>();
+            player.gameplayCamera.transform.SetParent(body.transform, false);
+            player.gameplayCamera.transform.localPosition = new Vector3(0, 1.6f, 0);
+            player.playerBodyAnimator = body.AddComponent<Animator>();
+            round.allPlayerScripts = new[] { player };
+            round.mapScreen.AddTransformAsTargetToRadar(body.transform, player.playerUsername);
+            player.ConnectClientToPlayerObject();
+            Frames.Step();
+            return player;
+        }
+
+        private static SelectableLevel Moon(int id, string name, string risk)
+        {
+            var level = ScriptableObject.CreateInstance<SelectableLevel>();
+            level.levelID = id; level.PlanetName = name; level.riskLevel = risk;
+            return level;
+        }
+    }
+
+    public static class Program
+    {
+        public static void Main()
+        {
+            Host.StartBepInEx(Directory.GetCurrentDirectory());
+            Host.LoadLobby();
+            Dawn.LethalContent.Freeze();
+            Frames.Run(5f);
+            Console.WriteLine("Config written to " + Path.Combine(Paths.ConfigPath, DraneNex.Plugin.Guid + ".cfg"));
+        }
+    }
+}
