@@ -5,6 +5,8 @@ using System;
 using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
+using DunGen;
+using DunGen.Graph;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -35,6 +37,10 @@ namespace DraneNex.Example
             round.currentLevel = round.levels[0];
             var manager = new GameObject("RoundManager").AddComponent<RoundManager>();
             manager.currentLevel = round.currentLevel;
+            // The pack's interiors: the Facility, Deep Sewers (its StartTile overrides its bounds with an empty box) and the
+            // Carnival (its LabEntranceSocket with a deliberately flat one).
+            manager.dungeonFlowTypes = new[] { Interior("Level1Flow", "StartRoom", null), Interior("SewerFlow", "StartTile", Vector3.zero),
+                Interior("CarnivalFlow", "LabEntranceSocket", new Vector3(10, 0, 10)) };
             new GameObject("Terminal").AddComponent<Terminal>();
 
             var body = new GameObject("Player");
@@ -50,6 +56,23 @@ namespace DraneNex.Example
             player.ConnectClientToPlayerObject();
             Frames.Step();
             return player;
+        }
+
+        /// <summary>An interior whose one tile prefab is a 20 x 8 x 20 room, with a bounds override of the given size if any.</summary>
+        public static IndoorMapType Interior(string flowName, string tileName, Vector3? overrideSize)
+        {
+            var prefab = new GameObject(tileName);
+            prefab.SetActive(false);
+            prefab.AddComponent<BoxCollider>().size = new Vector3(20, 8, 20);
+            var tile = prefab.AddComponent<Tile>();
+            tile.OverrideAutomaticTileBounds = overrideSize != null;
+            tile.TileBoundsOverride = new Bounds(Vector3.zero, overrideSize ?? Vector3.zero);
+            var set = ScriptableObject.CreateInstance<TileSet>();
+            set.TileWeights.Weights.Add(new GameObjectChance(prefab));
+            var flow = ScriptableObject.CreateInstance<DungeonFlow>();
+            flow.name = flowName;
+            flow.Nodes.Add(new GraphNode { TileSets = { set } });
+            return new IndoorMapType { dungeonFlow = flow };
         }
 
         private static SelectableLevel Moon(int id, string name, string risk)

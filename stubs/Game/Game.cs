@@ -120,6 +120,8 @@ public class AnimatedObjectTrigger : NetworkBehaviour
     public void TriggerAnimation(PlayerControllerB playerWhoTriggered) => boolValue = !boolValue;
 }
 
+public class DoorLock : NetworkBehaviour { }
+
 public class InteractTrigger : NetworkBehaviour
 {
     public string hoverTip = "", disabledHoverTip = "";
@@ -195,16 +197,15 @@ public class SandSpiderWebTrap : MonoBehaviour
         playerScript.hinderedMultiplier *= 3.5f;
     }
 
-    /// <summary>Leaving frees the local player, whoever the call names.</summary>
+    /// <summary>Leaving ends the web's hold whoever the call names, but only the local player's own leaving undoes the slowdown.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayerLeaveWeb(PlayerControllerB playerScript)
     {
         if (!hinderingLocalPlayer) return;
         hinderingLocalPlayer = false;
-        var local = GameNetworkManager.Instance?.localPlayerController;
-        if (local == null) return;
-        local.isMovementHindered = Mathf.Max(0, local.isMovementHindered - 1);
-        local.hinderedMultiplier /= 3.5f;
+        if (playerScript != GameNetworkManager.Instance?.localPlayerController) return;
+        playerScript.isMovementHindered = Mathf.Max(0, playerScript.isMovementHindered - 1);
+        playerScript.hinderedMultiplier /= 3.5f;
         currentTrappedPlayer = null;
     }
 

@@ -258,6 +258,7 @@ namespace UnityEngine
         }
         internal override void OnDestroying()
         {
+            if (awoken && isActiveAndEnabled) Call("OnDisable");
             if (awoken) Call("OnDestroy");
             coroutines.Clear();
             base.OnDestroying();
