@@ -8,6 +8,9 @@ namespace CodeRebirth.src
     [BepInDependency("com.github.teamxiaolan.dawnlib", BepInDependency.DependencyFlags.HardDependency)]
     public class Plugin : BaseUnityPlugin
     {
-        private void Awake() { }
+        private void Awake()
+        {
+            Content.Weathers.CodeRebirthWeathers.Register();
+        }
     }
 }

@@ -1,0 +1,119 @@
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
+using UnityEngine;
+using WeatherRegistry;
+using WeatherTweaks.Definitions;
+using Xunit;
+
+namespace DraneNex.Tests
+{
+    public class WeatherTests
+    {
+        private static readonly string[] Combos = ("Stormy + Solar Flare|Foggy + Solar Flare|Foggy + Snowfall|Eclipsed + Snowfall|Stormy > Tornado|None > Tornado|" +
+            "Rainy > Tornado|Foggy > Tornado|Tornado > Stormy|Tornado > None|Minefield + Foggy|Minefield + Snowfall|Minefield + Blizzard|Minefield + Eclipsed|" +
+            "Forsaken + Eclipsed|Forsaken + Foggy|Forsaken + Snowfall|Forsaken + Blizzard|Forsaken + Solar Flare|Forsaken + Hallowed|Hallowed + Foggy|" +
+            "Hurricane + Flooded|Hurricane + Eclipsed|Hurricane + Tornado|Earthquakes + Foggy|Earthquakes + Blackout|Earthquakes + Stormy|" +
+            "Earthquakes + Heatwave|Earthquakes + Meteor Shower").Split('|');
+
+        [Fact]
+        public void J22_WeatherCombos_RegistersTheSkippedFourTheTornadoSixAndWesleysNineteenOnce()
+        {
+            _ = Game.Player;
+            var names = WeatherManager.Weathers.Select(w => w.Name).ToList();
+            Assert.All(Combos, c => Assert.Contains(c, names));
+            Assert.DoesNotContain("Hallowed + Night Shift", names);
+            Assert.Contains(Game.Log, l => l.Contains("Skipped 1 combinations of Wesley's weathers") && l.EndsWith(": Hallowed + Night Shift (no Night Shift)."));
+            var combined = (CombinedWeatherType)WeatherManager.Weathers.First(w => w.Name == "Foggy + Snowfall");
+            Assert.Equal(new[] { "Foggy", "Snowfall" }, combined.Weathers.Select(p => ((WeatherNameResolvable)p).WeatherName));
+            Assert.Equal(0.2f, combined.WeightModifier);
+            var tornado = (ProgressingWeatherType)WeatherManager.Weathers.First(w => w.Name == "Rainy > Tornado");
+            var step = Assert.Single(tornado.WeatherEntries);
+            Assert.Equal("Rainy", ((WeatherNameResolvable)tornado.StartingWeather).WeatherName);
+            Assert.Equal("Tornado", ((WeatherNameResolvable)step.Weather).WeatherName);
+            Assert.Equal(1f, step.Chance);
+            Assert.InRange(step.DayTime, 1f / 3f, 0.5f);
+
+            // The next lobby wakes and starts a new terminal: nothing is registered twice.
+            int registered = WeatherManager.RegisteredWeathers.Count;
+            var terminal = new GameObject("Terminal").AddComponent<Terminal>();
+            Frames.Step();
+            Object.Destroy(terminal.gameObject);
+            Assert.Equal(registered, WeatherManager.RegisteredWeathers.Count);
+            Assert.Equal(names, WeatherManager.Weathers.Select(w => w.Name).ToList());
+            Assert.Equal(names.Count, names.Distinct().Count());
+
+            // Options off in the file before the start: none of their weathers is added.
+            var output = Game.RunExample("[Fixes]\nRestoreWeatherCombos = false\nTornadoProgression = false\nWesleyWeatherCombos = false\n");
+            Assert.Contains("RestoreWeatherCombos is off, so no weather combinations WeatherTweaks skips are added.", output);
+            Assert.Contains("TornadoProgression is off, so no tornado progressions are added.", output);
+            Assert.Contains("WesleyWeatherCombos is off, so no combinations of Wesley's weathers are added.", output);
+            Assert.All(Combos, c => Assert.DoesNotContain(c, output));
+        }
+
+        [Fact]
+        public void J10_WeatherNameRates_AddsTheItemForTheDropUnderAMatchingCombinedWeatherOnly()
+        {
+            _ = Game.Player;
+            var manager = RoundManager.Instance;
+            var items = StartOfRound.Instance.allItemsList.itemsList;
+            var ruby = items.FirstOrDefault(i => i.itemName == "Ruby Crystal");
+            bool own = ruby == null;
+            if (own) { ruby = ScriptableObject.CreateInstance<Item>(); ruby.itemName = "Ruby Crystal"; items.Add(ruby); }
+            var bolt = ScriptableObject.CreateInstance<Item>();
+            var level = ScriptableObject.CreateInstance<SelectableLevel>();
+            level.PlanetName = "Weather moon";
+            level.minScrap = level.maxScrap = 30;
+            level.spawnableScrap.Add(new SpawnableItemWithRarity(bolt, 1));
+            var before = manager.currentLevel;
+            // A lobby load makes the plug-in read the item list afresh.
+            void Reload() => AccessTools.Method(typeof(StartOfRound), "Start").Invoke(StartOfRound.Instance, null);
+            List<Item> Drop()
+            {
+                int mark = manager.spawnedScrap.Count;
+                manager.SpawnScrapInLevel();
+                var spawned = manager.spawnedScrap.Skip(mark).ToList();
+                manager.spawnedScrap.RemoveRange(mark, spawned.Count);
+                spawned.ForEach(s => Object.Destroy(s.gameObject));
+                return spawned.Select(s => s.itemProperties).ToList();
+            }
+            try
+            {
+                Reload();
+                manager.currentLevel = level;
+                WeatherManager.CurrentWeathers[level] = WeatherManager.Weathers.First(w => w.Name == "Eclipsed + Flooded");
+                Game.With("Components", "MinimumRates", "", () =>
+                {
+                    Game.With("Components", "WeatherNameRates", "Ruby Crystal : eclips : 2", () =>
+                    {
+                        List<Item> dropped = null;
+                        var log = Game.LogOf(() => dropped = Drop());
+                        Assert.Contains(ruby, dropped);
+                        Assert.Contains(log, l => l.EndsWith("Weather here is 'Eclipsed + Flooded', so Ruby Crystal can spawn on this drop."));
+                        Assert.Equal(new[] { bolt }, level.spawnableScrap.Select(s => s.spawnableItem));
+
+                        WeatherManager.CurrentWeathers.Remove(level);
+                        Assert.DoesNotContain(ruby, Drop());
+                    });
+                    WeatherManager.CurrentWeathers[level] = WeatherManager.Weathers.First(w => w.Name == "Eclipsed + Flooded");
+                    Game.With("Components", "WeatherNameRates", "Ruby Crystal : 2", () =>
+                    {
+                        List<Item> dropped = null;
+                        var log = Game.LogOf(() => dropped = Drop());
+                        Assert.DoesNotContain(ruby, dropped);
+                        Assert.Contains(log, l => l.Contains("Ignoring WeatherNameRates entry 'Ruby Crystal : 2': it needs three parts"));
+                    });
+                });
+            }
+            finally
+            {
+                WeatherManager.CurrentWeathers.Remove(level);
+                manager.currentLevel = before;
+                if (own) { items.Remove(ruby); Object.Destroy(ruby); }
+                Object.Destroy(bolt);
+                Object.Destroy(level);
+                Reload();
+            }
+        }
+    }
+}
