@@ -3,6 +3,8 @@
 // The tests start the plug-in through the same Host.
 using System;
 using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
@@ -13,12 +15,17 @@ namespace DraneNex.Example
 {
     public static class Host
     {
-        /// <summary>What BepInEx does at game start: the config folder, then every plugin in its order.</summary>
-        public static void StartBepInEx(string gameFolder)
+        /// <summary>What BepInEx does at game start: the config folder, then every plugin in its order.
+        /// Without the stand-in mods their assembly is never loaded, so no lookup by name finds one.</summary>
+        public static void StartBepInEx(string gameFolder, bool mods = true)
         {
             Paths.ConfigPath = Path.Combine(gameFolder, "BepInEx", "config");
-            Chainloader.Load(typeof(Dawn.LethalContent).Assembly, typeof(DraneNex.Plugin).Assembly, typeof(CodeRebirth.src.Plugin).Assembly);
+            if (mods) Chainloader.Load(typeof(Dawn.LethalContent).Assembly, typeof(DraneNex.Plugin).Assembly, Mods());
+            else Chainloader.Load(typeof(Dawn.LethalContent).Assembly, typeof(DraneNex.Plugin).Assembly);
         }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static Assembly Mods() => typeof(CodeRebirth.src.Plugin).Assembly;
 
         /// <summary>The lobby as the host sees it: network, round, terminal, the moons and the local player.</summary>
         public static PlayerControllerB LoadLobby()
@@ -62,9 +69,10 @@ namespace DraneNex.Example
 
     public static class Program
     {
-        public static void Main()
+        /// <summary>"--without-mods" starts with DawnLib and DraneNex alone.</summary>
+        public static void Main(string[] args)
         {
-            Host.StartBepInEx(Directory.GetCurrentDirectory());
+            Host.StartBepInEx(Directory.GetCurrentDirectory(), Array.IndexOf(args, "--without-mods") < 0);
             Host.LoadLobby();
             Dawn.LethalContent.Freeze();
             Frames.Run(5f);

@@ -1,8 +1,10 @@
 // Stand-in for DawnLib (Dawn and Dusk) as DraneNex calls it: content definitions handed over in
 // bundles through ContentHandler.LoadAllContent, tags, namespaced weights, and the content freeze
 // (LethalContent.Freeze, which the host program calls once the lobby has loaded). Registration does
-// the real work plainly: a definition tagged Unimplemented is registered nowhere; items join the
-// game's item list, shop items the terminal's store; unlockables the unlockables list.
+// the real work plainly: a definition tagged Unimplemented is registered nowhere; each setting is bound
+// in the mod's config under "<bundle configName> Options"; items join the game's item list, shop items
+// the terminal's store; unlockables the unlockables list, as upgrade or decor. Content registered after
+// the freeze (a late bundle) joins the running game at once.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -60,12 +62,11 @@ namespace Dawn
         {
             Items.Freeze();
             Unlockables.Freeze();
-            var round = StartOfRound.Instance;
-            var terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
-            foreach (var def in Items.Registered) def.AddToGame(round, terminal);
-            foreach (var def in Unlockables.Registered)
-                if (round != null && !round.unlockablesList.unlockables.Contains(def.UnlockableItem)) round.unlockablesList.unlockables.Add(def.UnlockableItem);
+            foreach (var def in Items.Registered) AddToGame(def);
+            foreach (var def in Unlockables.Registered) AddToGame(def);
         }
+
+        internal static void AddToGame(Dusk.DuskContentDefinition def) => def.AddToGame(StartOfRound.Instance, UnityEngine.Object.FindObjectOfType<Terminal>());
     }
 }
 
@@ -123,7 +124,10 @@ namespace Dusk
         private List<NamespacedKey> _tags = new List<NamespacedKey>();
         public string EntityNameReference { get; set; } = "";
         public bool HasTag(NamespacedKey tag) => _tags.Contains(tag);
-        public abstract void Register(ConfigFile config);
+        /// <summary>Binds the definition's settings under the bundle's section and records it as registered.</summary>
+        public abstract void Register(ConfigFile config, string section);
+        /// <summary>Puts the registered definition into the loaded game.</summary>
+        internal virtual void AddToGame(StartOfRound round, Terminal terminal) { }
     }
 
     public class ItemConfig
@@ -141,15 +145,15 @@ namespace Dusk
         public ItemConfig Config { get; private set; }
 
         /// <summary>Binds the item's weights, written from MoonSpawnWeightsConfig when it has entries, and registers it.</summary>
-        public override void Register(ConfigFile config)
+        public override void Register(ConfigFile config, string section)
         {
             string weights = MoonSpawnWeightsConfig.Count > 0 ? string.Join(", ", MoonSpawnWeightsConfig) : MoonSpawnWeights;
-            Config = new ItemConfig { MoonSpawnWeights = config.Bind(EntityNameReference, EntityNameReference + " | Preset Moon Weights", weights ?? "", "Spawn weights per moon.") };
+            Config = new ItemConfig { MoonSpawnWeights = config.Bind(section, EntityNameReference + " | Preset Moon Weights", weights ?? "", "Spawn weights per moon.") };
             Config.MoonSpawnWeights.Value = weights ?? "";
             LethalContent.Items.Registered.Add(this);
         }
 
-        internal void AddToGame(StartOfRound round, Terminal terminal)
+        internal override void AddToGame(StartOfRound round, Terminal terminal)
         {
             if (Item == null) return;
             if (round != null && !round.allItemsList.itemsList.Contains(Item)) round.allItemsList.itemsList.Add(Item);
@@ -181,11 +185,16 @@ namespace Dusk
         public bool IsDecor { get; set; }
 
         /// <summary>An upgrade is always in stock; decor rotates.</summary>
-        public override void Register(ConfigFile config)
+        public override void Register(ConfigFile config, string section)
         {
             UnlockableItem.unlockableName = EntityNameReference;
             UnlockableItem.alwaysInStock = IsShipUpgrade && !IsDecor;
             LethalContent.Unlockables.Registered.Add(this);
+        }
+
+        internal override void AddToGame(StartOfRound round, Terminal terminal)
+        {
+            if (round != null && !round.unlockablesList.unlockables.Contains(UnlockableItem)) round.unlockablesList.unlockables.Add(UnlockableItem);
         }
     }
 
@@ -193,8 +202,10 @@ namespace Dusk
     public class DuskEntityDefinition : DuskContentDefinition
     {
         public static readonly List<string> Registered = new List<string>();
-        public override void Register(ConfigFile config) => Registered.Add(EntityNameReference);
+        public override void Register(ConfigFile config, string section) => Registered.Add(EntityNameReference);
     }
+
+    public class DuskEnemyDefinition : DuskEntityDefinition { }
 
     public class ContentHandler
     {
@@ -204,8 +215,13 @@ namespace Dusk
         /// <summary>Registers every definition in the bundle that is not tagged Unimplemented.</summary>
         public void LoadAllContent(IAssetBundleLoader bundle)
         {
+            string section = bundle.AssetBundleData.configName + " Options";
             foreach (var definition in bundle.Content)
-                if (definition != null && !definition.HasTag(Tags.Unimplemented)) definition.Register(_config);
+            {
+                if (definition == null || definition.HasTag(Tags.Unimplemented)) continue;
+                definition.Register(_config, section);
+                if (LethalContent.Items.IsFrozen) LethalContent.AddToGame(definition);
+            }
         }
     }
 }

@@ -8,6 +8,9 @@ namespace CodeRebirth.src
     [BepInDependency("com.github.teamxiaolan.dawnlib", BepInDependency.DependencyFlags.HardDependency)]
     public class Plugin : BaseUnityPlugin
     {
-        private void Awake() { }
+        private void Awake()
+        {
+            foreach (var bundle in Content.CodeRebirthBundle.All(Config)) new Dusk.ContentHandler(Config).LoadAllContent(bundle);
+        }
     }
 }

@@ -68,13 +68,13 @@ namespace DraneNex.Tests
         }
 
         /// <summary>Runs the example in a fresh folder, with a config file written first, and returns its output.</summary>
-        public static string RunExample(string config = null, Action<string> prepare = null)
+        public static string RunExample(string config = null, Action<string> prepare = null, string args = "")
         {
             var folder = Path.Combine(Path.GetTempPath(), "dranenex-example-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
             if (config != null) File.WriteAllText(Path.Combine(folder, "BepInEx", "config", Plugin.Guid + ".cfg"), config);
             prepare?.Invoke(folder);
-            var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "example.dll"))
+            var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "example.dll") + " " + args)
             {
                 WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true,
             };
