@@ -11,6 +11,7 @@ namespace CodeRebirth.src
         private void Awake()
         {
             Content.Weathers.CodeRebirthWeathers.Register();
+            foreach (var bundle in Content.CodeRebirthBundle.All(Config)) new Dusk.ContentHandler(Config).LoadAllContent(bundle);
         }
     }
 }
