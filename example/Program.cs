@@ -1,7 +1,8 @@
 // The start: does the host's part and no more. BepInEx loads the plug-in beside DawnLib and the
-// other mods, the game loads its lobby, DawnLib freezes its content, and a few seconds of frames run.
+// other mods, the game loads its lobby, DawnLib freezes its content, a few seconds of frames run, then the ship lands.
 // The tests start the plug-in through the same Host.
 using System;
+using System.Diagnostics;
 using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -41,6 +42,7 @@ namespace DraneNex.Example
             body.AddComponent<NetworkObject>().Spawn();
             var player = body.AddComponent<PlayerControllerB>();
             player.playerUsername = "Host";
+            player.isInHangarShipRoom = true;
             player.gameplayCamera = new GameObject("Camera").AddComponent<Camera>();
             player.gameplayCamera.transform.SetParent(body.transform, false);
             player.gameplayCamera.transform.localPosition = new Vector3(0, 1.6f, 0);
@@ -52,12 +54,34 @@ namespace DraneNex.Example
             return player;
         }
 
+        /// <summary>The ship lands after the lobby: the moon's scene is there (a fire, a speaker, a rock with LODs, a turret and a
+        /// mod's heavy script) and the player walks out of the ship.</summary>
+        public static void Land()
+        {
+            var scene = new GameObject("MoonScene");
+            scene.AddComponent<ParticleSystem>();
+            scene.AddComponent<AudioSource>().Play();
+            scene.AddComponent<LODGroup>();
+            scene.AddComponent<Turret>();
+            scene.AddComponent<HeavyScript>();
+            StartOfRound.Instance.inShipPhase = false;
+            StartOfRound.Instance.shipHasLanded = true;
+            StartOfRound.Instance.localPlayerController.isInHangarShipRoom = false;
+        }
+
         private static SelectableLevel Moon(int id, string name, string risk)
         {
             var level = ScriptableObject.CreateInstance<SelectableLevel>();
             level.levelID = id; level.PlanetName = name; level.riskLevel = risk;
             return level;
         }
+    }
+
+    /// <summary>A mod's script that costs a known time every frame, for the frame probe's per-script timers to name.</summary>
+    public sealed class HeavyScript : MonoBehaviour
+    {
+        public const double Milliseconds = 0.5;
+        private void Update() { var spin = Stopwatch.StartNew(); while (spin.Elapsed.TotalMilliseconds < Milliseconds) { } }
     }
 
     public static class Program
@@ -68,6 +92,8 @@ namespace DraneNex.Example
             Host.LoadLobby();
             Dawn.LethalContent.Freeze();
             Frames.Run(5f);
+            Host.Land();
+            Frames.Run(25f);
             Console.WriteLine("Config written to " + Path.Combine(Paths.ConfigPath, DraneNex.Plugin.Guid + ".cfg"));
         }
     }
