@@ -401,14 +401,16 @@ public class RoundManager : NetworkBehaviour
 
     private void Awake() => Instance = this;
 
-    /// <summary>Rolls minScrap..maxScrap pieces from the moon's spawnableScrap by rarity and spawns them.</summary>
+    /// <summary>Rolls minScrap..maxScrap pieces (six more in a flooded interior) from the moon's spawnableScrap by rarity and spawns them.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnScrapInLevel()
     {
         var pool = currentLevel.spawnableScrap.Where(s => s?.spawnableItem != null && s.rarity > 0).ToList();
+        rolledFrom = pool.Select(s => new KeyValuePair<Item, int>(s.spawnableItem, s.rarity)).ToList();
         int total = pool.Sum(s => s.rarity);
         if (total <= 0) return;
         int count = UnityEngine.Random.Range(currentLevel.minScrap, currentLevel.maxScrap);
+        if (currentDungeonType == 4) count += 6;
         for (int i = 0; i < count; i++)
         {
             int roll = UnityEngine.Random.Range(0, total);
@@ -429,6 +431,9 @@ public class RoundManager : NetworkBehaviour
             dungeonGenerator.Generator.DungeonFlow = dungeonFlowTypes[currentDungeonType].dungeonFlow;
         dungeonGenerator.Generate();
     }
+
+    /// <summary>Stand-in only: each item and weight the last roll drew from.</summary>
+    public List<KeyValuePair<Item, int>> rolledFrom = new List<KeyValuePair<Item, int>>();
 }
 
 public class TerminalNode : ScriptableObject
