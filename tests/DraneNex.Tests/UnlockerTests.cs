@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CodeRebirth.src.Content.Enemies;
+using CodeRebirth.src.Content.Items;
+using Dawn.Utils;
+using GameNetcodeStuff;
+using HarmonyLib;
+using MoreShipUpgrades.API;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.Video;
+using Xunit;
+
+namespace DraneNex.Tests
+{
+    public class UnlockerTests
+    {
+        private static List<UnlockableItem> List => StartOfRound.Instance.unlockablesList.unlockables;
+        private static UnlockableItem Entry(string name, int type = 1, bool stock = false, bool owned = false, bool already = false) =>
+            new UnlockableItem { unlockableName = name, unlockableType = type, alwaysInStock = stock, hasBeenUnlockedByPlayer = owned, alreadyUnlocked = already };
+
+        /// <summary>The ship's list and Lategame's store for the body, put back after it.</summary>
+        private static void WithStore(UnlockableItem[] entries, CustomTerminalNode[] nodes, Action body)
+        {
+            var saved = List.ToList();
+            List.Clear(); List.AddRange(entries);
+            UpgradeApi.Nodes.AddRange(nodes);
+            try { body(); } finally { List.Clear(); List.AddRange(saved); UpgradeApi.Nodes.Clear(); }
+        }
+
+        /// <summary>Announce is an enum of the plug-in's own, so it is set by name, as a config editor writes it.</summary>
+        private static void WithAnnounce(string style, Action body)
+        {
+            var entry = (BepInEx.Configuration.ConfigEntryBase)AccessTools.Field(AccessTools.TypeByName("DraneNex.Cfg"), "Announce").GetValue(null);
+            var old = entry.GetSerializedValue();
+            entry.SetSerializedValue(style);
+            try { body(); } finally { entry.SetSerializedValue(old); }
+        }
+
+        /// <summary>An unlocker owned by the running machine, its video screen off until used, and started by Play.</summary>
+        private static ShipUnlocker Unlocker()
+        {
+            var go = new GameObject("Ship Upgrade Unlocker");
+            go.AddComponent<NetworkObject>().SpawnWithOwnership(NetworkManager.Singleton.LocalClientId);
+            var unlocker = go.AddComponent<ShipUnlocker>();
+            unlocker.audioPlayer = go.AddComponent<AudioSource>();
+            var screen = new GameObject("Screen");
+            screen.transform.SetParent(go.transform);
+            unlocker.videoPlayer = screen.AddComponent<VideoPlayer>();
+            unlocker.videoPlayer.playOnAwake = false;
+            screen.SetActive(false);
+            return unlocker;
+        }
+
+        [Fact]
+        public void J20_RerollShipUnlocker_RollsOnlyThePoolThenLeavesTheRestToCodeRebirth()
+        {
+            _ = Game.Player;
+            Assert.Contains(Game.Log, l => l.EndsWith("The Ship Upgrade Unlocker now rolls from upgrades, lategame."));
+            Assert.Contains(Plugin.Guid, Harmony.GetPatchInfo(AccessTools.Method(typeof(ShipUnlocker), "ItemActivate")).Owners);
+            var entries = new[] { Entry("Orange suit", type: 0, stock: true), Entry("Teleporter", stock: true), Entry("Inverse Teleporter", stock: true),
+                Entry("Toilet"), Entry("Loud horn", stock: true, owned: true), Entry("Signal translator", stock: true, already: true) };
+            var vision = new CustomTerminalNode { Name = "Night Vision", MaxUpgrade = 1, SharedUpgrade = true };
+            var lungs = new CustomTerminalNode { Name = "Bigger Lungs", Unlocked = true, CurrentUpgrade = 1, MaxUpgrade = 3 };
+            var keeper = new CustomTerminalNode { Name = "Beekeeper", Unlocked = true, CurrentUpgrade = 2, MaxUpgrade = 2 };
+            int credits = UnityEngine.Object.FindObjectOfType<Terminal>().groupCredits;
+            WithStore(entries, new[] { vision, lungs, keeper }, () => Game.With("Unlocker", "Pool", "upgrades, lategame", () => Game.With("Unlocker", "Exclude", "Inverse Teleporter", () =>
+            {
+                // Five grants are left in the pool: the Teleporter, Night Vision twice, Bigger Lungs twice.
+                for (int use = 0; use < 5; use++)
+                {
+                    var unlocker = Unlocker();
+                    var log = Game.LogOf(() => unlocker.ItemActivate(true, true));
+                    Assert.Contains(log, l => l.Contains("The Ship Upgrade Unlocker gave "));
+                    Assert.True(unlocker.usedOnce);
+                    Assert.False(unlocker.videoPlayer.waitForFirstFrame);
+                    Assert.True(unlocker.audioPlayer.isPlaying && unlocker.videoPlayer.isPlaying);
+                    Frames.Step();
+                    Assert.True(unlocker == null);
+                }
+                Assert.Equal(new[] { false, true, false, false, true, false }, List.Select(e => e.hasBeenUnlockedByPlayer).ToArray());
+                Assert.True(vision.Unlocked && vision.CurrentUpgrade == 1 && lungs.CurrentUpgrade == 3 && keeper.CurrentUpgrade == 2);
+                Assert.Equal(credits, UnityEngine.Object.FindObjectOfType<Terminal>().groupCredits);
+
+                // Nothing left: CodeRebirth's flat roll hands out one of the rest.
+                var last = Unlocker();
+                Assert.Contains(Game.LogOf(() => last.ItemActivate(true, true)), l => l.EndsWith("The Ship Upgrade Unlocker found nothing left to unlock."));
+                Assert.True(last.usedOnce && last.videoPlayer.waitForFirstFrame);
+                Assert.Equal(1, new[] { 0, 2, 3 }.Count(i => List[i].hasBeenUnlockedByPlayer));
+                Frames.Step();
+            })));
+
+            var unknown = Game.LogOf(() => Game.With("Unlocker", "Pool", "upgrades, furniture", () => WithStore(new[] { Entry("Teleporter", stock: true) }, new CustomTerminalNode[0], () =>
+            {
+                Unlocker().ItemActivate(true, true);
+                Frames.Step();
+            })));
+            Assert.Contains(unknown, l => l.Contains("Pool lists 'furniture', which is not one of upgrades, decor, suits or lategame."));
+
+            var off = Game.RunExample("[Unlocker]\nRerollShipUnlocker = false\n");
+            Assert.Contains("CYVETIA's Modpack Integration 1.5.1 loaded.", off);
+            Assert.DoesNotContain("Ship Upgrade Unlocker now rolls", off);
+        }
+
+        [Fact]
+        public void J21_Announce_ShowsTheStyleAndRelaysAClientsNoticeThroughTheHost()
+        {
+            var player = Game.Player;
+            var host = NetworkManager.Singleton;
+            var hud = HUDManager.Instance;
+            UnlockableItem[] Teleporter() => new[] { Entry("Teleporter", stock: true) };
+            foreach (var (style, shown, text) in new (string, List<string>, string)[] { ("Tip", hud.tips, "Ship Upgrade Unlocker: Teleporter unlocked."),
+                ("Notification", hud.notifications, "Unlocked: Teleporter"), ("Chat", hud.chatMessages, "<color=#7CE07C>Ship Upgrade Unlocker:</color> Teleporter unlocked.") })
+            {
+                int count = shown.Count;
+                WithAnnounce(style, () => WithStore(Teleporter(), new CustomTerminalNode[0], () => Unlocker().ItemActivate(true, true)));
+                Assert.Equal(text, shown.Skip(count).Single());
+            }
+            int before = hud.tips.Count + hud.notifications.Count + hud.chatMessages.Count;
+            WithAnnounce("Off", () => WithStore(Teleporter(), new CustomTerminalNode[0], () => Unlocker().ItemActivate(true, true)));
+            Assert.Equal(before, hud.tips.Count + hud.notifications.Count + hud.chatMessages.Count);
+            Frames.Step();
+
+            // Two clients join; each machine has its own HUD, and runs while it is Singleton.
+            var machines = new List<(NetworkManager net, HUDManager hud, PlayerControllerB player)> { (host, hud, player) };
+            void Run(int i) { NetworkManager.Singleton = machines[i].net; HUDManager.Instance = machines[i].hud; Frames.Step(); }
+            try
+            {
+                player.ConnectClientToPlayerObject();
+                for (int i = 1; i <= 2; i++)
+                {
+                    var net = new GameObject("Client" + i).AddComponent<NetworkManager>();
+                    net.StartClient();
+                    NetworkManager.Singleton = net;
+                    var body = new GameObject("Player" + i).AddComponent<PlayerControllerB>();
+                    body.playerUsername = "Client" + i;
+                    body.playerClientId = net.LocalClientId;
+                    machines.Add((net, new GameObject("HUD" + i).AddComponent<HUDManager>(), body));
+                    body.ConnectClientToPlayerObject();
+                }
+                HUDManager.Instance = machines[1].hud;
+                NetworkManager.Singleton = machines[1].net;
+                int hostTips = hud.tips.Count;
+                WithAnnounce("Tip", () => WithStore(Teleporter(), new CustomTerminalNode[0], () =>
+                {
+                    var unlocker = Unlocker();
+                    unlocker.ItemActivate(true, true);
+                    Assert.True(unlocker.audioPlayer.isPlaying && unlocker.videoPlayer.isPlaying);
+                    Run(1); Run(0); Run(2); Run(1);
+                }));
+                Assert.Equal(new[] { "Ship Upgrade Unlocker: Teleporter unlocked." }, machines[1].hud.tips);
+                Assert.Equal("Ship Upgrade Unlocker: Teleporter unlocked.", hud.tips.Skip(hostTips).Single());
+                Assert.Equal(new[] { "Ship Upgrade Unlocker: Teleporter unlocked." }, machines[2].hud.tips);
+            }
+            finally
+            {
+                NetworkManager.Singleton = host;
+                HUDManager.Instance = hud;
+                player.ConnectClientToPlayerObject();
+                foreach (var m in machines.Skip(1))
+                {
+                    host.ConnectedClientsIds.Remove(m.net.LocalClientId);
+                    UnityEngine.Object.Destroy(m.net.gameObject); UnityEngine.Object.Destroy(m.hud.gameObject); UnityEngine.Object.Destroy(m.player.gameObject);
+                }
+            }
+        }
+
+        [Fact]
+        public void J19_FixSnailCatOwner_ACatHeldByNobodySpawnsWithoutThrowing()
+        {
+            var player = Game.Player;
+            Assert.Contains(Game.Log, l => l.EndsWith("A snail cat held by nobody no longer throws when it spawns."));
+            var wild = new GameObject("Snail Cat").AddComponent<SnailCatAI>();
+            var held = new GameObject("Snail Cat").AddComponent<SnailCatAI>();
+            try
+            {
+                wild.SyncNewSnailCatClientRpc(new Vector3(1, 0.5f, 0), "Wiggles", 1.5f, new PlayerControllerReference());
+                Assert.Equal("Wiggles", wild.catName);
+                Assert.Equal(1.5f, wild.transform.localScale.x);
+                Assert.Null(wild.transform.parent);
+                Assert.Contains(Game.Log, l => l.Contains("A snail cat spawned held by nobody."));
+
+                held.SyncNewSnailCatClientRpc(Vector3.one, "Mochi", 1f, player);
+                Assert.True(held.transform.parent == player.transform && player.isHoldingObject);
+
+                Game.With("Fixes", "FixSnailCatOwner", false, () =>
+                    Assert.Throws<KeyNotFoundException>(() => wild.SyncNewSnailCatClientRpc(Vector3.one, "Wiggles", 1f, new PlayerControllerReference())));
+            }
+            finally
+            {
+                player.isHoldingObject = false;
+                UnityEngine.Object.Destroy(wild.gameObject); UnityEngine.Object.Destroy(held.gameObject);
+            }
+        }
+    }
+}
