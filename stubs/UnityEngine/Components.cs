@@ -102,6 +102,8 @@ namespace UnityEngine.Video
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = true;
         public void Stop() => isPlaying = false;
+        /// <summary>Like Unity's, a player set to play on awake starts when its object becomes active.</summary>
+        internal override void Activate() { if (playOnAwake && enabled) Play(); }
     }
 }
 

@@ -348,7 +348,7 @@ namespace UnityEngine
         {
             bool active = gameObject.activeInHierarchy;
             foreach (var c in gameObject.components.ToList())
-                if (c is MonoBehaviour mb) { if (active) mb.Activate(); else if (mb.awoken && mb.enabled) mb.Call("OnDisable"); }
+                if (active) c.Activate(); else if (c is MonoBehaviour mb && mb.awoken && mb.enabled) mb.Call("OnDisable");
             foreach (var child in Children.ToList()) if (child.gameObject.activeSelf) child.ActiveChanged();
         }
 
