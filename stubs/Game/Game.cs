@@ -231,6 +231,7 @@ public class Turret : NetworkBehaviour
         turretInterval += Time.deltaTime;
     }
     private void SwitchTurretMode(int mode) => turretMode = (TurretMode)mode;
+    private TurretMode turretModeLastFrame;
 }
 
 public class TerminalAccessibleObject : NetworkBehaviour
@@ -269,6 +270,8 @@ public class ManualCameraRenderer : NetworkBehaviour
     public string AddTransformAsTargetToRadar(Transform newTransform, string enemyName, bool isNonPlayer = false)
     {
         radarTargets.Add(new TransformAndName(newTransform, enemyName, isNonPlayer));
+        // A non-player target re-sorts the whole list, players included, by network object id.
+        if (isNonPlayer) radarTargets = radarTargets.OrderBy(t => t.transform != null && t.transform.GetComponent<NetworkObject>() is NetworkObject n ? n.NetworkObjectId : 0).ToList();
         return enemyName;
     }
 
@@ -559,14 +562,14 @@ namespace GameNetcodeStuff
             gameplayCamera.transform.localEulerAngles = new Vector3(gameplayCamera.transform.localEulerAngles.x - lookInput.y, 0, 0);
         }
 
-        /// <summary>Names the ship monitor's targets by player index, as the game does.</summary>
+        /// <summary>Names the ship monitor's player targets by player index, as the game does, whatever each points at.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SendNewPlayerValuesClientRpc(ulong[] playerSteamIds)
         {
             var round = StartOfRound.Instance;
             if (round?.mapScreen == null) return;
             for (int i = 0; i < playerSteamIds.Length && i < round.allPlayerScripts.Length && i < round.mapScreen.radarTargets.Count; i++)
-                round.mapScreen.radarTargets[i].name = round.allPlayerScripts[i].playerUsername;
+                if (!round.mapScreen.radarTargets[i].isNonPlayer) round.mapScreen.radarTargets[i].name = round.allPlayerScripts[i].playerUsername;
         }
 
         public void SetSpecialGrabAnimationBool(bool setTrue, GrabbableObject currentItem = null)
