@@ -30,7 +30,7 @@ namespace DraneNex.Example
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static Assembly Mods() => typeof(CodeRebirth.src.Plugin).Assembly;
 
-        /// <summary>The lobby as the host sees it: network, round, terminal, the moons and the local player.</summary>
+        /// <summary>The lobby as the host sees it: network, round, terminal, the moons and the local player, who connects to it once DawnLib has frozen its content.</summary>
         public static PlayerControllerB LoadLobby()
         {
             new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
@@ -62,7 +62,6 @@ namespace DraneNex.Example
             player.playerBodyAnimator = body.AddComponent<Animator>();
             round.allPlayerScripts = new[] { player };
             round.mapScreen.AddTransformAsTargetToRadar(body.transform, player.playerUsername);
-            player.ConnectClientToPlayerObject();
             Frames.Step();
             return player;
         }
@@ -120,8 +119,9 @@ namespace DraneNex.Example
         public static void Main(string[] args)
         {
             Host.StartBepInEx(Directory.GetCurrentDirectory(), Array.IndexOf(args, "--without-mods") < 0);
-            Host.LoadLobby();
+            var player = Host.LoadLobby();
             Dawn.LethalContent.Freeze();
+            player.ConnectClientToPlayerObject();
             Frames.Run(5f);
             Host.Land();
             Frames.Run(25f);

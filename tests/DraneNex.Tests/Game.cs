@@ -39,6 +39,7 @@ namespace DraneNex.Tests
                 Host.StartBepInEx(Folder);
                 _player = Host.LoadLobby();
                 Dawn.LethalContent.Freeze();
+                _player.ConnectClientToPlayerObject();
                 return _player;
             }
         }

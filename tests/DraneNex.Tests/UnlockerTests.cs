@@ -127,7 +127,6 @@ namespace DraneNex.Tests
             void Run(int i) { NetworkManager.Singleton = machines[i].net; HUDManager.Instance = machines[i].hud; Frames.Step(); }
             try
             {
-                player.ConnectClientToPlayerObject();
                 for (int i = 1; i <= 2; i++)
                 {
                     var net = new GameObject("Client" + i).AddComponent<NetworkManager>();
