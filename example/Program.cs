@@ -124,7 +124,7 @@ namespace DraneNex.Example
             player.ConnectClientToPlayerObject();
             Frames.Run(5f);
             Host.Land();
-            Frames.Run(25f);
+            Frames.Run(30f);
             Console.WriteLine("Config written to " + Path.Combine(Paths.ConfigPath, DraneNex.Plugin.Guid + ".cfg"));
         }
     }

@@ -329,10 +329,6 @@ internal sealed class Ablation
     /// </summary>
     internal IEnumerator Run()
     {
-        // Long enough for the scene to finish building, so the census below
-        // is a real level rather than an empty hangar.
-        yield return new WaitForSeconds(Mathf.Max(2f, Cfg.FrameProbeAblationDelay.Value));
-
         // What is measured in the ship is not what matters on a moon, so
         // wait until landed.
         while (!Landed())
@@ -340,6 +336,10 @@ internal sealed class Ablation
             // Polls every two seconds, for as long as it takes to land.
             yield return new WaitForSeconds(2f);
         }
+
+        // Long enough for the scene to finish building, so the census below
+        // is a real level rather than an empty hangar.
+        yield return new WaitForSeconds(Mathf.Max(2f, Cfg.FrameProbeAblationDelay.Value));
 
         string planet = Moon();
         Plugin.Log.LogWarning(PREFIX + "starting on " + planet +
