@@ -1,24 +1,25 @@
 // Stand-in for CodeRebirth, as DraneNex reaches it by name. Its plugin (GUID "CodeRebirth") registers
 // Tornado and Meteor Shower with WeatherRegistry and hands DawnLib its bundles while it awakes: the
 // Merchant bundle, loaded only while [Merchant Options] Enabled is true in CodeRebirth.cfg, and the
-// dormant scrap. Each class below keeps the fault DraneNex fixes and the IL shape its transpilers
-// look for:
-// - the enemies' coin drops (CodeRebirthUtils.HandleEnemyDropRates) and the wooden crate (ItemCrate),
+// dormant scrap. Each class below does what DraneNex changes, with the fault it fixes and the IL shape
+// its transpilers look for:
+// - the enemies' coin drops (CodeRebirthUtils.HandleEnemyDropRates), and the wooden crate (ItemCrate),
 //   whose pool is the terminal's store items that no moon lists as scrap;
-// - the Rail Slugger (ElectricSlugger), EZ Bake Oven (EazyBake, EzBakeBakingRegion) and laser turret;
+// - the laser turret, whose beam passes walls on the Default layer; the Rail Slugger (ElectricSlugger),
+//   which aims along its holder's body and misses what its sphere starts inside; the EZ Bake Oven
+//   (EazyBake, EzBakeBakingRegion), which bakes only colliders that carry an IHittable themselves;
+// - the Oxidizer, whose release clears activatingItem only once its tank is charged, and whose
+//   pocketing never clears it; the Ship Upgrade Unlocker, which rolls flat over every
+//   unlockable not yet owned;
+// - the snail cat, whose sync converts its owner reference with DawnLib's conversion, which throws for
+//   a cat held by nobody;
 // - the Stoptime Watch slowdown, which speeds the local player up by 1/(timeScale*0.8) and slows them
-//   back by 1/6, and undoes a trigger's faster hold only while time is still slowed; the Oxidizer,
-//   whose release returns before clearing activatingItem while its tank is not charged, and whose
-//   pocketing never clears it;
-// - the Ship Upgrade Unlocker, which rolls flat over every unlockable not yet owned, and the snail
-//   cat, whose sync converts its owner reference with DawnLib's conversion, which throws for a cat
-//   held by nobody.
+//   back by 1/6, and undoes a trigger's faster hold only while time is still slowed.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx;
-using BepInEx.Configuration;
 using Dawn.Utils;
 using Dusk;
 using GameNetcodeStuff;
@@ -34,20 +35,12 @@ namespace CodeRebirth.src
     {
         private void Awake()
         {
-            Content.Weathers.CodeRebirthWeathers.Register();
-            foreach (var bundle in Content.CodeRebirthBundle.All(Config)) new Dusk.ContentHandler(Config).LoadAllContent(bundle);
-        }
-    }
-}
-
-namespace CodeRebirth.src.Content.Weathers
-{
-    public static class CodeRebirthWeathers
-    {
-        public static void Register()
-        {
             WeatherManager.RegisterWeather(new Weather("Tornado", new Color(0.4f, 0.4f, 0.4f)));
             WeatherManager.RegisterWeather(new Weather("Meteor Shower", new Color(1, 0, 1)));
+            var content = new ContentHandler(Config);
+            if (Config.Bind("Merchant Options", "Enabled", true, "Whether the merchant and his stock are loaded.").Value)
+                content.LoadAllContent(Content.CodeRebirthBundle.Merchant());
+            content.LoadAllContent(Content.CodeRebirthBundle.Scrap());
         }
     }
 }
@@ -61,13 +54,6 @@ namespace CodeRebirth.src.Content
         public AssetBundleData AssetBundleData { get; } = new AssetBundleData();
         public IEnumerable<DuskContentDefinition> Content => _content;
         public CodeRebirthBundle(string configName) { AssetBundleData.configName = configName; }
-
-        /// <summary>The bundles CodeRebirth registers while it awakes.</summary>
-        public static IEnumerable<CodeRebirthBundle> All(ConfigFile config)
-        {
-            if (config.Bind("Merchant Options", "Enabled", true, "Whether the merchant and his stock are loaded.").Value) yield return Merchant();
-            yield return Scrap();
-        }
 
         public static CodeRebirthBundle Merchant() => new CodeRebirthBundle("Merchant")
             .Items("", "Rail Slugger", "Oxidizer", "Stoptime Watch", "Guardsman Phone", "Ship Upgrade Unlocker", "Scrap-a-pult", "X-ray Glasses")
@@ -143,9 +129,28 @@ namespace CodeRebirth.src.Content.Maps
             var scrap = StartOfRound.Instance.levels.SelectMany(l => l.spawnableScrap).Select(s => s.spawnableItem);
             ShopItemList.AddRange(terminal.buyableItemsList.Except(scrap));
         }
+    }
 
-        /// <summary>What an opened crate hands out.</summary>
-        public Item PickItem() => ShopItemList.Count == 0 ? null : ShopItemList[Random.Range(0, ShopItemList.Count)];
+    public class LaserTurret : Unity.Netcode.NetworkBehaviour
+    {
+        public float laserRange = 30f, laserThickness = 0.2f;
+        public int laserDamage = 20;
+        public Vector3 laserEnd;
+        /// <summary>Colliders, Room, Player and InteractableObject: Default is not in it.</summary>
+        private readonly int laserMask = LayerMask.GetMask("Colliders", "Room", "Player", "InteractableObject");
+
+        /// <summary>Draws the beam as far as it reaches, then burns the local player if the beam is on them.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void FireLaser()
+        {
+            Vector3 origin = transform.position, direction = transform.forward;
+            RaycastHit hit;
+            laserEnd = Physics.SphereCast(origin, laserThickness, direction, out hit, laserRange, laserMask, QueryTriggerInteraction.Ignore)
+                ? hit.point : origin + direction * laserRange;
+            if (Physics.SphereCast(origin, laserThickness, direction, out hit, laserRange, laserMask, QueryTriggerInteraction.Ignore)
+                && hit.collider.TryGetComponent<PlayerControllerB>(out var player) && player == GameNetworkManager.Instance.localPlayerController)
+                player.DamagePlayer(laserDamage, true, true, 0, 0, false, direction);
+        }
     }
 }
 
@@ -224,102 +229,24 @@ namespace CodeRebirth.src.Content.Items
             for (int i = 0; i < n; i++) if (contacts[i] != box) oven.collidersInside.Add(contacts[i]);
         }
     }
-}
 
-namespace CodeRebirth.src.Content.Maps
-{
-    public class LaserTurret : Unity.Netcode.NetworkBehaviour
-    {
-        public float laserRange = 30f, laserThickness = 0.2f;
-        public int laserDamage = 20;
-        public Vector3 laserEnd;
-        /// <summary>Colliders, Room, Player and InteractableObject: Default is not in it.</summary>
-        private readonly int laserMask = LayerMask.GetMask("Colliders", "Room", "Player", "InteractableObject");
-
-        /// <summary>Draws the beam as far as it reaches, then burns the local player if the beam is on them.</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void FireLaser()
-        {
-            Vector3 origin = transform.position, direction = transform.forward;
-            RaycastHit hit;
-            laserEnd = Physics.SphereCast(origin, laserThickness, direction, out hit, laserRange, laserMask, QueryTriggerInteraction.Ignore)
-                ? hit.point : origin + direction * laserRange;
-            if (Physics.SphereCast(origin, laserThickness, direction, out hit, laserRange, laserMask, QueryTriggerInteraction.Ignore)
-                && hit.collider.TryGetComponent<PlayerControllerB>(out var player) && player == GameNetworkManager.Instance.localPlayerController)
-                player.DamagePlayer(laserDamage, true, true, 0, 0, false, direction);
-        }
-    }
-}
-
-namespace CodeRebirth.src.MiscScripts
-{
-    public static class SlowDownEffect
-    {
-        public static bool isSlowDownEffectActive;
-
-        /// <summary>Slows the world for duration real seconds and speeds the local player up to move through it.</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void DoSlowdownEffect(float duration, float timeScale)
-        {
-            var player = GameNetworkManager.Instance.localPlayerController;
-            isSlowDownEffectActive = true;
-            Time.timeScale = timeScale;
-            player.movementSpeed /= timeScale * 0.8f;
-            player.StartCoroutine(EndSlowdown(player, duration));
-        }
-
-        private static IEnumerator EndSlowdown(PlayerControllerB player, float duration)
-        {
-            for (float t = 0f; t < duration; t += Time.unscaledDeltaTime) yield return null;
-            Time.timeScale = 1f;
-            player.movementSpeed /= 6f;
-            for (float t = 0f; t < 1f; t += Time.unscaledDeltaTime) yield return null;
-            isSlowDownEffectActive = false;
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void SlowTrigger(InteractTrigger trigger) => trigger.timeToHoldSpeedMultiplier *= 5f;
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void ResetSlowTrigger(InteractTrigger trigger)
-        {
-            if (Time.timeScale < 1f) trigger.timeToHoldSpeedMultiplier /= 5f;
-        }
-    }
-}
-
-namespace CodeRebirth.src.Content.Items
-{
     public class Oxidizer : GrabbableObject
     {
         public bool tankCharged;
-        public bool isSpraying;
 
+        /// <summary>Pressing locks the holder's interactions while it sprays; releasing unlocks them only once the tank is charged.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void ItemActivate(bool used, bool buttonDown = true)
         {
-            if (buttonDown)
-            {
-                playerHeldBy.activatingItem = true;
-                isSpraying = true;
-                return;
-            }
-            isSpraying = false;
-            if (!tankCharged) return;
-            playerHeldBy.activatingItem = false;
+            if (buttonDown) playerHeldBy.activatingItem = true;
+            else if (tankCharged) playerHeldBy.activatingItem = false;
         }
 
+        /// <summary>The Oxidizer's own, so a patch on it reaches no other item; it leaves the lock as it is.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void PocketItem()
-        {
-            base.PocketItem();
-            isSpraying = false;
-        }
+        public override void PocketItem() => base.PocketItem();
     }
-}
 
-namespace CodeRebirth.src.Content.Items
-{
     public class ShipUnlocker : GrabbableObject
     {
         public bool usedOnce;
@@ -330,7 +257,6 @@ namespace CodeRebirth.src.Content.Items
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void ItemActivate(bool used, bool buttonDown = true)
         {
-            base.ItemActivate(used, buttonDown);
             if (usedOnce) return;
             usedOnce = true;
             var list = StartOfRound.Instance.unlockablesList.unlockables;
@@ -361,19 +287,49 @@ namespace CodeRebirth.src.Content.Enemies
     public class SnailCatAI : EnemyAI
     {
         public string catName = "";
-        public Color catColor;
 
-        /// <summary>Gives a new cat its colour, name and size, then hands it to the player holding it, if any.</summary>
+        /// <summary>Gives a new cat its name and size, then hands it to the player holding it, if any.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SyncNewSnailCatClientRpc(Vector3 color, string name, float scale, PlayerControllerReference playerHolding)
         {
-            catColor = new Color(color.x, color.y, color.z);
             catName = name;
             transform.localScale = Vector3.one * scale;
             PlayerControllerB player = playerHolding;
             if (player == null) return;
             transform.SetParent(player.transform, false);
             player.isHoldingObject = true;
+        }
+    }
+}
+
+namespace CodeRebirth.src.MiscScripts
+{
+    public static class SlowDownEffect
+    {
+        /// <summary>Slows the world for duration real seconds and speeds the local player up to move through it.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void DoSlowdownEffect(float duration, float timeScale)
+        {
+            var player = GameNetworkManager.Instance.localPlayerController;
+            Time.timeScale = timeScale;
+            player.movementSpeed /= timeScale * 0.8f;
+            player.StartCoroutine(EndSlowdown(player, duration));
+        }
+
+        private static IEnumerator EndSlowdown(PlayerControllerB player, float duration)
+        {
+            for (float t = 0f; t < duration; t += Time.unscaledDeltaTime) yield return null;
+            Time.timeScale = 1f;
+            player.movementSpeed /= 6f;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void SlowTrigger(InteractTrigger trigger) => trigger.timeToHoldSpeedMultiplier *= 5f;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void ResetSlowTrigger(InteractTrigger trigger)
+        {
+            if (Time.timeScale < 1f) trigger.timeToHoldSpeedMultiplier /= 5f;
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for LC Office, as DraneNex reaches it by name: its elevator cabin (ElevatorSystem) and shelf
 // (ElevatorStorage), network objects that nothing despawns when the ship leaves, and the office's
-// message screen (WeirdScreen).
+// message screen (WeirdScreen); nothing in it tells the elevator or the screen that the apparatus
+// was pulled.
 using UnityEngine;
 using Unity.Netcode;
 
@@ -13,7 +14,6 @@ namespace LCOffice.Components
         public bool apparatusDocked = true;
 
         private void Awake() => System = this;
-        private void OnDestroy() { if (System == this) System = null; }
         public void OnRemoveApparatus() => apparatusDocked = false;
     }
 

@@ -1,8 +1,7 @@
 // Stand-in for TerminalUtils' moons catalogue: MoonCatalogue draws StartOfRound's levels sorted by
 // SortDifficulty, with PreviewWeather's weather column and a blank line after every third moon (a
-// literal 3). SortDifficulty files a risk level it does not know after every tier; PreviewWeather's
-// short form is overwritten by WeatherRegistry's full name, as it ships.
-using System;
+// literal 3). SortDifficulty files a risk level it does not know after every tier; PreviewWeather
+// writes the weather's full name as WeatherRegistry knows it, however long, as it ships.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -45,17 +44,11 @@ namespace TerminalUtils.InfoTypes.Moons
 
     public static class PreviewWeather
     {
-        public static int planetWeatherWidth = 16;
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string Value(SelectableLevel inputValue)
         {
-            string weather = inputValue.currentWeather == LevelWeatherType.None ? "" : inputValue.currentWeather.ToString();
-            if (weather.Length >= planetWeatherWidth) weather = weather.Substring(0, 5);
-            // With WeatherRegistry installed its full name replaces whatever was shortened above.
-            var registered = WeatherManager.GetCurrentWeather(inputValue);
-            if (registered != null) weather = registered.Name == "None" ? "" : registered.Name;
-            return weather;
+            string weather = WeatherManager.GetCurrentWeather(inputValue)?.Name ?? inputValue.currentWeather.ToString();
+            return weather == "None" ? "" : weather;
         }
     }
 }

@@ -4,6 +4,7 @@
 // the third-person emote camera's pivot, the rotate-character keybind state and its setting.
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
@@ -12,24 +13,13 @@ using UnityEngine;
 
 namespace TooManyEmotes
 {
-    public class UnlockableEmote { public string emoteName = ""; }
+    public class UnlockableEmote { }
 
     public class EmoteController : MonoBehaviour
     {
         /// <summary>Emote skeleton bone -> the player's bone it drives.</summary>
         public Dictionary<Transform, Transform> boneMap = new Dictionary<Transform, Transform>();
         public bool isPerformingEmote;
-
-        protected static void Pose(Dictionary<Transform, Transform> map)
-        {
-            if (map == null) return;
-            foreach (var pair in map)
-            {
-                if (pair.Key == null || pair.Value == null) continue;
-                pair.Value.localPosition = pair.Key.localPosition;
-                pair.Value.localRotation = pair.Key.localRotation;
-            }
-        }
     }
 
     public class EmoteControllerPlayer : EmoteController
@@ -58,8 +48,11 @@ namespace TooManyEmotes
         private void LateUpdate()
         {
             if (!isPerformingEmote) return;
-            Pose(boneMap);
-            Pose(boneMapLocalPlayerArms);
+            foreach (var pair in boneMap.Concat(boneMapLocalPlayerArms))
+            {
+                pair.Value.localPosition = pair.Key.localPosition;
+                pair.Value.localRotation = pair.Key.localRotation;
+            }
         }
     }
 }

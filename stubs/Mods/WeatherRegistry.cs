@@ -21,7 +21,7 @@ namespace WeatherRegistry
     public class Weather
     {
         public string Name { get; }
-        public Color Color { get; set; } = Color.white;
+        public Color Color { get; } = Color.white;
         public Weather(string name) { Name = name; }
         public Weather(string name, Color color) : this(name) { Color = color; }
     }
@@ -67,7 +67,6 @@ namespace WeatherRegistry
             Weathers.Clear();
             Weathers.AddRange(Vanilla);
             Weathers.AddRange(RegisteredWeathers);
-            foreach (var old in Settings.ScreenMapColors.Values) UnityEngine.Object.Destroy(old);
             Settings.ScreenMapColors.Clear();
             foreach (var weather in Weathers)
             {

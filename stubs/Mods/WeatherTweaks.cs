@@ -50,10 +50,9 @@ namespace WeatherTweaks.Definitions
     {
         public WeatherResolvable StartingWeather;
         public List<ProgressingWeatherEntry> WeatherEntries;
-        public float WeightModifier;
         public ProgressingWeatherType(string name, WeatherResolvable baseWeather, List<ProgressingWeatherEntry> weatherEntries, float weightModifier = 0.3f) : base(name)
         {
-            StartingWeather = baseWeather; WeatherEntries = weatherEntries; WeightModifier = weightModifier;
+            StartingWeather = baseWeather; WeatherEntries = weatherEntries;
             WeatherManager.RegisterWeather(this);
         }
     }

@@ -1,5 +1,7 @@
 // Stand-in for Wesley's Interior Tools (plugin "MagicWesley.WesleysInteriorTools"): the Arachnohead's
 // web, a copy of the bunker spider's web with the same teleport listener, so the same stuck slowdown.
+// A copy in its own class, as in the mod, not a SandSpiderWebTrap: DraneNex hooks its PlayerLeaveWeb
+// on its own, found in this plugin's assembly.
 using System.Runtime.CompilerServices;
 using BepInEx;
 using GameNetcodeStuff;
