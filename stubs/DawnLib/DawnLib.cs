@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using Dawn;
 using Dusk.Weights;
@@ -17,7 +18,7 @@ using UnityEngine;
 
 namespace Dawn
 {
-    public sealed class NamespacedKey : IEquatable<NamespacedKey>
+    public sealed class NamespacedKey
     {
         public string Namespace { get; }
         public string Key { get; }
@@ -28,9 +29,6 @@ namespace Dawn
             int colon = text.IndexOf(':');
             return colon < 0 ? new NamespacedKey("lethal_company", text) : new NamespacedKey(text.Substring(0, colon), text.Substring(colon + 1));
         }
-        public bool Equals(NamespacedKey other) => other != null && other.Namespace == Namespace && other.Key == Key;
-        public override bool Equals(object obj) => Equals(obj as NamespacedKey);
-        public override int GetHashCode() => (Namespace, Key).GetHashCode();
         public override string ToString() => Namespace + ":" + Key;
     }
 
@@ -46,7 +44,6 @@ namespace Dawn
         public bool IsFrozen { get; private set; }
         internal void Freeze()
         {
-            if (IsFrozen) return;
             BeforeFreeze?.Invoke();
             IsFrozen = true;
         }
@@ -61,7 +58,6 @@ namespace Dawn
         public static void Freeze()
         {
             Items.Freeze();
-            Unlockables.Freeze();
             foreach (var def in Items.Registered) AddToGame(def);
             foreach (var def in Unlockables.Registered) AddToGame(def);
         }
@@ -148,31 +144,23 @@ namespace Dusk
         public override void Register(ConfigFile config, string section)
         {
             string weights = MoonSpawnWeightsConfig.Count > 0 ? string.Join(", ", MoonSpawnWeightsConfig) : MoonSpawnWeights;
-            Config = new ItemConfig { MoonSpawnWeights = config.Bind(section, EntityNameReference + " | Preset Moon Weights", weights ?? "", "Spawn weights per moon.") };
-            Config.MoonSpawnWeights.Value = weights ?? "";
+            Config = new ItemConfig { MoonSpawnWeights = config.Bind(section, EntityNameReference + " | Preset Moon Weights", weights, "Spawn weights per moon.") };
+            Config.MoonSpawnWeights.Value = weights;
             LethalContent.Items.Registered.Add(this);
         }
 
         internal override void AddToGame(StartOfRound round, Terminal terminal)
         {
-            if (Item == null) return;
-            if (round != null && !round.allItemsList.itemsList.Contains(Item)) round.allItemsList.itemsList.Add(Item);
-            if (!IsShopItem || terminal == null || terminal.buyableItemsList.Contains(Item)) return;
+            round.allItemsList.itemsList.Add(Item);
+            if (!IsShopItem) return;
             Item.creditsWorth = Cost;
             terminal.buyableItemsList = terminal.buyableItemsList.Concat(new[] { Item }).ToArray();
             var nodes = terminal.terminalNodes;
-            var buy = nodes.allKeywords.FirstOrDefault(k => k.isVerb && k.word == "buy");
-            if (buy == null)
-            {
-                buy = CreateInstance<TerminalKeyword>();
-                buy.word = "buy"; buy.isVerb = true;
-                nodes.allKeywords = nodes.allKeywords.Concat(new[] { buy }).ToArray();
-            }
+            var buy = nodes.allKeywords.First(k => k.isVerb && k.word == "buy");
             var noun = CreateInstance<TerminalKeyword>();
             noun.word = Item.itemName.ToLowerInvariant(); noun.defaultVerb = buy;
             var result = CreateInstance<TerminalNode>();
-            result.buyItemIndex = terminal.buyableItemsList.Length - 1; result.itemCost = Cost;
-            result.displayText = "You have requested to order " + Item.itemName + ".";
+            result.itemCost = Cost;
             nodes.allKeywords = nodes.allKeywords.Concat(new[] { noun }).ToArray();
             buy.compatibleNouns = buy.compatibleNouns.Concat(new[] { new CompatibleNoun(noun, result) }).ToArray();
         }
@@ -192,10 +180,7 @@ namespace Dusk
             LethalContent.Unlockables.Registered.Add(this);
         }
 
-        internal override void AddToGame(StartOfRound round, Terminal terminal)
-        {
-            if (round != null && !round.unlockablesList.unlockables.Contains(UnlockableItem)) round.unlockablesList.unlockables.Add(UnlockableItem);
-        }
+        internal override void AddToGame(StartOfRound round, Terminal terminal) => round.unlockablesList.unlockables.Add(UnlockableItem);
     }
 
     /// <summary>Other content (enemies, map objects, weathers) registers under its name only.</summary>
@@ -213,12 +198,13 @@ namespace Dusk
         public ContentHandler(ConfigFile config) { _config = config; }
 
         /// <summary>Registers every definition in the bundle that is not tagged Unimplemented.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void LoadAllContent(IAssetBundleLoader bundle)
         {
             string section = bundle.AssetBundleData.configName + " Options";
             foreach (var definition in bundle.Content)
             {
-                if (definition == null || definition.HasTag(Tags.Unimplemented)) continue;
+                if (definition.HasTag(Tags.Unimplemented)) continue;
                 definition.Register(_config, section);
                 if (LethalContent.Items.IsFrozen) LethalContent.AddToGame(definition);
             }

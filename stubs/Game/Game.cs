@@ -16,17 +16,12 @@ using UnityEngine.InputSystem;
 public class Item : ScriptableObject
 {
     public string itemName = "";
-    public int itemId;
-    public bool isScrap;
     public int creditsWorth;
     public int minValue, maxValue;
-    public float weight = 1f;
     public bool twoHanded;
     public bool twoHandedAnimation;
-    public string grabAnim = "";
     public float verticalOffset;
     public bool canBeGrabbedBeforeGameStart;
-    public GameObject spawnPrefab;
 }
 
 public class AllItemsList : ScriptableObject { public List<Item> itemsList = new List<Item>(); }
@@ -35,7 +30,6 @@ public class SpawnableItemWithRarity
 {
     public Item spawnableItem;
     public int rarity;
-    public SpawnableItemWithRarity() { }
     public SpawnableItemWithRarity(Item item, int rarity) { spawnableItem = item; this.rarity = rarity; }
 }
 
@@ -44,7 +38,6 @@ public enum LevelWeatherType { None = -1, DustClouds, Rainy, Stormy, Foggy, Floo
 public class SelectableLevel : ScriptableObject
 {
     public string PlanetName = "";
-    public string sceneName = "";
     public int levelID;
     public string riskLevel = "";
     public LevelWeatherType currentWeather = LevelWeatherType.None;
@@ -62,30 +55,26 @@ public class GrabbableObject : NetworkBehaviour
     public Item itemProperties;
     public PlayerControllerB playerHeldBy;
     public Transform parentObject;
-    public bool isHeld, isPocketed, isBeingUsed, hasHitGround;
+    public bool isBeingUsed;
     public int scrapValue;
-    public Vector3 startFallingPosition, targetFloorPosition;
+    public Vector3 targetFloorPosition;
 
-    public virtual void Start() { }
     public virtual void Update() { }
+    /// <summary>A held item follows the holder it is parented to.</summary>
     public virtual void LateUpdate()
     {
         if (parentObject != null) transform.position = parentObject.position;
     }
     public virtual void ItemActivate(bool used, bool buttonDown = true) { }
-    public virtual void EquipItem() { isPocketed = false; }
-    public virtual void PocketItem() { isPocketed = true; }
-    public virtual void DiscardItem() { isHeld = false; playerHeldBy = null; parentObject = null; }
+    public virtual void EquipItem() { }
+    public virtual void PocketItem() { }
 
-    /// <summary>Aims the item at the floor below it; it then rests at targetFloorPosition.</summary>
+    /// <summary>Drops the item to the floor below it: it rests at targetFloorPosition at once, where the game lets it fall over frames.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FallToGround(bool randomizePosition = false)
     {
-        startFallingPosition = transform.position;
-        targetFloorPosition = GetItemFloorPosition(default);
-        hasHitGround = false;
+        targetFloorPosition = GetItemFloorPosition();
         transform.position = targetFloorPosition;
-        hasHitGround = true;
     }
 
     /// <summary>The floor under the start position (the item's own, when none is given) plus the item's verticalOffset.</summary>
@@ -93,9 +82,8 @@ public class GrabbableObject : NetworkBehaviour
     public Vector3 GetItemFloorPosition(Vector3 startPosition = default)
     {
         if (startPosition == Vector3.zero) startPosition = transform.position + Vector3.up * 0.15f;
-        float offset = itemProperties != null ? itemProperties.verticalOffset : 0f;
-        if (Physics.Raycast(startPosition, Vector3.down, out var hit, 80f, StartOfRound.CollidersRoomDefault, QueryTriggerInteraction.Ignore))
-            return hit.point + Vector3.up * offset;
+        if (Physics.Raycast(startPosition, Vector3.down, out var hit, 80f, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
+            return hit.point + Vector3.up * itemProperties.verticalOffset;
         return startPosition;
     }
 }
@@ -103,15 +91,10 @@ public class GrabbableObject : NetworkBehaviour
 public class LungProp : GrabbableObject
 {
     public bool isLungDocked = true;
-    public bool isLungPowered = true;
 
+    /// <summary>Taking the apparatus leaves its dock empty.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void EquipItem()
-    {
-        base.EquipItem();
-        // Pulling the apparatus from its dock cuts the facility's power.
-        if (isLungDocked) { isLungDocked = false; isLungPowered = false; }
-    }
+    public override void EquipItem() => isLungDocked = false;
 }
 
 public class AnimatedObjectTrigger : NetworkBehaviour
@@ -124,7 +107,6 @@ public class DoorLock : NetworkBehaviour { }
 
 public class InteractTrigger : NetworkBehaviour
 {
-    public string hoverTip = "", disabledHoverTip = "";
     public bool interactable = true;
     public bool holdInteraction;
     public float timeToHold = 0.5f;
@@ -132,14 +114,9 @@ public class InteractTrigger : NetworkBehaviour
     public float currentCooldownValue;
     public bool oneHandedItemAllowed = true, twoHandedItemAllowed;
     public bool allowUseWhileInAnimation;
-    /// <summary>Stand-in only: how often the trigger went off.</summary>
-    public int timesInteracted;
 
-    public void Interact(Transform playerTransform)
-    {
-        if (!interactable || currentCooldownValue > 0f) return;
-        timesInteracted++;
-    }
+    /// <summary>The trigger goes off; what it sets off in the game (its events) has no stand-in.</summary>
+    public void Interact(Transform playerTransform) { }
 }
 
 public class EnemyAI : NetworkBehaviour
@@ -175,7 +152,7 @@ public class SandSpiderAI : EnemyAI
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool GetWallPositionForSpiderMesh()
     {
-        var mask = StartOfRound.CollidersRoomDefault;
+        var mask = StartOfRound.Instance.collidersAndRoomMaskAndDefault;
         if (!Physics.SphereCast(transform.position, 0.5f, transform.forward, out rayHit, 10f, mask, QueryTriggerInteraction.Ignore)) return false;
         return Physics.Raycast(transform.position, rayHit.point - transform.position, out rayHit, 10.1f, mask, QueryTriggerInteraction.Ignore);
     }
@@ -183,16 +160,13 @@ public class SandSpiderAI : EnemyAI
 
 public class SandSpiderWebTrap : MonoBehaviour
 {
-    public SandSpiderAI mainScript;
     public bool hinderingLocalPlayer;
-    public PlayerControllerB currentTrappedPlayer;
 
     /// <summary>Walking into the web slows the local player.</summary>
     public void PlayerEnterWeb(PlayerControllerB playerScript)
     {
         if (hinderingLocalPlayer || playerScript != GameNetworkManager.Instance?.localPlayerController) return;
         hinderingLocalPlayer = true;
-        currentTrappedPlayer = playerScript;
         playerScript.isMovementHindered++;
         playerScript.hinderedMultiplier *= 3.5f;
     }
@@ -206,11 +180,10 @@ public class SandSpiderWebTrap : MonoBehaviour
         if (playerScript != GameNetworkManager.Instance?.localPlayerController) return;
         playerScript.isMovementHindered = Mathf.Max(0, playerScript.isMovementHindered - 1);
         playerScript.hinderedMultiplier /= 3.5f;
-        currentTrappedPlayer = null;
     }
 
     /// <summary>The teleport listener: any player's teleport counts as leaving the web.</summary>
-    public void OnPlayerTeleported(PlayerControllerB playerScript) => PlayerLeaveWeb(playerScript);
+    private void OnPlayerTeleported(PlayerControllerB playerScript) => PlayerLeaveWeb(playerScript);
 
     private void OnEnable() => StartOfRound.PlayerTeleported += OnPlayerTeleported;
     private void OnDisable() => StartOfRound.PlayerTeleported -= OnPlayerTeleported;
@@ -218,36 +191,23 @@ public class SandSpiderWebTrap : MonoBehaviour
 
 public enum TurretMode { Detection, Charging, Firing, Berserk }
 
+/// <summary>What Fair AI's TurretAIPatch reaches by name: the mode, three private fields and SwitchTurretMode.</summary>
 public class Turret : NetworkBehaviour
 {
     public TurretMode turretMode;
-    public bool turretActive = true;
-    private float turretInterval;
+    private TurretMode turretModeLastFrame;
     private bool wasTargetingPlayerLastFrame;
     private float rotationRange = 45f;
 
-    private void Update()
-    {
-        if (!turretActive) return;
-        turretInterval += Time.deltaTime;
-    }
     private void SwitchTurretMode(int mode) => turretMode = (TurretMode)mode;
-    private TurretMode turretModeLastFrame;
 }
 
 public class TerminalAccessibleObject : NetworkBehaviour
 {
-    public string objectCode = "";
     public GameObject mapRadarObject;
-    public float distanceToRadar;
 
     /// <summary>Keeps the map icon on the object; throws once the icon is destroyed, as Unity does.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Update()
-    {
-        if (mapRadarObject is null) return;
-        distanceToRadar = Vector3.Distance(mapRadarObject.transform.position, transform.position);
-    }
+    private void Update() => mapRadarObject.transform.position = transform.position;
 }
 
 public class TransformAndName
@@ -265,7 +225,6 @@ public class ManualCameraRenderer : NetworkBehaviour
 {
     public List<TransformAndName> radarTargets = new List<TransformAndName>();
     public int targetTransformIndex;
-    public PlayerControllerB targetedPlayer;
     public Coroutine updateMapCameraCoroutine;
 
     public string AddTransformAsTargetToRadar(Transform newTransform, string enemyName, bool isNonPlayer = false)
@@ -276,21 +235,14 @@ public class ManualCameraRenderer : NetworkBehaviour
         return enemyName;
     }
 
-    public void SwitchRadarTargetForward(bool callRPC)
-    {
-        if (radarTargets.Count == 0) return;
-        updateMapCameraCoroutine = StartCoroutine(updateMapTarget((targetTransformIndex + 1) % radarTargets.Count, !callRPC));
-    }
-
+    /// <summary>Switches the monitor to the target a frame later.</summary>
     public IEnumerator updateMapTarget(int setRadarTargetIndex, bool calledFromRPC = true)
     {
         yield return null;
-        if (setRadarTargetIndex < 0 || setRadarTargetIndex >= radarTargets.Count) yield break;
         targetTransformIndex = setRadarTargetIndex;
-        targetedPlayer = radarTargets[setRadarTargetIndex].transform != null
-            ? radarTargets[setRadarTargetIndex].transform.GetComponent<PlayerControllerB>() : null;
     }
 
+    /// <summary>An index that has run off the list falls back to the first target.</summary>
     private void Update()
     {
         if (targetTransformIndex >= radarTargets.Count) targetTransformIndex = 0;
@@ -305,8 +257,6 @@ public class UnlockableItem
     public bool alwaysInStock;
     public bool hasBeenUnlockedByPlayer;
     public bool alreadyUnlocked;
-    public bool IsPlaceable;
-    public bool inStorage;
 }
 
 public class UnlockablesList : ScriptableObject { public List<UnlockableItem> unlockables = new List<UnlockableItem>(); }
@@ -314,7 +264,6 @@ public class UnlockablesList : ScriptableObject { public List<UnlockableItem> un
 public class IndoorMapType
 {
     public DungeonFlow dungeonFlow;
-    public float MapTileSize = 1f;
 }
 
 public class GameNetworkManager : MonoBehaviour
@@ -344,16 +293,13 @@ public class TimeOfDay : NetworkBehaviour
     public static TimeOfDay Instance { get; set; }
     public Light sunDirect;
     public Light sunIndirect;
-    public float normalizedTimeOfDay;
     private void Awake() => Instance = this;
 }
 
 public class StartOfRound : NetworkBehaviour
 {
     public static StartOfRound Instance { get; set; }
-    /// <summary>Colliders, Room and Default, as the game's own mask of that name.</summary>
-    public static int CollidersRoomDefault => LayerMask.GetMask("Colliders", "Room", "Default");
-    /// <summary>Stand-in only: raised for every teleported player, as the game's teleport event.</summary>
+    /// <summary>Stand-in only: raised for every teleported player; the webs' teleport listeners (J26) hang on it.</summary>
     public static event Action<PlayerControllerB> PlayerTeleported;
 
     public PlayerControllerB localPlayerController;
@@ -364,13 +310,14 @@ public class StartOfRound : NetworkBehaviour
     public UnlockablesList unlockablesList;
     public ManualCameraRenderer mapScreen;
     public bool shipHasLanded, inShipPhase = true, suckingPlayersOutOfShip;
-    public int collidersAndRoomMaskAndDefault = CollidersRoomDefault;
+    /// <summary>The layers Colliders, Room and Default.</summary>
+    public int collidersAndRoomMaskAndDefault = LayerMask.GetMask("Colliders", "Room", "Default");
 
     private void Awake()
     {
         Instance = this;
-        if (allItemsList == null) allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
-        if (unlockablesList == null) unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
+        allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+        unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
     }
 
     private void Start() { }
@@ -385,12 +332,11 @@ public class StartOfRound : NetworkBehaviour
         inShipPhase = true;
     }
 
+    /// <summary>Unlocks the entry and sets the crew's credits.</summary>
     public void BuyShipUnlockableServerRpc(int unlockableID, int newGroupCreditsAmount)
     {
-        var entry = unlockablesList.unlockables[unlockableID];
-        entry.hasBeenUnlockedByPlayer = true;
-        var terminal = FindObjectOfType<Terminal>();
-        if (terminal != null) terminal.groupCredits = newGroupCreditsAmount;
+        unlockablesList.unlockables[unlockableID].hasBeenUnlockedByPlayer = true;
+        FindObjectOfType<Terminal>().groupCredits = newGroupCreditsAmount;
     }
 }
 
@@ -402,6 +348,8 @@ public class RoundManager : NetworkBehaviour
     public IndoorMapType[] dungeonFlowTypes = new IndoorMapType[0];
     public RuntimeDungeon dungeonGenerator;
     public List<GrabbableObject> spawnedScrap = new List<GrabbableObject>();
+    /// <summary>Stand-in only: each item and weight the last roll drew from.</summary>
+    public List<KeyValuePair<Item, int>> rolledFrom = new List<KeyValuePair<Item, int>>();
 
     private void Awake() => Instance = this;
 
@@ -409,7 +357,7 @@ public class RoundManager : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnScrapInLevel()
     {
-        var pool = currentLevel.spawnableScrap.Where(s => s?.spawnableItem != null && s.rarity > 0).ToList();
+        var pool = currentLevel.spawnableScrap.Where(s => s.rarity > 0).ToList();
         rolledFrom = pool.Select(s => new KeyValuePair<Item, int>(s.spawnableItem, s.rarity)).ToList();
         int total = pool.Sum(s => s.rarity);
         if (total <= 0) return;
@@ -431,19 +379,14 @@ public class RoundManager : NetworkBehaviour
     public void GenerateNewFloor()
     {
         if (dungeonGenerator == null) dungeonGenerator = new RuntimeDungeon();
-        if (currentDungeonType >= 0 && currentDungeonType < dungeonFlowTypes.Length)
-            dungeonGenerator.Generator.DungeonFlow = dungeonFlowTypes[currentDungeonType].dungeonFlow;
+        dungeonGenerator.Generator.DungeonFlow = dungeonFlowTypes[currentDungeonType].dungeonFlow;
         dungeonGenerator.Generate();
     }
-
-    /// <summary>Stand-in only: each item and weight the last roll drew from.</summary>
-    public List<KeyValuePair<Item, int>> rolledFrom = new List<KeyValuePair<Item, int>>();
 }
 
 public class TerminalNode : ScriptableObject
 {
     public string displayText = "";
-    public int buyItemIndex = -1;
     public int itemCost;
 }
 
@@ -453,14 +396,12 @@ public class TerminalKeyword : ScriptableObject
     public bool isVerb;
     public CompatibleNoun[] compatibleNouns = new CompatibleNoun[0];
     public TerminalKeyword defaultVerb;
-    public TerminalNode specialKeywordResult;
 }
 
 public class CompatibleNoun
 {
     public TerminalKeyword noun;
     public TerminalNode result;
-    public CompatibleNoun() { }
     public CompatibleNoun(TerminalKeyword noun, TerminalNode result) { this.noun = noun; this.result = result; }
 }
 
@@ -475,22 +416,28 @@ public class Terminal : NetworkBehaviour
     public int groupCredits = 60;
     public Item[] buyableItemsList = new Item[0];
 
-    private void Awake() { if (terminalNodes == null) terminalNodes = ScriptableObject.CreateInstance<TerminalNodesList>(); }
+    /// <summary>The terminal's keywords start with the store's verb, "buy"; what is sold joins its nouns.</summary>
+    private void Awake()
+    {
+        var buy = ScriptableObject.CreateInstance<TerminalKeyword>();
+        buy.word = "buy"; buy.isVerb = true;
+        terminalNodes = ScriptableObject.CreateInstance<TerminalNodesList>();
+        terminalNodes.allKeywords = new[] { buy };
+    }
     private void Start() { }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void BeginUsingTerminal() { }
 
-    /// <summary>The node a typed sentence leads to: "buy x" goes through the buy verb's nouns.</summary>
+    /// <summary>The node a typed sentence leads to: "buy x" goes through the buy verb's nouns, a noun alone through its default verb.</summary>
     public TerminalNode ParsePlayerSentence(string sentence)
     {
         var words = sentence.Trim().ToLowerInvariant().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-        if (words.Length == 0) return null;
         var verb = terminalNodes.allKeywords.FirstOrDefault(k => k.isVerb && k.word == words[0]);
         var nounWord = verb != null ? words.Skip(1).FirstOrDefault() : words[0];
         var noun = terminalNodes.allKeywords.FirstOrDefault(k => !k.isVerb && k.word == nounWord);
-        if (noun == null) return verb?.specialKeywordResult;
-        verb = verb ?? noun.defaultVerb;
-        return verb?.compatibleNouns.FirstOrDefault(c => c.noun == noun)?.result ?? noun.specialKeywordResult;
+        if (noun == null) return null;
+        return (verb ?? noun.defaultVerb)?.compatibleNouns.FirstOrDefault(c => c.noun == noun)?.result;
     }
 }
 
@@ -512,7 +459,6 @@ namespace GameNetcodeStuff
         public GrabbableObject[] ItemSlots = new GrabbableObject[4];
         public GrabbableObject ItemOnlySlot;
         public GrabbableObject currentlyHeldObjectServer;
-        public int currentItemSlot;
         public bool isHoldingObject, twoHanded, twoHandedAnimation;
         public bool activatingItem, waitingToDropItem, throwingObject, isGrabbingObjectAnimation;
         public bool inSpecialMenu, isTypingChat, inTerminalMenu, IsInspectingItem;
@@ -521,23 +467,21 @@ namespace GameNetcodeStuff
         public EnemyAI inAnimationWithEnemy;
         public InteractTrigger hoveringOverTrigger;
         public bool isHoldingInteract;
-        /// <summary>Stand-in only: the look input of this frame, yaw and pitch in degrees.</summary>
-        public Vector2 lookInput;
-
-        public void ConnectClientToPlayerObject()
-        {
-            if (GameNetworkManager.Instance != null) GameNetworkManager.Instance.localPlayerController = this;
-            if (StartOfRound.Instance != null) StartOfRound.Instance.localPlayerController = this;
-        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ConnectClientToPlayerObject()
+        {
+            GameNetworkManager.Instance.localPlayerController = this;
+            StartOfRound.Instance.localPlayerController = this;
+        }
+
         private void Update()
         {
             if (!IsOwner || !isPlayerControlled) return;
             if (isHoldingInteract) ClickHoldInteraction();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
+        /// <summary>The interact key: refused while any of these states holds, else the hovered trigger goes off unless it is held to fill.</summary>
         private void Interact_performed(InputAction.CallbackContext context)
         {
             if (!context.performed || !IsOwner || !isPlayerControlled) return;
@@ -553,51 +497,36 @@ namespace GameNetcodeStuff
         {
             var hud = HUDManager.Instance;
             var trigger = hoveringOverTrigger;
-            if (hud == null || trigger == null || !trigger.holdInteraction || !trigger.interactable) return;
+            if (trigger == null || !trigger.holdInteraction || !trigger.interactable) return;
             hud.holdFillAmount += Time.deltaTime * trigger.timeToHoldSpeedMultiplier;
             if (hud.holdFillAmount < trigger.timeToHold) return;
             hud.holdFillAmount = 0f;
             trigger.Interact(transform);
         }
 
+        /// <summary>The game turns the player and camera by the look input here; the stand-in has no input to turn by.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void PlayerLookInput()
-        {
-            if (gameplayCamera == null) return;
-            transform.Rotate(new Vector3(0, lookInput.x, 0));
-            gameplayCamera.transform.localEulerAngles = new Vector3(gameplayCamera.transform.localEulerAngles.x - lookInput.y, 0, 0);
-        }
+        public void PlayerLookInput() { }
 
         /// <summary>Names the ship monitor's player targets by player index, as the game does, whatever each points at.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SendNewPlayerValuesClientRpc(ulong[] playerSteamIds)
         {
             var round = StartOfRound.Instance;
-            if (round?.mapScreen == null) return;
             for (int i = 0; i < playerSteamIds.Length && i < round.allPlayerScripts.Length && i < round.mapScreen.radarTargets.Count; i++)
                 if (!round.mapScreen.radarTargets[i].isNonPlayer) round.mapScreen.radarTargets[i].name = round.allPlayerScripts[i].playerUsername;
         }
 
-        public void SetSpecialGrabAnimationBool(bool setTrue, GrabbableObject currentItem = null)
-        {
-            if (playerBodyAnimator == null) return;
-            playerBodyAnimator.SetBool("Grab", setTrue);
-            if (currentItem?.itemProperties != null && !string.IsNullOrEmpty(currentItem.itemProperties.grabAnim))
-                playerBodyAnimator.SetBool(currentItem.itemProperties.grabAnim, setTrue);
-        }
+        public void SetSpecialGrabAnimationBool(bool setTrue, GrabbableObject currentItem = null) => playerBodyAnimator.SetBool("Grab", setTrue);
 
         public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, int causeOfDeath = 0, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default)
         {
             if (isPlayerDead) return;
             health -= damageNumber;
-            if (health <= 0) KillPlayer(force);
-        }
-
-        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, int causeOfDeath = 0, int deathAnimation = 0)
-        {
+            if (health > 0) return;
+            health = 0;
             isPlayerDead = true;
             isPlayerControlled = false;
-            health = 0;
         }
 
         public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f)
@@ -637,8 +566,6 @@ namespace DunGen
     public class GameObjectChance
     {
         public GameObject Value;
-        public float MainPathWeight = 1f, BranchPathWeight = 1f;
-        public GameObjectChance() { }
         public GameObjectChance(GameObject value) { Value = value; }
     }
 
@@ -670,13 +597,9 @@ namespace DunGen
         public void Generate()
         {
             Generator.PlacedTiles.Clear();
-            var flow = Generator.DungeonFlow;
-            if (flow == null) return;
-            foreach (var set in flow.Nodes.SelectMany(n => n.TileSets))
+            foreach (var set in Generator.DungeonFlow.Nodes.SelectMany(n => n.TileSets))
             {
-                var prefab = set?.TileWeights.Weights.FirstOrDefault()?.Value;
-                var tile = prefab != null ? prefab.GetComponent<Tile>() : null;
-                if (tile == null) continue;
+                var tile = set.TileWeights.Weights[0].Value.GetComponent<Tile>();
                 tile.RecalculateBounds();
                 Generator.PlacedTiles.Add(tile);
             }
