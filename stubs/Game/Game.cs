@@ -111,12 +111,15 @@ public class InteractTrigger : NetworkBehaviour
     public bool holdInteraction;
     public float timeToHold = 0.5f;
     public float timeToHoldSpeedMultiplier = 1f;
-    public float currentCooldownValue;
+    public float currentCooldownValue, cooldownTime = 1f;
     public bool oneHandedItemAllowed = true, twoHandedItemAllowed;
     public bool allowUseWhileInAnimation;
 
-    /// <summary>The trigger goes off; what it sets off in the game (its events) has no stand-in.</summary>
-    public void Interact(Transform playerTransform) { }
+    /// <summary>The trigger goes off and starts its cooldown; what it sets off in the game (its events) has no stand-in.</summary>
+    public void Interact(Transform playerTransform)
+    {
+        if (interactable && currentCooldownValue <= 0f) currentCooldownValue = cooldownTime;
+    }
 }
 
 public class EnemyAI : NetworkBehaviour
