@@ -1,6 +1,7 @@
 // Stand-in for BepInEx 5: plugin attributes, BaseUnityPlugin, Paths, the chainloader (dependency
 // order, ties by GUID compared case-insensitively with the invariant culture, every plugin a
-// component of one manager GameObject), and logging to the console as "[Level:Source] message".
+// component of one manager GameObject), logging to the console as "[Level:Source] message", and
+// the HarmonyX Harmony.PatchAll(Type) that BepInEx ships.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -48,20 +49,17 @@ namespace BepInEx
         public BepInPlugin Metadata { get; internal set; }
         public IEnumerable<BepInDependency> Dependencies { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
         internal Type Type;
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        public PluginInfo Info { get; }
         public ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
 
         protected BaseUnityPlugin()
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = Chainloader.PluginInfos.TryGetValue(meta.GUID, out var info) ? info : new PluginInfo { Metadata = meta };
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
         }
@@ -88,7 +86,7 @@ namespace BepInEx.Bootstrap
                 if (meta == null || type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) continue;
                 found[meta.GUID] = new PluginInfo
                 {
-                    Metadata = meta, Type = type, Location = type.Assembly.Location,
+                    Metadata = meta, Type = type,
                     Dependencies = type.GetCustomAttributes<BepInDependency>().ToList(),
                 };
             }
@@ -128,18 +126,17 @@ namespace BepInEx.Bootstrap
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16, Debug = 32 }
 
     public class LogEventArgs : EventArgs
     {
         public object Data { get; }
         public LogLevel Level { get; }
-        public ILogSource Source { get; }
-        public LogEventArgs(object data, LogLevel level, ILogSource source) { Data = data; Level = level; Source = source; }
+        public ManualLogSource Source { get; }
+        public LogEventArgs(object data, LogLevel level, ManualLogSource source) { Data = data; Level = level; Source = source; }
         public override string ToString() => "[" + Level + ":" + Source.SourceName + "] " + Data;
     }
 
-    public interface ILogSource { string SourceName { get; } }
     public interface ILogListener { void LogEvent(object sender, LogEventArgs eventArgs); }
 
     public class ConsoleLogListener : ILogListener
@@ -157,15 +154,13 @@ namespace BepInEx.Logging
         }
     }
 
-    public class ManualLogSource : ILogSource
+    public class ManualLogSource
     {
         public string SourceName { get; }
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public void Log(LogLevel level, object data) => Logger.Emit(this, new LogEventArgs(data, level, this));
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }

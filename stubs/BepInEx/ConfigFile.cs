@@ -1,7 +1,7 @@
-// Stand-in for BepInEx 5's configuration: ConfigFile reads <ConfigPath>/<GUID>.cfg, Bind takes the
-// stored value (clamped by its acceptable range, enums by name) or the default, and the file is
-// written again with every section, key, default and description. SettingChanged fires when a value
-// changes.
+// Stand-in for BepInEx 5's configuration: a ConfigFile (a plugin's is <ConfigPath>/<GUID>.cfg) reads
+// its file, Bind takes the stored value (clamped by its acceptable range, enums by name) or the
+// default, and the file is written again with every section, key, default and description.
+// SettingChanged fires when a bound value changes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -23,8 +23,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
@@ -33,7 +31,7 @@ namespace BepInEx.Configuration
     {
         public T MinValue { get; }
         public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T)) { MinValue = minValue; MaxValue = maxValue; }
+        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
         public override object Clamp(object value)
         {
             var v = (T)value;
@@ -47,19 +45,13 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
-            Description = description ?? ""; AcceptableValues = acceptableValues; Tags = tags;
+            Description = description; AcceptableValues = acceptableValues;
         }
-        public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-    }
+    public sealed class SettingChangedEventArgs : EventArgs { }
 
     public abstract class ConfigEntryBase
     {
@@ -72,8 +64,7 @@ namespace BepInEx.Configuration
 
         protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type type, object defaultValue, ConfigDescription description)
         {
-            ConfigFile = file; Definition = definition; SettingType = type; DefaultValue = defaultValue;
-            Description = description ?? ConfigDescription.Empty;
+            ConfigFile = file; Definition = definition; SettingType = type; DefaultValue = defaultValue; Description = description;
         }
 
         protected object ClampValue(object value) => Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
@@ -98,7 +89,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T _value;
-        public event EventHandler SettingChanged;
 
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(file, definition, typeof(T), defaultValue, description)
@@ -114,8 +104,7 @@ namespace BepInEx.Configuration
                 value = (T)ClampValue(value);
                 if (Equals(_value, value)) return;
                 _value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
-                ConfigFile.OnSettingChanged(this);
+                ConfigFile.OnSettingChanged();
             }
         }
         public override object BoxedValue { get => Value; set => Value = (T)value; }
@@ -128,21 +117,32 @@ namespace BepInEx.Configuration
         private readonly BepInPlugin _owner;
         private bool _loading;
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
+        /// <summary>
+        /// Keeps the values the file holds until a Bind asks for them. Every caller here passes
+        /// saveOnInit false, so the file is first written by Bind.
+        /// </summary>
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
             _owner = ownerMetadata;
-            if (File.Exists(ConfigFilePath)) Reload();
-            else if (saveOnInit) Save();
+            if (!File.Exists(ConfigFilePath)) return;
+            string section = "";
+            foreach (var raw in File.ReadAllLines(ConfigFilePath))
+            {
+                var line = raw.Trim();
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2); continue; }
+                int eq = line.IndexOf('=');
+                if (eq >= 0) _orphans[new ConfigDefinition(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
+            }
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             var definition = new ConfigDefinition(section, key);
             if (_entries.TryGetValue(definition, out var existing)) return (ConfigEntry<T>)existing;
@@ -155,33 +155,15 @@ namespace BepInEx.Configuration
                 _loading = false;
                 _orphans.Remove(definition);
             }
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry)
+        internal void OnSettingChanged()
         {
             if (_loading) return;
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
-            if (SaveOnConfigSet) Save();
-        }
-
-        /// <summary>Reads the file again; values of bound entries change, others are kept for a later Bind.</summary>
-        public void Reload()
-        {
-            string section = "";
-            foreach (var raw in File.ReadAllLines(ConfigFilePath))
-            {
-                var line = raw.Trim();
-                if (line.Length == 0 || line.StartsWith("#")) continue;
-                if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2); continue; }
-                int eq = line.IndexOf('=');
-                if (eq < 0) continue;
-                var definition = new ConfigDefinition(section, line.Substring(0, eq).Trim());
-                var value = line.Substring(eq + 1).Trim();
-                if (_entries.TryGetValue(definition, out var entry)) entry.SetSerializedValue(value);
-                else _orphans[definition] = value;
-            }
+            SettingChanged?.Invoke(this, new SettingChangedEventArgs());
+            Save();
         }
 
         public void Save()
