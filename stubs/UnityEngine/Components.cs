@@ -1,24 +1,17 @@
-// Stand-in for the few Unity components the plug-in touches (lights, animators, audio, particles,
-// LOD groups, cameras, video, TextMeshPro colour gradients, input callbacks). They keep their
-// state and do nothing audible or visible.
+// Stand-in for the few Unity components and assets the plug-in touches (lights, animators, audio,
+// particles, LOD groups, renderers and their materials, cameras and textures, video, TextMeshPro
+// colour gradients, input callbacks). They keep their state and do nothing audible or visible.
 using System.Collections.Generic;
-using UnityEngine.Video;
 
 namespace UnityEngine
 {
-    public class Light : Behaviour
-    {
-        public float intensity { get; set; } = 1f;
-        public Color color { get; set; } = Color.white;
-    }
+    public class Light : Behaviour { }
 
     public class Animator : Behaviour
     {
         private readonly HashSet<string> _triggers = new HashSet<string>();
         private readonly Dictionary<string, bool> _bools = new Dictionary<string, bool>();
-        private readonly Dictionary<string, float> _floats = new Dictionary<string, float>();
-        private readonly List<string> _layers = new List<string> { "Base Layer" };
-        private readonly List<float> _weights = new List<float> { 1f };
+        private readonly List<(string name, float weight)> _layers = new List<(string, float)> { ("Base Layer", 1f) };
 
         public void SetTrigger(string name) => _triggers.Add(name);
         public void ResetTrigger(string name) => _triggers.Remove(name);
@@ -26,37 +19,25 @@ namespace UnityEngine
         public bool IsTriggerSet(string name) => _triggers.Contains(name);
         public void SetBool(string name, bool value) => _bools[name] = value;
         public bool GetBool(string name) => _bools.TryGetValue(name, out var v) && v;
-        public void SetFloat(string name, float value) => _floats[name] = value;
-        public float GetFloat(string name) => _floats.TryGetValue(name, out var v) ? v : 0f;
-        public void SetInteger(string name, int value) => _floats[name] = value;
-        public int GetLayerIndex(string layerName) => _layers.IndexOf(layerName);
-        public int layerCount => _layers.Count;
-        public float GetLayerWeight(int layerIndex) => _weights[layerIndex];
-        public void SetLayerWeight(int layerIndex, float weight) => _weights[layerIndex] = weight;
+        public int GetLayerIndex(string layerName) => _layers.FindIndex(l => l.name == layerName);
+        public float GetLayerWeight(int layerIndex) => _layers[layerIndex].weight;
         /// <summary>Stand-in only: gives the controller a layer, as an animator controller asset would.</summary>
-        public int AddLayer(string name, float weight) { _layers.Add(name); _weights.Add(weight); return _layers.Count - 1; }
-        public void Play(string stateName) { }
+        public int AddLayer(string name, float weight) { _layers.Add((name, weight)); return _layers.Count - 1; }
     }
-
-    public class AudioClip : Object { }
 
     public class AudioSource : Behaviour
     {
-        public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f) { }
     }
 
+    /// <summary>Playing until paused; with no Stop here, a system not playing is a paused one.</summary>
     public class ParticleSystem : Component
     {
         public bool isPlaying { get; private set; } = true;
-        public bool isPaused { get; private set; }
-        public void Play() { isPlaying = true; isPaused = false; }
-        public void Pause() { isPlaying = false; isPaused = true; }
-        public void Stop() { isPlaying = false; isPaused = false; }
+        public bool isPaused => !isPlaying;
+        public void Play() => isPlaying = true;
+        public void Pause() => isPlaying = false;
     }
 
     public class LODGroup : Component
@@ -66,30 +47,24 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public int width { get; set; }
-        public int height { get; set; }
+        public int width { get; }
+        public int height { get; }
     }
     public class RenderTexture : Texture { }
     public class Material : Object { }
 
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
-        public Material material { get; set; }
         public Material sharedMaterial { get; set; }
-        public Material[] sharedMaterials { get; set; } = new Material[0];
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
-        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
     public class MeshRenderer : Renderer { }
 
+    /// <summary>A camera drawing to the screen: no target texture.</summary>
     public class Camera : Behaviour
     {
-        public int pixelWidth { get; set; } = 1920;
-        public int pixelHeight { get; set; } = 1080;
-        public RenderTexture targetTexture { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public static Camera main => FindObjectOfType<Camera>();
+        public int pixelWidth { get; } = 1920;
+        public int pixelHeight { get; } = 1080;
+        public RenderTexture targetTexture { get; }
     }
 }
 
@@ -101,7 +76,6 @@ namespace UnityEngine.Video
         public bool playOnAwake { get; set; } = true;
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
         /// <summary>Like Unity's, a player set to play on awake starts when its object becomes active.</summary>
         internal override void Activate() { if (playOnAwake && enabled) Play(); }
     }
@@ -119,13 +93,9 @@ namespace UnityEngine.InputSystem
 {
     public class InputAction
     {
-        public string name { get; set; }
         public struct CallbackContext
         {
-            public InputAction action { get; set; }
             public bool performed { get; set; }
-            public bool started { get; set; }
-            public bool canceled { get; set; }
         }
     }
 }

@@ -1,8 +1,8 @@
-// Stand-in for Unity's player loop, clock and application settings. There is no real loop:
-// the example and the tests call Frames.Step / Frames.Run, and each step advances the clock and
-// calls Start, FixedUpdate, Update, coroutines, LateUpdate and end-of-frame coroutines by name.
+// Stand-in for Unity's player loop, clock (Time) and settings (Application, QualitySettings, Screen).
+// There is no real loop: the example and the tests call Frames.Step / Frames.Run, and each step
+// advances the clock and calls Start, FixedUpdate (once), Update, coroutines, LateUpdate and
+// end-of-frame coroutines by name.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -11,22 +11,19 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; set; }
-        public static float unscaledTime { get; set; }
         public static float deltaTime { get; set; } = 1f / 60f;
         public static float unscaledDeltaTime { get; set; } = 1f / 60f;
         public static float realtimeSinceStartup { get; set; }
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
-        public static int captureFramerate { get; set; }
+        public static float fixedDeltaTime { get; } = 0.02f;
+        public static float maximumDeltaTime { get; } = 1f / 3f;
+        public static int captureFramerate { get; }
         public static int frameCount { get; set; }
     }
 
     public static class Frames
     {
         private static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
-        private sealed class NextFrame { public int frame; }
-        private sealed class Until { public float time; }
 
         internal static void Register(MonoBehaviour mb) => Behaviours.Add(mb);
 
@@ -43,7 +40,6 @@ namespace UnityEngine
             Time.unscaledDeltaTime = dt;
             Time.deltaTime = dt * Time.timeScale;
             Time.time += Time.deltaTime;
-            Time.unscaledTime += dt;
             Time.realtimeSinceStartup += dt;
 
             Behaviours.RemoveAll(b => b.destroyed);
@@ -69,75 +65,43 @@ namespace UnityEngine
             {
                 if (b.destroyed || !b.gameObject.activeInHierarchy) continue;
                 foreach (var co in b.coroutines.ToList())
-                    if (Ready(co, endOfFrame)) Advance(co);
+                    if (!co.done && co.endOfFrame == endOfFrame && Time.frameCount > co.frame && Time.time >= co.time) Advance(co);
                 b.coroutines.RemoveAll(c => c.done);
             }
         }
 
-        private static bool Ready(Coroutine co, bool endOfFrame)
-        {
-            switch (co.waiting)
-            {
-                case null: return true;
-                case WaitForEndOfFrame _: return endOfFrame;
-                case NextFrame n: return !endOfFrame && Time.frameCount > n.frame;
-                case Until u: return !endOfFrame && Time.time >= u.time;
-                case Coroutine c: return c.done;
-                case CustomYieldInstruction y: return !endOfFrame && !y.keepWaiting;
-                default: return true;
-            }
-        }
-
+        /// <summary>
+        /// Runs a coroutine to its next yield: WaitForEndOfFrame resumes at the end of this frame,
+        /// null the next frame, WaitForSeconds the first frame after that many scaled seconds.
+        /// </summary>
         internal static void Advance(Coroutine co)
         {
-            while (!co.done)
-            {
-                co.waiting = null;
-                var top = co.stack.Peek();
-                bool moved;
-                try { moved = top.MoveNext(); }
-                catch (Exception e) { Debug.LogException(e); co.done = true; return; }
-                if (!moved)
-                {
-                    co.stack.Pop();
-                    if (co.stack.Count == 0) co.done = true;
-                    continue;
-                }
-                switch (top.Current)
-                {
-                    case null: co.waiting = new NextFrame { frame = Time.frameCount }; return;
-                    case WaitForSeconds w: co.waiting = new Until { time = Time.time + w.seconds }; return;
-                    case WaitForEndOfFrame e: co.waiting = e; return;
-                    case Coroutine c: if (!c.done) { co.waiting = c; return; } break;
-                    case CustomYieldInstruction y: if (y.keepWaiting) { co.waiting = y; return; } break;
-                    case IEnumerator inner: co.stack.Push(inner); break;
-                    default: co.waiting = new NextFrame { frame = Time.frameCount }; return;
-                }
-            }
+            try { co.done = !co.routine.MoveNext(); }
+            catch (Exception e) { Debug.LogException(e); co.done = true; }
+            if (co.done) return;
+            co.endOfFrame = co.routine.Current is WaitForEndOfFrame;
+            co.frame = co.endOfFrame ? Time.frameCount - 1 : Time.frameCount;
+            co.time = co.routine.Current is WaitForSeconds w ? Time.time + w.seconds : Time.time;
         }
     }
 
     public static class Application
     {
         public static int targetFrameRate { get; set; } = -1;
-        public static bool isPlaying => true;
-        public static string version => "stand-in";
     }
 
     public static class QualitySettings
     {
-        public static int vSyncCount { get; set; } = 1;
-        private static int _level = 2;
-        public static int GetQualityLevel() => _level;
-        public static void SetQualityLevel(int index) => _level = index;
+        public static int vSyncCount { get; } = 1;
+        public static int GetQualityLevel() => 2;
     }
 
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public enum FullScreenMode { FullScreenWindow }
 
     public struct RefreshRate
     {
         public uint numerator, denominator;
-        public double value => denominator == 0 ? 0 : (double)numerator / denominator;
+        public double value => (double)numerator / denominator;
     }
 
     public struct Resolution
@@ -149,10 +113,10 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-        public static Resolution currentResolution { get; set; } =
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
+        public static FullScreenMode fullScreenMode { get; } = FullScreenMode.FullScreenWindow;
+        public static Resolution currentResolution { get; } =
             new Resolution { width = 1920, height = 1080, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
     }
 }

@@ -11,9 +11,10 @@ using UnityEngine;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp }
 }
 
+// InteractLock.cs imports this namespace, so it has to exist.
 namespace Unity.Netcode.Components
 {
     public class NetworkAnimator : NetworkBehaviour { }
@@ -23,22 +24,22 @@ namespace Unity.Netcode
 {
     using Unity.Collections;
 
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { ReliableSequenced }
 
+    /// <summary>Writes strings and the bool, byte and ulong values the plug-in sends.</summary>
     public struct FastBufferWriter : IDisposable
     {
-        private MemoryStream _stream;
-        private BinaryWriter _writer;
-        public FastBufferWriter(int size, Allocator allocator, int maxSize = -1)
+        private readonly MemoryStream _stream;
+        private readonly BinaryWriter _writer;
+        public FastBufferWriter(int size, Allocator allocator)
         {
-            _stream = new MemoryStream(Math.Max(size, 0));
+            _stream = new MemoryStream(size);
             _writer = new BinaryWriter(_stream, Encoding.UTF8);
         }
-        public static int GetWriteSize(string s, bool oneByteChars = false) => sizeof(int) + Encoding.UTF8.GetByteCount(s ?? "");
-        public int Length => (int)_stream.Length;
-        public void WriteValueSafe(string s, bool oneByteChars = false)
+        public static int GetWriteSize(string s) => sizeof(int) + Encoding.UTF8.GetByteCount(s);
+        public void WriteValueSafe(string s)
         {
-            var bytes = Encoding.UTF8.GetBytes(s ?? "");
+            var bytes = Encoding.UTF8.GetBytes(s);
             _writer.Write(bytes.Length);
             _writer.Write(bytes);
         }
@@ -48,13 +49,7 @@ namespace Unity.Netcode
             {
                 case bool v: _writer.Write(v); break;
                 case byte v: _writer.Write(v); break;
-                case int v: _writer.Write(v); break;
-                case uint v: _writer.Write(v); break;
-                case long v: _writer.Write(v); break;
                 case ulong v: _writer.Write(v); break;
-                case float v: _writer.Write(v); break;
-                case double v: _writer.Write(v); break;
-                case Vector3 v: _writer.Write(v.x); _writer.Write(v.y); _writer.Write(v.z); break;
                 default: throw new NotSupportedException(typeof(T).Name);
             }
         }
@@ -62,28 +57,18 @@ namespace Unity.Netcode
         public void Dispose() { }
     }
 
-    public struct FastBufferReader : IDisposable
+    /// <summary>Reads back what FastBufferWriter wrote, in the same order.</summary>
+    public struct FastBufferReader
     {
         private readonly BinaryReader _reader;
-        public FastBufferReader(byte[] data, Allocator allocator = Allocator.Temp) { _reader = new BinaryReader(new MemoryStream(data), Encoding.UTF8); }
-        public void ReadValueSafe(out string s, bool oneByteChars = false) => s = Encoding.UTF8.GetString(_reader.ReadBytes(_reader.ReadInt32()));
+        public FastBufferReader(byte[] data) { _reader = new BinaryReader(new MemoryStream(data), Encoding.UTF8); }
+        public void ReadValueSafe(out string s) => s = Encoding.UTF8.GetString(_reader.ReadBytes(_reader.ReadInt32()));
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {
-            object v;
             var t = typeof(T);
-            if (t == typeof(bool)) v = _reader.ReadBoolean();
-            else if (t == typeof(byte)) v = _reader.ReadByte();
-            else if (t == typeof(int)) v = _reader.ReadInt32();
-            else if (t == typeof(uint)) v = _reader.ReadUInt32();
-            else if (t == typeof(long)) v = _reader.ReadInt64();
-            else if (t == typeof(ulong)) v = _reader.ReadUInt64();
-            else if (t == typeof(float)) v = _reader.ReadSingle();
-            else if (t == typeof(double)) v = _reader.ReadDouble();
-            else if (t == typeof(Vector3)) v = new Vector3(_reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle());
-            else throw new NotSupportedException(t.Name);
-            value = (T)v;
+            value = (T)(t == typeof(bool) ? _reader.ReadBoolean() : t == typeof(byte) ? _reader.ReadByte() : t == typeof(ulong) ? (object)_reader.ReadUInt64()
+                : throw new NotSupportedException(t.Name));
         }
-        public void Dispose() { }
     }
 
     public class CustomMessagingManager
@@ -95,7 +80,6 @@ namespace Unity.Netcode
         internal CustomMessagingManager(NetworkManager owner) { _owner = owner; }
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => _handlers[name] = callback;
-        public void UnregisterNamedMessageHandler(string name) => _handlers.Remove(name);
 
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
             SendNamedMessage(messageName, new[] { clientId }, messageStream, networkDelivery);
@@ -106,8 +90,6 @@ namespace Unity.Netcode
                 foreach (var peer in NetworkManager.All.Where(m => m != _owner && m.IsListening && m.LocalClientId == id))
                     peer.CustomMessagingManager.Inbox.Enqueue((messageName, _owner.LocalClientId, data));
         }
-        public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
-            SendNamedMessage(messageName, _owner.ConnectedClientsIds.ToList(), messageStream, networkDelivery);
 
         internal void Deliver()
         {
@@ -132,8 +114,6 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; set; }
 
         public bool IsServer { get; private set; }
-        public bool IsHost { get; private set; }
-        public bool IsClient { get; private set; }
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
         public List<ulong> ConnectedClientsIds { get; } = new List<ulong>();
@@ -147,7 +127,7 @@ namespace Unity.Netcode
 
         public bool StartHost()
         {
-            IsServer = IsHost = IsClient = IsListening = true;
+            IsServer = IsListening = true;
             LocalClientId = ServerClientId;
             ConnectedClientsIds.Add(ServerClientId);
             return true;
@@ -158,10 +138,9 @@ namespace Unity.Netcode
         {
             var host = All.FirstOrDefault(m => m.IsServer && m.IsListening);
             if (host == null) return false;
-            IsClient = IsListening = true;
+            IsListening = true;
             LocalClientId = _nextClient++;
             host.ConnectedClientsIds.Add(LocalClientId);
-            ConnectedClientsIds.AddRange(host.ConnectedClientsIds);
             foreach (var pair in host.SpawnManager.SpawnedObjects) SpawnManager.SpawnedObjects[pair.Key] = pair.Value;
             return true;
         }
@@ -179,22 +158,22 @@ namespace Unity.Netcode
         public bool IsOwner => NetworkManager.Singleton != null && NetworkManager.Singleton.LocalClientId == OwnerClientId;
 
         /// <summary>Spawns it on every machine in the process, under one id.</summary>
-        public void Spawn(bool destroyWithScene = false)
+        public void Spawn()
         {
             if (IsSpawned) return;
             NetworkObjectId = _nextId++;
             IsSpawned = true;
             foreach (var m in NetworkManager.All) m.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
         }
-        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) { OwnerClientId = clientId; Spawn(destroyWithScene); }
-        public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
+        public void SpawnWithOwnership(ulong clientId) { OwnerClientId = clientId; Spawn(); }
 
-        public void Despawn(bool destroy = true)
+        /// <summary>Despawns it on every machine and destroys its GameObject.</summary>
+        public void Despawn()
         {
             if (!IsSpawned) return;
             IsSpawned = false;
             foreach (var m in NetworkManager.All) m.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
-            if (destroy) Destroy(gameObject);
+            Destroy(gameObject);
         }
     }
 
@@ -203,25 +182,7 @@ namespace Unity.Netcode
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
-        public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
-        public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
-        public virtual void OnNetworkSpawn() { }
-        public virtual void OnNetworkDespawn() { }
-    }
-
-    public struct NetworkObjectReference
-    {
-        public ulong NetworkObjectId { get; set; }
-        public NetworkObjectReference(NetworkObject networkObject) { NetworkObjectId = networkObject.NetworkObjectId; }
-        public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
-        {
-            networkObject = null;
-            var m = networkManager ?? NetworkManager.Singleton;
-            return m != null && m.SpawnManager.SpawnedObjects.TryGetValue(NetworkObjectId, out networkObject);
-        }
     }
 }
