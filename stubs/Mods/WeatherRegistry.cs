@@ -71,7 +71,7 @@ namespace WeatherRegistry
             foreach (var weather in Weathers)
             {
                 var gradient = ScriptableObject.CreateInstance<TMP_ColorGradient>();
-                gradient.topLeft = gradient.topRight = gradient.bottomLeft = gradient.bottomRight = weather.Color;
+                gradient.topLeft = weather.Color;
                 Settings.ScreenMapColors[weather.Name] = gradient;
             }
         }

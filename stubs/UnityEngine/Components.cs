@@ -85,7 +85,7 @@ namespace TMPro
 {
     public class TMP_ColorGradient : UnityEngine.ScriptableObject
     {
-        public UnityEngine.Color topLeft, topRight, bottomLeft, bottomRight;
+        public UnityEngine.Color topLeft;
     }
 }
 
