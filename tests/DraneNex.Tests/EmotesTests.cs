@@ -35,8 +35,7 @@ namespace DraneNex.Tests
                 var animator = player.playerBodyAnimator = body.AddComponent<Animator>();
                 animator.AddLayer("HoldingItemsRightHand", 0f);
                 var item = Child(body, "Shovel").gameObject.AddComponent<GrabbableObject>();
-                item.itemProperties = ScriptableObject.CreateInstance<Item>();
-                item.itemProperties.itemName = "Shovel";
+                item.itemProperties = Game.NewItem("Shovel");
                 item.parentObject = player.localItemHolder;
                 player.ItemSlots[0] = player.currentlyHeldObjectServer = item;
                 Transform finger = Child(body, "Finger"), arm = Child(body, "Arm"), emoteFinger = Child(body, "EmoteFinger"), emoteArm = Child(body, "EmoteArm");
@@ -147,69 +146,66 @@ namespace DraneNex.Tests
         [Fact]
         public void J34_SyncRadarTarget_PointsTheClientMonitorAtTheHostsTarget()
         {
-            var local = Game.Player;
+            _ = Game.Player;
             var round = StartOfRound.Instance;
             var oldScreen = round.mapScreen;
             var host = NetworkManager.Singleton;
-            var client = new GameObject("ClientNetworkManager").AddComponent<NetworkManager>();
-            var objects = new List<GameObject> { client.gameObject };
+            var objects = new List<GameObject>();
             T Made<T>(string name) where T : Component { var go = new GameObject(name); objects.Add(go); return go.AddComponent<T>(); }
             GameObject Spawned(string name) { var network = Made<NetworkObject>(name); network.Spawn(); return network.gameObject; }
             ManualCameraRenderer Screen(string name, params TransformAndName[] targets) { var screen = Made<ManualCameraRenderer>(name); screen.radarTargets = targets.ToList(); return screen; }
             try
             {
-                client.StartClient();
-                NetworkManager.Singleton = client;
-                Made<PlayerControllerB>("ClientPlayer").ConnectClientToPlayerObject();
-
-                // The booster has the lowest id, so adding it sorts it to the front of the client's list.
-                var (booster, alice, bob, ghost) = (Spawned("Booster"), Spawned("Alice"), Spawned("Bob"), Spawned("Ghost"));
-                // The client never spawned this one.
-                client.SpawnManager.SpawnedObjects.Remove(ghost.GetComponent<NetworkObject>().NetworkObjectId);
-                var onHost = Screen("HostMap", new TransformAndName(alice.transform, "Alice"), new TransformAndName(bob.transform, "Bob"),
-                    new TransformAndName(booster.transform, "Booster", true), new TransformAndName(ghost.transform, "Ghost", true));
-                var onClient = Screen("ClientMap", new TransformAndName(bob.transform, "Bob"), new TransformAndName(alice.transform, "Alice"));
-                void HostFor(float seconds) { NetworkManager.Singleton = host; round.mapScreen = onHost; Frames.Run(seconds); }
-                Transform ClientShows()
+                Game.OnClient(client =>
                 {
-                    NetworkManager.Singleton = client; round.mapScreen = onClient;
-                    Frames.Step(); Frames.Step();
-                    return onClient.radarTargets[onClient.targetTransformIndex].transform;
-                }
+                    Made<PlayerControllerB>("ClientPlayer").ConnectClientToPlayerObject();
 
-                var log = Game.LogOf(() =>
-                {
-                    HostFor(0.02f);
+                    // The booster has the lowest id, so adding it sorts it to the front of the client's list.
+                    var (booster, alice, bob, ghost) = (Spawned("Booster"), Spawned("Alice"), Spawned("Bob"), Spawned("Ghost"));
+                    // The client never spawned this one.
+                    client.SpawnManager.SpawnedObjects.Remove(ghost.GetComponent<NetworkObject>().NetworkObjectId);
+                    var onHost = Screen("HostMap", new TransformAndName(alice.transform, "Alice"), new TransformAndName(bob.transform, "Bob"),
+                        new TransformAndName(booster.transform, "Booster", true), new TransformAndName(ghost.transform, "Ghost", true));
+                    var onClient = Screen("ClientMap", new TransformAndName(bob.transform, "Bob"), new TransformAndName(alice.transform, "Alice"));
+                    void HostFor(float seconds) { NetworkManager.Singleton = host; round.mapScreen = onHost; Frames.Run(seconds); }
+                    Transform ClientShows()
+                    {
+                        NetworkManager.Singleton = client; round.mapScreen = onClient;
+                        Frames.Step(); Frames.Step();
+                        return onClient.radarTargets[onClient.targetTransformIndex].transform;
+                    }
+
+                    var log = Game.LogOf(() =>
+                    {
+                        HostFor(0.02f);
+                        Assert.Same(alice.transform, ClientShows());
+                    });
+                    Assert.Contains(log, l => l.Contains("The ship monitor here was showing Bob while the host's was showing Alice"));
+
+                    // The client turns its own monitor away: no resend while the host's target is unchanged, until 3 s.
+                    onClient.targetTransformIndex = 0;
+                    HostFor(1f);
+                    Assert.Same(bob.transform, ClientShows());
+                    HostFor(2.1f);
                     Assert.Same(alice.transform, ClientShows());
-                });
-                Assert.Contains(log, l => l.Contains("The ship monitor here was showing Bob while the host's was showing Alice"));
 
-                // The client turns its own monitor away: no resend while the host's target is unchanged, until 3 s.
-                onClient.targetTransformIndex = 0;
-                HostFor(1f);
-                Assert.Same(bob.transform, ClientShows());
-                HostFor(2.1f);
-                Assert.Same(alice.transform, ClientShows());
-
-                onHost.targetTransformIndex = 2;
-                HostFor(0.02f);
-                Assert.Same(booster.transform, ClientShows());
-                Assert.Equal(3, onClient.radarTargets.Count);
-
-                onHost.targetTransformIndex = 3;
-                log = Game.LogOf(() =>
-                {
+                    onHost.targetTransformIndex = 2;
                     HostFor(0.02f);
                     Assert.Same(booster.transform, ClientShows());
+                    Assert.Equal(3, onClient.radarTargets.Count);
+
+                    onHost.targetTransformIndex = 3;
+                    log = Game.LogOf(() =>
+                    {
+                        HostFor(0.02f);
+                        Assert.Same(booster.transform, ClientShows());
+                    });
+                    Assert.Contains(log, l => l.Contains("does not have (Ghost, network object"));
                 });
-                Assert.Contains(log, l => l.Contains("does not have (Ghost, network object"));
             }
             finally
             {
-                NetworkManager.Singleton = host;
                 round.mapScreen = oldScreen;
-                host.ConnectedClientsIds.Remove(client.LocalClientId);
-                GameNetworkManager.Instance.localPlayerController = round.localPlayerController = local;
                 foreach (var go in objects)
                 {
                     var network = go.GetComponent<NetworkObject>();
@@ -235,7 +231,7 @@ namespace DraneNex.Tests
                 for (int i = 0; i < 2; i++)
                 {
                     Assert.True(TurretAIPatch.GetField<bool>(turret, "wasTargetingPlayerLastFrame"));
-                    Assert.Equal(AccessTools.Field(typeof(Turret), "rotationRange").GetValue(turret), TurretAIPatch.GetField<float>(turret, "rotationRange"));
+                    Assert.Equal(30f, TurretAIPatch.GetField<float>(turret, "rotationRange"));
                     Assert.Equal(TurretMode.Charging, TurretAIPatch.GetField<TurretMode>(turret, "turretModeLastFrame"));
                     // A public field is not cached; Fair AI's own lookup answers it.
                     Assert.Equal(TurretMode.Firing, TurretAIPatch.GetField<TurretMode>(turret, "turretMode"));

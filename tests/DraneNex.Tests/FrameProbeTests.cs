@@ -84,6 +84,7 @@ namespace DraneNex.Tests
         [Fact]
         public void FrameProbeAblation_RestoresEachPhaseLeavesWhatWasOffAndStopsWhenThePlayerLeaves()
         {
+            _ = Game.Player;
             var round = StartOfRound.Instance;
             bool landed = round.shipHasLanded;
             var scene = new GameObject("Moon");

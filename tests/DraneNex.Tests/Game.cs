@@ -9,6 +9,8 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using DraneNex.Example;
 using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -20,6 +22,7 @@ namespace DraneNex.Tests
         public static readonly List<string> Log = new List<string>();
         public static readonly string Folder = Path.Combine(Path.GetTempPath(), "dranenex-tests-" + Guid.NewGuid().ToString("N"));
         private static PlayerControllerB _player;
+        private static NetworkManager _host;
 
         private sealed class Recorder : ILogListener
         {
@@ -38,6 +41,7 @@ namespace DraneNex.Tests
                 File.WriteAllText(Path.Combine(Folder, "BepInEx", "config", Plugin.Guid + ".cfg"), "[Fixes]\nMaxFloorOffset = 99\n");
                 Host.StartBepInEx(Folder);
                 _player = Host.LoadLobby();
+                _host = NetworkManager.Singleton;
                 Dawn.LethalContent.Freeze();
                 _player.ConnectClientToPlayerObject();
                 return _player;
@@ -58,6 +62,30 @@ namespace DraneNex.Tests
             try { body(); } finally { entry.Value = old; }
         }
 
+        /// <summary>Runs the body on a client that has joined the host; then the client leaves, and the host and its player run again.</summary>
+        public static void OnClient(Action<NetworkManager> body)
+        {
+            var local = Player;
+            var client = new GameObject("ClientNetworkManager").AddComponent<NetworkManager>();
+            client.StartClient();
+            NetworkManager.Singleton = client;
+            try { body(client); }
+            finally
+            {
+                NetworkManager.Singleton = _host;
+                _host.ConnectedClientsIds.Remove(client.LocalClientId);
+                UnityEngine.Object.Destroy(client.gameObject);
+                local.ConnectClientToPlayerObject();
+            }
+        }
+
+        public static Item NewItem(string name)
+        {
+            var item = ScriptableObject.CreateInstance<Item>();
+            item.itemName = name;
+            return item;
+        }
+
         /// <summary>The log lines written while the body ran.</summary>
         public static List<string> LogOf(Action body)
         {
@@ -68,7 +96,7 @@ namespace DraneNex.Tests
             lock (Log) return Log.Skip(mark).ToList();
         }
 
-        /// <summary>Runs the example in a fresh folder, with a config file written first, and returns its output.</summary>
+        /// <summary>Runs the example in a fresh folder, with a config file written first, and returns its output once the plug-in has loaded in it.</summary>
         public static string RunExample(string config = null, Action<string> prepare = null, string args = "")
         {
             var folder = Path.Combine(Path.GetTempPath(), "dranenex-example-" + Guid.NewGuid().ToString("N"));
@@ -82,6 +110,7 @@ namespace DraneNex.Tests
             using var run = Process.Start(start);
             var output = run.StandardOutput.ReadToEnd() + run.StandardError.ReadToEnd();
             run.WaitForExit();
+            Assert.Contains(Plugin.Name + " " + Plugin.Version + " loaded.", output);
             return output;
         }
     }

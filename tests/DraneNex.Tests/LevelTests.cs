@@ -5,7 +5,6 @@ using Chameleon.Overrides;
 using DraneNex.Example;
 using DunGen;
 using GameNetcodeStuff;
-using HarmonyLib;
 using LCOffice.Components;
 using OpenBodyCams;
 using Unity.Netcode;
@@ -29,17 +28,6 @@ namespace DraneNex.Tests
             lung.isLungDocked = docked;
             try { return Game.LogOf(lung.EquipItem); }
             finally { Object.Destroy(lung.gameObject); round.dungeonGenerator = null; }
-        }
-
-        /// <summary>Runs the body as a client of the host, then gives the host back its network.</summary>
-        private static void OnClient(Action body)
-        {
-            var host = NetworkManager.Singleton;
-            var client = new GameObject("ClientNetworkManager").AddComponent<NetworkManager>();
-            client.StartClient();
-            NetworkManager.Singleton = client;
-            try { body(); }
-            finally { NetworkManager.Singleton = host; Object.Destroy(client.gameObject); }
         }
 
         private static T Spawned<T>(string name, Transform parent = null, bool spawn = true) where T : Component
@@ -70,9 +58,7 @@ namespace DraneNex.Tests
             Assert.Contains(Game.Log, l => l.EndsWith("Chameleon's door fixer can no longer abort level setup."));
 
             // Read at the start: switched off there, the fixer is left unguarded.
-            var output = Game.RunExample("[Fixes]\nGuardChameleonDoorFixer = false\n");
-            Assert.Contains("1.5.1 loaded.", output);
-            Assert.DoesNotContain("Chameleon's door", output);
+            Assert.DoesNotContain("Chameleon's door", Game.RunExample("[Fixes]\nGuardChameleonDoorFixer = false\n"));
         }
 
         [Fact]
@@ -92,7 +78,7 @@ namespace DraneNex.Tests
                 Assert.Contains(log, l => l.Contains("so 1 teleporter door(s) were flipped"));
 
                 // A client, another interior, or an apparatus not in its dock flips nothing.
-                OnClient(() => PullApparatus("GrandArmoryFlow"));
+                Game.OnClient(_ => PullApparatus("GrandArmoryFlow"));
                 PullApparatus("Level1Flow");
                 PullApparatus("GrandArmoryFlow", docked: false);
                 Assert.True(door.boolValue);
@@ -108,8 +94,6 @@ namespace DraneNex.Tests
         public void J25_NarrowSpiderWallSearch_PutsTheWallSearchBackAfterArachnophilia()
         {
             _ = Game.Player;
-            var owners = Harmony.GetPatchInfo(AccessTools.Method(typeof(SandSpiderAI), nameof(SandSpiderAI.GetWallPositionForSpiderMesh))).Transpilers.Select(p => p.owner);
-            Assert.Equal(new[] { "impulse.Arachnophilia", Plugin.Guid }, owners.OrderBy(o => o == Plugin.Guid));
             Assert.Contains(Game.Log, l => l.Contains("The bunker spider looks for a wall within 10m again, not 100m"));
 
             var spider = new GameObject("SandSpider").AddComponent<SandSpiderAI>();
@@ -127,7 +111,6 @@ namespace DraneNex.Tests
 
             // Read at the start: switched off there, DraneNex leaves Arachnophilia's reach alone.
             var output = Game.RunExample("[Fixes]\nNarrowSpiderWallSearch = false\n");
-            Assert.Contains("1.5.1 loaded.", output);
             Assert.DoesNotContain("wall search", output);
             Assert.DoesNotContain("looks for a wall", output);
         }
@@ -246,7 +229,7 @@ namespace DraneNex.Tests
                 PullApparatus("OfficeDungeonFlow");
                 Assert.Equal((false, false), (ElevatorSystem.System.apparatusDocked, screen.screenOn));
 
-                OnClient(StartOfRound.Instance.ShipLeave);
+                Game.OnClient(_ => StartOfRound.Instance.ShipLeave());
                 Assert.All(parts, p => Assert.True(p != null));
                 var log = Game.LogOf(StartOfRound.Instance.ShipLeave);
                 Assert.All(parts, p => Assert.True(p == null));

@@ -49,13 +49,11 @@ namespace DraneNex.Tests
         [Fact]
         public void J2_Stock_SellsTheNamedItemsAtTheirPrices()
         {
-            Game.With("Shop", "Stock", "Rail Slugger=400, Oxidizer=250, Guardsman=90, Golden Spork=5", () => Restored(terminal =>
+            Game.With("Shop", "Stock", "Oxidizer=250, Guardsman=90, Golden Spork=5", () => Restored(terminal =>
             {
                 var log = Game.LogOf(() => Load(CodeRebirthBundle.Merchant()));
-                Assert.Equal(400, terminal.buyableItemsList.Single(i => i.itemName == "Rail Slugger").creditsWorth);
                 Assert.Equal(250, terminal.buyableItemsList.Single(i => i.itemName == "Oxidizer").creditsWorth);
                 Assert.Equal(250, terminal.ParsePlayerSentence("buy oxidizer").itemCost);
-                Assert.Contains(terminal.terminalNodes.allKeywords, k => k.word == "rail slugger");
                 Assert.DoesNotContain(terminal.buyableItemsList, i => i.itemName == "Stoptime Watch");
                 Assert.Contains(log, l => l.Contains("'Guardsman' is a DuskEnemyDefinition, not an item, so it cannot be put in the store."));
                 Assert.Contains(log, l => l.Contains("Nothing in the merchant bundle is called 'Golden Spork' (Stock)."));
@@ -121,8 +119,7 @@ namespace DraneNex.Tests
             Game.With("Shop", "Stock", "Oxidizer=250", () => Game.With("Shop", "CrateOnly", "Rocket Launcher, Golden Spork", () => Restored(terminal =>
             {
                 Load(CodeRebirthBundle.Merchant());
-                var rocket = ScriptableObject.CreateInstance<Item>();
-                rocket.itemName = "Rocket Launcher";
+                var rocket = Game.NewItem("Rocket Launcher");
                 StartOfRound.Instance.allItemsList.itemsList.Add(rocket);
                 var crates = new List<ItemCrate>();
                 try

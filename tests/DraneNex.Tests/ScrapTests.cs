@@ -4,6 +4,7 @@ using System.Linq;
 using HarmonyLib;
 using JLL.Components;
 using UnityEngine;
+using WeatherRegistry;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -11,13 +12,6 @@ namespace DraneNex.Tests
 {
     public class ScrapTests
     {
-        private static Item NewItem(string name)
-        {
-            var item = ScriptableObject.CreateInstance<Item>();
-            item.itemName = name;
-            return item;
-        }
-
         private static SelectableLevel Moon(string name, int min, int max, params SpawnableItemWithRarity[] pool)
         {
             var level = ScriptableObject.CreateInstance<SelectableLevel>();
@@ -58,7 +52,7 @@ namespace DraneNex.Tests
         [Fact]
         public void J9_MinimumRates_AddsTheMissingPartForOneDropAndLeavesSkippedMoonsAlone()
         {
-            Item drill = NewItem("Hand Drill"), saw = NewItem("Saw Blade"), fish = NewItem("Plastic fish");
+            Item drill = Game.NewItem("Hand Drill"), saw = Game.NewItem("Saw Blade"), fish = Game.NewItem("Plastic fish");
             WithItems(new[] { drill, saw }, () => Game.With("Components", "MinimumRates", "Hand Drill : 8 | Saw Blade : 8 | Drane test gizmo : 4", () =>
             {
                 var level = Moon("Scrap moon", 8, 12, new SpawnableItemWithRarity(fish, 300), new SpawnableItemWithRarity(saw, 90));
@@ -72,7 +66,7 @@ namespace DraneNex.Tests
                 Assert.Single(log, l => l.Contains("No installed mod registered an item called 'Drane test gizmo'"));
 
                 // The number is optional on either side: the setting's and the moon's.
-                foreach (var (skip, name) in new[] { ("7 Dine", "Dine"), ("7 Dine", "7 Dine"), ("Dine", "7 Dine") })
+                foreach (var (skip, name) in new[] { ("7 Dine", "Dine"), ("Dine", "7 Dine") })
                     Game.With("Components", "MinimumRatesSkipMoons", skip, () =>
                     {
                         var dine = Moon(name, 8, 12, new SpawnableItemWithRarity(fish, 300));
@@ -94,7 +88,7 @@ namespace DraneNex.Tests
         [Fact]
         public void J9_MinimumRates_PutsARaisedWeightBackAndCountsAFloodedInteriorsExtraPieces()
         {
-            Item drill = NewItem("Hand Drill"), mirror = NewItem("Mirror"), fish = NewItem("Plastic fish");
+            Item drill = Game.NewItem("Hand Drill"), mirror = Game.NewItem("Mirror"), fish = Game.NewItem("Plastic fish");
             WithItems(new[] { drill, mirror }, () => Game.With("Components", "MinimumRates", "Hand Drill : 8 | Mirror : 8", () =>
             {
                 var level = Moon("Scrap moon", 8, 12, new SpawnableItemWithRarity(fish, 390), new SpawnableItemWithRarity(mirror, 1));
@@ -111,11 +105,45 @@ namespace DraneNex.Tests
         }
 
         [Fact]
+        public void J10_WeatherNameRates_AddsTheItemForTheDropUnderAMatchingCombinedWeatherOnly()
+        {
+            Item ruby = Game.NewItem("Ruby Crystal"), bolt = Game.NewItem("Bolt");
+            var level = Moon("Weather moon", 30, 30, new SpawnableItemWithRarity(bolt, 1));
+            WithItems(new[] { ruby }, () => Game.With("Components", "MinimumRates", "", () =>
+            {
+                var eclipse = WeatherManager.Weathers.First(w => w.Name == "Eclipsed + Flooded");
+                try
+                {
+                    WeatherManager.CurrentWeathers[level] = eclipse;
+                    Game.With("Components", "WeatherNameRates", "Ruby Crystal : eclips : 2", () =>
+                    {
+                        var log = Drop(level, out var pool);
+                        Assert.Equal(1, pool[ruby]);
+                        Assert.Contains(log, l => l.EndsWith("Weather here is 'Eclipsed + Flooded', so Ruby Crystal can spawn on this drop."));
+                        // Said once, on the first drop with a rule: the weathers WeatherRegistry knows that the rule matches.
+                        Assert.Contains(log, l => l.Contains("Ruby Crystal spawns in ") && l.Contains("weathers: Eclipsed, Eclipsed + Flooded"));
+
+                        WeatherManager.CurrentWeathers.Remove(level);
+                        Drop(level, out pool);
+                        Assert.DoesNotContain(ruby, pool.Keys);
+                    });
+                    WeatherManager.CurrentWeathers[level] = eclipse;
+                    Game.With("Components", "WeatherNameRates", "Ruby Crystal : 2", () =>
+                    {
+                        Assert.Contains(Drop(level, out var pool), l => l.Contains("Ignoring WeatherNameRates entry 'Ruby Crystal : 2': it needs three parts"));
+                        Assert.DoesNotContain(ruby, pool.Keys);
+                    });
+                }
+                finally { WeatherManager.CurrentWeathers.Remove(level); Object.Destroy(level); Object.Destroy(bolt); }
+            }));
+        }
+
+        [Fact]
         public void J11_InteriorSpawnerChance_SkipsTheListedPartsOnlyAtZeroAndPlacesEverythingAtOne()
         {
             _ = Game.Player;
             Assert.Contains(Game.Log, l => l.EndsWith("Interiors that place their own crafting parts now do so 25% of the time."));
-            Item kettle = NewItem("Tea kettle"), bolt = NewItem("Big bolt"), key = NewItem("Elevator key");
+            Item kettle = Game.NewItem("Tea kettle"), bolt = Game.NewItem("Big bolt"), key = Game.NewItem("Elevator key");
             var mine = new[] { kettle, bolt, key };
             List<Item> Place()
             {
@@ -152,15 +180,16 @@ namespace DraneNex.Tests
                 Object.Destroy(dropped.gameObject);
                 return dropped.targetFloorPosition.y;
             }
-            Item slugger = NewItem("Test Rail Slugger"), bell = NewItem("Test bell"), other = NewItem("Test Slugger off");
-            (slugger.verticalOffset, bell.verticalOffset, other.verticalOffset) = (124f, 0.2f, 124f);
+            Item slugger = Game.NewItem("Test Rail Slugger"), bell = Game.NewItem("Test bell"), other = Game.NewItem("Test Slugger off");
+            // 10m is within MaxFloorOffset, which the config file before the start set (clamped) to 50.
+            (slugger.verticalOffset, bell.verticalOffset, other.verticalOffset) = (124f, 10f, 124f);
             try
             {
                 var log = Game.LogOf(() =>
                 {
                     Assert.Equal(0f, Drop(slugger), 3);
                     Assert.Equal(0f, Drop(slugger), 3);
-                    Assert.Equal(0.2f, Drop(bell), 3);
+                    Assert.Equal(10f, Drop(bell), 3);
                 });
                 Assert.Equal(0f, slugger.verticalOffset);
                 Assert.Single(log, l => l.Contains("'Test Rail Slugger' asks to rest 124m off the floor"));

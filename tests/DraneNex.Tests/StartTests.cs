@@ -10,7 +10,7 @@ namespace DraneNex.Tests
         [Fact]
         public void J1_PluginStart_WritesEveryKeyReadsTheFileAndInstallsThePatches()
         {
-            var player = Game.Player;
+            _ = Game.Player;
             var file = File.ReadAllText(Path.Combine(Game.Folder, "BepInEx", "config", Plugin.Guid + ".cfg"));
             foreach (var key in new[] { "[Shop]", "Stock = ", "[Components]", "Weights = ", "InteriorSpawnerChance = 0.25", "[Economy]", "RemoveCoinEconomy = true",
                 "[Fixes]", "ClampFloorOffsets = true", "# Acceptable value range: From 0.25 to 50", "[Diagnostics]", "FrameProbe = false", "Announce = Tip" })

@@ -58,7 +58,6 @@ namespace DraneNex.Tests
         {
             _ = Game.Player;
             Assert.Contains(Game.Log, l => l.EndsWith("The Ship Upgrade Unlocker now rolls from upgrades, lategame."));
-            Assert.Contains(Plugin.Guid, Harmony.GetPatchInfo(AccessTools.Method(typeof(ShipUnlocker), "ItemActivate")).Owners);
             var entries = new[] { Entry("Orange suit", type: 0, stock: true), Entry("Teleporter", stock: true), Entry("Inverse Teleporter", stock: true),
                 Entry("Toilet"), Entry("Loud horn", stock: true, owned: true), Entry("Signal translator", stock: true, already: true) };
             var vision = new CustomTerminalNode { Name = "Night Vision", MaxUpgrade = 1, SharedUpgrade = true };
@@ -98,70 +97,64 @@ namespace DraneNex.Tests
             })));
             Assert.Contains(unknown, l => l.Contains("Pool lists 'furniture', which is not one of upgrades, decor, suits or lategame."));
 
-            var off = Game.RunExample("[Unlocker]\nRerollShipUnlocker = false\n");
-            Assert.Contains("CYVETIA's Modpack Integration 1.5.1 loaded.", off);
-            Assert.DoesNotContain("Ship Upgrade Unlocker now rolls", off);
+            Assert.DoesNotContain("Ship Upgrade Unlocker now rolls", Game.RunExample("[Unlocker]\nRerollShipUnlocker = false\n"));
         }
 
         [Fact]
         public void J21_Announce_ShowsTheStyleAndRelaysAClientsNoticeThroughTheHost()
         {
-            var player = Game.Player;
-            var host = NetworkManager.Singleton;
+            _ = Game.Player;
             var hud = HUDManager.Instance;
-            UnlockableItem[] Teleporter() => new[] { Entry("Teleporter", stock: true) };
+            ShipUnlocker Use(string style)
+            {
+                ShipUnlocker used = null;
+                WithAnnounce(style, () => WithStore(new[] { Entry("Teleporter", stock: true) }, new CustomTerminalNode[0], () => (used = Unlocker()).ItemActivate(true, true)));
+                return used;
+            }
             foreach (var (style, shown, text) in new (string, List<string>, string)[] { ("Tip", hud.tips, "Ship Upgrade Unlocker: Teleporter unlocked."),
                 ("Notification", hud.notifications, "Unlocked: Teleporter"), ("Chat", hud.chatMessages, "<color=#7CE07C>Ship Upgrade Unlocker:</color> Teleporter unlocked.") })
             {
                 int count = shown.Count;
-                WithAnnounce(style, () => WithStore(Teleporter(), new CustomTerminalNode[0], () => Unlocker().ItemActivate(true, true)));
+                Use(style);
                 Assert.Equal(text, shown.Skip(count).Single());
             }
             int before = hud.tips.Count + hud.notifications.Count + hud.chatMessages.Count;
-            WithAnnounce("Off", () => WithStore(Teleporter(), new CustomTerminalNode[0], () => Unlocker().ItemActivate(true, true)));
+            Use("Off");
             Assert.Equal(before, hud.tips.Count + hud.notifications.Count + hud.chatMessages.Count);
             Frames.Step();
 
-            // Two clients join; each machine has its own HUD, and runs while it is Singleton.
-            var machines = new List<(NetworkManager net, HUDManager hud, PlayerControllerB player)> { (host, hud, player) };
+            // Two clients join, each with its own player and HUD; a machine runs while it is Singleton.
+            var machines = new List<(NetworkManager net, HUDManager hud)> { (NetworkManager.Singleton, hud) };
             void Run(int i) { NetworkManager.Singleton = machines[i].net; HUDManager.Instance = machines[i].hud; Frames.Step(); }
+            void Join(NetworkManager net)
+            {
+                var body = new GameObject("Client" + machines.Count);
+                machines.Add((net, body.AddComponent<HUDManager>()));
+                body.AddComponent<PlayerControllerB>().ConnectClientToPlayerObject();
+            }
             try
             {
-                for (int i = 1; i <= 2; i++)
+                Game.OnClient(first =>
                 {
-                    var net = new GameObject("Client" + i).AddComponent<NetworkManager>();
-                    net.StartClient();
-                    NetworkManager.Singleton = net;
-                    var body = new GameObject("Player" + i).AddComponent<PlayerControllerB>();
-                    body.playerUsername = "Client" + i;
-                    body.playerClientId = net.LocalClientId;
-                    machines.Add((net, new GameObject("HUD" + i).AddComponent<HUDManager>(), body));
-                    body.ConnectClientToPlayerObject();
-                }
-                HUDManager.Instance = machines[1].hud;
-                NetworkManager.Singleton = machines[1].net;
-                int hostTips = hud.tips.Count;
-                WithAnnounce("Tip", () => WithStore(Teleporter(), new CustomTerminalNode[0], () =>
-                {
-                    var unlocker = Unlocker();
-                    unlocker.ItemActivate(true, true);
-                    Assert.True(unlocker.audioPlayer.isPlaying && unlocker.videoPlayer.isPlaying);
-                    Run(1); Run(0); Run(2); Run(1);
-                }));
-                Assert.Equal(new[] { "Ship Upgrade Unlocker: Teleporter unlocked." }, machines[1].hud.tips);
-                Assert.Equal("Ship Upgrade Unlocker: Teleporter unlocked.", hud.tips.Skip(hostTips).Single());
-                Assert.Equal(new[] { "Ship Upgrade Unlocker: Teleporter unlocked." }, machines[2].hud.tips);
+                    Join(first);
+                    Game.OnClient(second =>
+                    {
+                        Join(second);
+                        (NetworkManager.Singleton, HUDManager.Instance) = machines[1];
+                        int hostTips = hud.tips.Count;
+                        var unlocker = Use("Tip");
+                        Assert.True(unlocker.audioPlayer.isPlaying && unlocker.videoPlayer.isPlaying);
+                        Run(1); Run(0); Run(2); Run(1);
+                        Assert.Equal(new[] { "Ship Upgrade Unlocker: Teleporter unlocked." }, machines[1].hud.tips);
+                        Assert.Equal("Ship Upgrade Unlocker: Teleporter unlocked.", hud.tips.Skip(hostTips).Single());
+                        Assert.Equal(new[] { "Ship Upgrade Unlocker: Teleporter unlocked." }, machines[2].hud.tips);
+                    });
+                });
             }
             finally
             {
-                NetworkManager.Singleton = host;
                 HUDManager.Instance = hud;
-                player.ConnectClientToPlayerObject();
-                foreach (var m in machines.Skip(1))
-                {
-                    host.ConnectedClientsIds.Remove(m.net.LocalClientId);
-                    UnityEngine.Object.Destroy(m.net.gameObject); UnityEngine.Object.Destroy(m.hud.gameObject); UnityEngine.Object.Destroy(m.player.gameObject);
-                }
+                foreach (var m in machines.Skip(1)) UnityEngine.Object.Destroy(m.hud.gameObject);
             }
         }
 

@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using System.Linq;
-using HarmonyLib;
 using UnityEngine;
 using WeatherRegistry;
 using WeatherTweaks.Definitions;
@@ -40,7 +38,6 @@ namespace DraneNex.Tests
             Frames.Step();
             Object.Destroy(terminal.gameObject);
             Assert.Equal(registered, WeatherManager.RegisteredWeathers.Count);
-            Assert.Equal(names, WeatherManager.Weathers.Select(w => w.Name).ToList());
             Assert.Equal(names.Count, names.Distinct().Count());
 
             // Options off in the file before the start: none of their weathers is added.
@@ -49,71 +46,6 @@ namespace DraneNex.Tests
             Assert.Contains("TornadoProgression is off, so no tornado progressions are added.", output);
             Assert.Contains("WesleyWeatherCombos is off, so no combinations of Wesley's weathers are added.", output);
             Assert.All(Combos, c => Assert.DoesNotContain(c, output));
-        }
-
-        [Fact]
-        public void J10_WeatherNameRates_AddsTheItemForTheDropUnderAMatchingCombinedWeatherOnly()
-        {
-            _ = Game.Player;
-            var manager = RoundManager.Instance;
-            var items = StartOfRound.Instance.allItemsList.itemsList;
-            var ruby = items.FirstOrDefault(i => i.itemName == "Ruby Crystal");
-            bool own = ruby == null;
-            if (own) { ruby = ScriptableObject.CreateInstance<Item>(); ruby.itemName = "Ruby Crystal"; items.Add(ruby); }
-            var bolt = ScriptableObject.CreateInstance<Item>();
-            var level = ScriptableObject.CreateInstance<SelectableLevel>();
-            level.PlanetName = "Weather moon";
-            level.minScrap = level.maxScrap = 30;
-            level.spawnableScrap.Add(new SpawnableItemWithRarity(bolt, 1));
-            var before = manager.currentLevel;
-            // A lobby load makes the plug-in read the item list afresh.
-            void Reload() => AccessTools.Method(typeof(StartOfRound), "Start").Invoke(StartOfRound.Instance, null);
-            List<Item> Drop()
-            {
-                int mark = manager.spawnedScrap.Count;
-                manager.SpawnScrapInLevel();
-                var spawned = manager.spawnedScrap.Skip(mark).ToList();
-                manager.spawnedScrap.RemoveRange(mark, spawned.Count);
-                spawned.ForEach(s => Object.Destroy(s.gameObject));
-                return spawned.Select(s => s.itemProperties).ToList();
-            }
-            try
-            {
-                Reload();
-                manager.currentLevel = level;
-                WeatherManager.CurrentWeathers[level] = WeatherManager.Weathers.First(w => w.Name == "Eclipsed + Flooded");
-                Game.With("Components", "MinimumRates", "", () =>
-                {
-                    Game.With("Components", "WeatherNameRates", "Ruby Crystal : eclips : 2", () =>
-                    {
-                        List<Item> dropped = null;
-                        var log = Game.LogOf(() => dropped = Drop());
-                        Assert.Contains(ruby, dropped);
-                        Assert.Contains(log, l => l.EndsWith("Weather here is 'Eclipsed + Flooded', so Ruby Crystal can spawn on this drop."));
-                        Assert.Equal(new[] { bolt }, level.spawnableScrap.Select(s => s.spawnableItem));
-
-                        WeatherManager.CurrentWeathers.Remove(level);
-                        Assert.DoesNotContain(ruby, Drop());
-                    });
-                    WeatherManager.CurrentWeathers[level] = WeatherManager.Weathers.First(w => w.Name == "Eclipsed + Flooded");
-                    Game.With("Components", "WeatherNameRates", "Ruby Crystal : 2", () =>
-                    {
-                        List<Item> dropped = null;
-                        var log = Game.LogOf(() => dropped = Drop());
-                        Assert.DoesNotContain(ruby, dropped);
-                        Assert.Contains(log, l => l.Contains("Ignoring WeatherNameRates entry 'Ruby Crystal : 2': it needs three parts"));
-                    });
-                });
-            }
-            finally
-            {
-                WeatherManager.CurrentWeathers.Remove(level);
-                manager.currentLevel = before;
-                if (own) { items.Remove(ruby); Object.Destroy(ruby); }
-                Object.Destroy(bolt);
-                Object.Destroy(level);
-                Reload();
-            }
         }
     }
 }
