@@ -105,13 +105,14 @@ namespace DraneNex.Tests
         {
             _ = Game.Player;
             var hud = HUDManager.Instance;
+            const string Told = "Ship Upgrade Unlocker: Teleporter unlocked.";
             ShipUnlocker Use(string style)
             {
                 ShipUnlocker used = null;
                 WithAnnounce(style, () => WithStore(new[] { Entry("Teleporter", stock: true) }, new CustomTerminalNode[0], () => (used = Unlocker()).ItemActivate(true, true)));
                 return used;
             }
-            foreach (var (style, shown, text) in new (string, List<string>, string)[] { ("Tip", hud.tips, "Ship Upgrade Unlocker: Teleporter unlocked."),
+            foreach (var (style, shown, text) in new (string, List<string>, string)[] { ("Tip", hud.tips, Told),
                 ("Notification", hud.notifications, "Unlocked: Teleporter"), ("Chat", hud.chatMessages, "<color=#7CE07C>Ship Upgrade Unlocker:</color> Teleporter unlocked.") })
             {
                 int count = shown.Count;
@@ -145,9 +146,16 @@ namespace DraneNex.Tests
                         var unlocker = Use("Tip");
                         Assert.True(unlocker.audioPlayer.isPlaying && unlocker.videoPlayer.isPlaying);
                         Run(1); Run(0); Run(2); Run(1);
-                        Assert.Equal(new[] { "Ship Upgrade Unlocker: Teleporter unlocked." }, machines[1].hud.tips);
-                        Assert.Equal("Ship Upgrade Unlocker: Teleporter unlocked.", hud.tips.Skip(hostTips).Single());
-                        Assert.Equal(new[] { "Ship Upgrade Unlocker: Teleporter unlocked." }, machines[2].hud.tips);
+                        Assert.Equal(new[] { Told }, machines[1].hud.tips);
+                        Assert.Equal(Told, hud.tips.Skip(hostTips).Single());
+                        Assert.Equal(new[] { Told }, machines[2].hud.tips);
+
+                        // The host's own notice reaches both clients.
+                        (NetworkManager.Singleton, HUDManager.Instance) = machines[0];
+                        Use("Tip");
+                        Run(1); Run(2);
+                        Assert.Equal(new[] { Told, Told }, machines[1].hud.tips);
+                        Assert.Equal(new[] { Told, Told }, machines[2].hud.tips);
                     });
                 });
             }
