@@ -92,7 +92,8 @@ namespace DraneNex
                 return result;
 
             // Example: "Lunar Extract = 0.3" becomes "lunar_extract_=_0.3", which splits into
-            // "lunar_extract_" and "_0.3". The second parse below then reads 0.3.
+            // "lunar_extract_" and "_0.3". The underscores beside the '=' are dropped below, so
+            // lunar_extract gets 0.3.
             foreach (var chunk in input.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 // whitespace becomes underscores, so a bare "Lunar Extract = 0.3" still parses
@@ -102,15 +103,17 @@ namespace DraneNex
                     continue;
 
                 // A chunk with no '=' keeps the defaults below: Additive, weight 0.
-                var weight = new NamespacedConfigWeight { NamespacedKey = NamespacedKey.ForceParse(parts[0]) };
+                var weight = new NamespacedConfigWeight { NamespacedKey = NamespacedKey.ForceParse(parts[0].TrimEnd('_')) };
 
                 var operation = "Additive";
                 var value = 0f;
                 if (parts.Length > 1)
                 {
+                    // The underscores that stood for spaces after the '=' go first.
+                    var text = parts[1].TrimStart('_');
                     // Only the first character picks the operation. A digit or anything else means
                     // Additive.
-                    switch (parts[1][0])
+                    switch (text.Length > 0 ? text[0] : '_')
                     {
                         case '-': operation = "Subtractive"; break;
                         case '*': operation = "Multiplicative"; break;
@@ -118,8 +121,8 @@ namespace DraneNex
                         default: operation = "Additive"; break;
                     }
                     // the whole value first, then without its leading sign
-                    if (!float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out value)
-                        && !float.TryParse(parts[1].Substring(1), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+                    if (!float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value)
+                        && !(text.Length > 0 && float.TryParse(text.Substring(1), NumberStyles.Float, CultureInfo.InvariantCulture, out value)))
                     {
                         Plugin.Log.LogWarning("Could not read the weight in '" + chunk.Trim() + "', so it counts as zero.");
                         value = 0f;

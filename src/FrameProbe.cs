@@ -162,12 +162,14 @@ internal sealed class FrameProbeBehaviour : MonoBehaviour
             // A null result means there is nothing to add to this report.
             if (timers != null) Plugin.Log.LogWarning(timers);
 
-            // Only when it has changed since the last line.
+            // Only when it has changed since the last line. The frame timings that end it differ
+            // every frame, so they are left out of the comparison.
             string settings = Describe();
-            if (settings != _settings)
+            string compared = settings.Substring(0, settings.LastIndexOf(" | "));
+            if (compared != _settings)
             {
                 Plugin.Log.LogWarning(PREFIX + settings);
-                _settings = settings;
+                _settings = compared;
             }
         }
         catch (Exception ex)
@@ -476,8 +478,8 @@ internal sealed class Ablation
             Type t = AccessTools.TypeByName(typeName);
             if (t == null || !typeof(Behaviour).IsAssignableFrom(t))
             {
-                Plugin.Log.LogWarning(PREFIX + typeName + " is not a loaded Behaviour, skipping.");
-                return null;
+                // Run skips a phase whose Apply throws, so nothing is measured for it.
+                throw new InvalidOperationException(typeName + " is not a loaded Behaviour, skipping.");
             }
             var turnedOff = new List<Behaviour>();
             // Inactive objects are neither touched nor restored.

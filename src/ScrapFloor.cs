@@ -79,6 +79,8 @@ namespace DraneNex
                     foreach (var entry in _added)
                         _list.Remove(entry);
 
+                // Last first, so an entry raised twice ends at the rarity it had before the first.
+                _raised.Reverse();
                 foreach (var saved in _raised)
                     if (saved.Key != null) saved.Key.rarity = saved.Value;
             }

@@ -60,7 +60,9 @@ internal static class SpiderWallRange
     [HarmonyAfter(ArachnophiliaGuid)] //runs on what Arachnophilia's own transpiler wrote
     private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
     {
-        var code = new List<CodeInstruction>(instructions);
+        var original = new List<CodeInstruction>(instructions);
+        // Rewritten on copies, so a count mismatch can hand the method back as it was.
+        var code = original.ConvertAll(c => new CodeInstruction(c));
 
         //Matched by value and counted: each expected constant must be found exactly once, because
         //rewriting a constant that does not appear is a patch that only looks applied.
@@ -78,8 +80,8 @@ internal static class SpiderWallRange
             else if (f == WidenedCast) { code[i].operand = VanillaCast; cast++; }
         }
 
-        // Matches are rewritten as they are found, so on a count mismatch the returned code still
-        // carries them.
+        // Matches are rewritten on the copies as they are found, so on a count mismatch the
+        // original is returned untouched.
         if (search == 1 && cast == 1)
         {
             Plugin.Log.LogInfo(
@@ -94,6 +96,6 @@ internal static class SpiderWallRange
             $"100.1f in GetWallPositionForSpiderMesh, found {search} and {cast}. Arachnophilia " +
             $"{ArachnophiliaGuid} has most likely changed which constants it rewrites; this patch needs " +
             "updating against its current version, or Arachnophilia removing.");
-        return code;
+        return original;
     }
 }

@@ -70,7 +70,8 @@ internal static class StoreKeywords
             if (Find(nodes.allKeywords, word) == null) continue; //nothing shadows it
 
             //Another word of the name that no keyword answers to yet.
-            string alias = FreeWordIn(name, nodes.allKeywords);
+            // The working copy, so an alias given earlier in this pass is taken too.
+            string alias = FreeWordIn(name, keywords.ToArray());
             if (alias == null)
             {
                 Plugin.Log.LogWarning(

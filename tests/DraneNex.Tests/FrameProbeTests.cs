@@ -74,8 +74,8 @@ namespace DraneNex.Tests
             Assert.StartsWith("[ablate] most numerous behaviours: ", lines[2]);
             Assert.Equal(14, lines[2].Split(' ').Count(w => w.Contains('=')));
             Assert.Equal(new[] { "nothing (control) 16.7ms (baseline)", "particles paused 16.7ms -0.0ms 0% of frame", "audio sources off 16.7ms -0.0ms 0% of frame",
-                "LOD groups off 16.7ms -0.0ms 0% of frame", "animators off 16.7ms -0.0ms 0% of frame", "OccludeAudio is not a loaded Behaviour, skipping.",
-                "OccludeAudio off 16.7ms -0.0ms 0% of frame", "Turret off 16.7ms -0.0ms 0% of frame", "InteractTrigger off 16.7ms -0.0ms 0% of frame",
+                "LOD groups off 16.7ms -0.0ms 0% of frame", "animators off 16.7ms -0.0ms 0% of frame", "OccludeAudio off could not be applied: OccludeAudio is not a loaded Behaviour, skipping.",
+                "Turret off 16.7ms -0.0ms 0% of frame", "InteractTrigger off 16.7ms -0.0ms 0% of frame",
                 "HeavyScript off 16.7ms -0.0ms 0% of frame", "nothing (control again) 16.7ms -0.0ms 0% of frame",
                 "done. The line with the largest saving is the cost; a line near 0ms is not the problem however large its count." },
                 lines.Skip(3).Select(l => l.Substring("[ablate] ".Length)));

@@ -95,6 +95,7 @@ namespace DraneNex.Tests
         {
             _ = Game.Player;
             Assert.Contains(Game.Log, l => l.Contains("The bunker spider looks for a wall within 10m again, not 100m"));
+            Assert.DoesNotContain(Game.Log, l => l.Contains("Could not narrow the bunker spider"));
 
             var spider = new GameObject("SandSpider").AddComponent<SandSpiderAI>();
             var wall = new GameObject("Wall").AddComponent<BoxCollider>();

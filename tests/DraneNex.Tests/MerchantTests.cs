@@ -98,6 +98,12 @@ namespace DraneNex.Tests
                 Assert.Equal("lethal_company:all=+8", Weights("Nitroglycerin Crate"));
                 Assert.Contains(log, l => l.Contains("'Nitroglycerin Crate' has weights DawnLib could not read, so it stays as it was: ==="));
             }));
+            // Spaces around the '=' leave the moon and the sign or operator as written.
+            Game.With("Components", "Weights", "Nitroglycerin Crate : valley = -3, marsh = *2", () => Restored(_ =>
+            {
+                Load(CodeRebirthBundle.Merchant());
+                Assert.Equal("lethal_company:valley=-3, lethal_company:marsh=*2", Weights("Nitroglycerin Crate"));
+            }));
         }
 
         [Fact]
