@@ -91,29 +91,26 @@ namespace DraneNex
             if (string.IsNullOrWhiteSpace(input))
                 return result;
 
-            // Example: "Lunar Extract = 0.3" becomes "lunar_extract_=_0.3", which splits into
-            // "lunar_extract_" and "_0.3". The underscores beside the '=' are dropped below, so
-            // lunar_extract gets 0.3.
+            // Example: "Lunar Extract = 0.3" becomes "lunar_extract=0.3" (the spaces beside the '='
+            // are dropped, the others become underscores), which splits into "lunar_extract" and "0.3".
             foreach (var chunk in input.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 // whitespace becomes underscores, so a bare "Lunar Extract = 0.3" still parses
-                var parts = Whitespace.Replace(chunk.Trim().ToLowerInvariant(), "_")
+                var parts = Whitespace.Replace(chunk.Trim().ToLowerInvariant(), "_").Replace("_=", "=").Replace("=_", "=")
                                       .Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length == 0)
                     continue;
 
                 // A chunk with no '=' keeps the defaults below: Additive, weight 0.
-                var weight = new NamespacedConfigWeight { NamespacedKey = NamespacedKey.ForceParse(parts[0].TrimEnd('_')) };
+                var weight = new NamespacedConfigWeight { NamespacedKey = NamespacedKey.ForceParse(parts[0]) };
 
                 var operation = "Additive";
                 var value = 0f;
                 if (parts.Length > 1)
                 {
-                    // The underscores that stood for spaces after the '=' go first.
-                    var text = parts[1].TrimStart('_');
                     // Only the first character picks the operation. A digit or anything else means
                     // Additive.
-                    switch (text.Length > 0 ? text[0] : '_')
+                    switch (parts[1][0])
                     {
                         case '-': operation = "Subtractive"; break;
                         case '*': operation = "Multiplicative"; break;
@@ -121,8 +118,8 @@ namespace DraneNex
                         default: operation = "Additive"; break;
                     }
                     // the whole value first, then without its leading sign
-                    if (!float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value)
-                        && !(text.Length > 0 && float.TryParse(text.Substring(1), NumberStyles.Float, CultureInfo.InvariantCulture, out value)))
+                    if (!float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out value)
+                        && !float.TryParse(parts[1].Substring(1), NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                     {
                         Plugin.Log.LogWarning("Could not read the weight in '" + chunk.Trim() + "', so it counts as zero.");
                         value = 0f;
