@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;

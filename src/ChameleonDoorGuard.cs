@@ -1,8 +1,5 @@
 using System;
-using BepInEx;
-using BepInEx.Bootstrap;
 using HarmonyLib;
-using Object = UnityEngine.Object;
 
 namespace DraneNex
 {

@@ -4,8 +4,6 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using Unity.Netcode;
-using Unity.Netcode.Components;
 
 namespace DraneNex;
 

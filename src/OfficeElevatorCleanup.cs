@@ -3,7 +3,6 @@ namespace DraneNex;
 using HarmonyLib;
 using System;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 
 /// <summary>

@@ -3,7 +3,6 @@ namespace DraneNex;
 using HarmonyLib;
 using System;
 using System.Reflection;
-using UnityEngine;
 
 /// <summary>
 /// "Oxidizer" (CodeRebirth) runs its effect while the interact key is held. When the key

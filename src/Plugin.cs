@@ -2,13 +2,10 @@ namespace DraneNex;
 
 using BepInEx;
 using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using Dawn;
 using HarmonyLib;
 using System;
-using UnityEngine;
-using Unity.Netcode;
 
 [BepInPlugin(Guid, Name, Version)]
 [BepInDependency("com.github.teamxiaolan.dawnlib.dusk", BepInDependency.DependencyFlags.SoftDependency)]

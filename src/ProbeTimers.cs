@@ -1,6 +1,5 @@
 namespace DraneNex;
 
-using BepInEx.Configuration;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;

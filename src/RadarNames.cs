@@ -3,7 +3,6 @@ namespace DraneNex;
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
-using UnityEngine;
 
 /// <summary>
 /// The ship monitor names the crewmate under the camera from

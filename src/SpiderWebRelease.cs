@@ -1,6 +1,4 @@
 using System;
-using System.Reflection;
-using BepInEx;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
 using HarmonyLib;

@@ -3,7 +3,6 @@ using HarmonyLib;
 using System;
 using Unity.Collections;
 using Unity.Netcode;
-using UnityEngine;
 
 namespace DraneNex
 {

@@ -14,12 +14,6 @@ namespace Unity.Collections
     public enum Allocator { Temp }
 }
 
-// InteractLock.cs imports this namespace, so it has to exist.
-namespace Unity.Netcode.Components
-{
-    public class NetworkAnimator : NetworkBehaviour { }
-}
-
 namespace Unity.Netcode
 {
     using Unity.Collections;
