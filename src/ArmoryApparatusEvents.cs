@@ -63,7 +63,7 @@ internal static class ArmoryApparatusEvents
             // These counts only feed the warning below, telling at which check the doors dropped
             // out.
             int teleporters = 0;
-            int closed = 0;
+            int inCloser = 0;
             int alreadyDown = 0;
             int notSpawned = 0;
             int fired = 0;
@@ -85,7 +85,7 @@ internal static class ArmoryApparatusEvents
                     continue;
                 }
 
-                closed++;
+                inCloser++;
 
                 // A door switched off in the hierarchy is counted but never triggered.
                 if (!door.gameObject.activeInHierarchy)
@@ -112,7 +112,7 @@ internal static class ArmoryApparatusEvents
             else
             {
                 Plugin.Log.LogWarning(
-                    $"The apparatus left its dock in the Grand Armory but no teleporter door was flipped. Objects named 'Teleporter' with an animated trigger: {teleporters}; of those inside an EntranceCloser: {closed}; switched off: {alreadyDown}; not spawned on the network: {notSpawned}. If the first number is 0 the interior no longer ships those doors; otherwise the last two say what stopped them.");
+                    $"The apparatus left its dock in the Grand Armory but no teleporter door was flipped. Objects named 'Teleporter' with an animated trigger: {teleporters}; of those inside an EntranceCloser: {inCloser}; switched off: {alreadyDown}; not spawned on the network: {notSpawned}. If the first number is 0 the interior no longer ships those doors; otherwise the last two say what stopped them.");
             }
         }
         catch (System.Exception e)

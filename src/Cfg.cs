@@ -776,9 +776,9 @@ internal static class Cfg
     /// </summary>
     public static HashSet<string> UnlockerExcluded()
     {
-        var out_ = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
-        foreach (var name in Split(UnlockerExclude!.Value)) out_.Add(name);
-        return out_;
+        var excluded = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        foreach (var name in Split(UnlockerExclude!.Value)) excluded.Add(name);
+        return excluded;
     }
 
     /// <summary>

@@ -216,9 +216,9 @@ namespace DraneNex
             }
             if (regionType != null)
             {
-                var field = oven.GetComponentInChildren(regionType);
-                if (field != null)
-                    found = field.GetComponent<Collider>();
+                var region = oven.GetComponentInChildren(regionType);
+                if (region != null)
+                    found = region.GetComponent<Collider>();
             }
 
             // Fall back to any trigger volume on the oven, so a renamed region

@@ -195,9 +195,9 @@ internal static class InteractLock
         {
             if (!Cfg.ClearStuckEnemyAnimation.Value) return;
 
-            EnemyAI with = player.inAnimationWithEnemy;
+            EnemyAI enemy = player.inAnimationWithEnemy;
             // With no animation, or a dead player, there is nothing held and the timer is cleared.
-            if (with == null || player.isPlayerDead)
+            if (enemy == null || player.isPlayerDead)
             {
                 stuckWith = null;
                 stuckSince = 0;
@@ -205,15 +205,15 @@ internal static class InteractLock
             }
 
             string reason = null;
-            if (with.isEnemyDead)
+            if (enemy.isEnemyDead)
             {
                 // The enemy's death is the one thing that is allowed to let
                 // this go when the player is somehow still standing.
                 reason = "the enemy died mid-animation";
             }
-            else if (!ReferenceEquals(stuckWith, with))
+            else if (!ReferenceEquals(stuckWith, enemy))
             {
-                stuckWith = with;
+                stuckWith = enemy;
                 stuckSince = Time.realtimeSinceStartup;
             }
             else if (Time.realtimeSinceStartup - stuckSince > AbandonedAfter)

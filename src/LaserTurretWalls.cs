@@ -91,31 +91,31 @@ namespace DraneNex
             out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             // What CodeRebirth itself reads.
-            var underCoderebirth = Physics.SphereCast(origin, radius, direction, out hitInfo,
+            var coderebirthHit = Physics.SphereCast(origin, radius, direction, out hitInfo,
                 maxDistance, layerMask, queryTriggerInteraction);
 
             // hitInfo is already set before the try, so an exception still returns CodeRebirth's
             // own result.
             try
             {
-                if (!Cfg.FixLaserTurretWalls.Value) return underCoderebirth;
+                if (!Cfg.FixLaserTurretWalls.Value) return coderebirthHit;
 
                 // Looked up once. -1 means not looked up yet.
                 if (defaultMask < 0) defaultMask = LayerMask.GetMask("Default");
                 // A mask of 0 means no layer is named Default. If the turret's mask already
                 // includes Default, its own cast already stops at such walls.
-                if (defaultMask == 0 || (layerMask & defaultMask) != 0) return underCoderebirth;
+                if (defaultMask == 0 || (layerMask & defaultMask) != 0) return coderebirthHit;
 
                 RaycastHit fromDefault;
                 // Triggers on the Default layer are ignored, so only solid colliders block the
                 // beam.
                 if (!Physics.SphereCast(origin, radius, direction, out fromDefault,
                         maxDistance, defaultMask, QueryTriggerInteraction.Ignore))
-                    return underCoderebirth;
+                    return coderebirthHit;
 
                 // Only ever the nearer of the two. If CodeRebirth's own cast found something
                 // in front of the wall, that is what the beam hit, and it is kept verbatim.
-                if (underCoderebirth && hitInfo.distance <= fromDefault.distance) return underCoderebirth;
+                if (coderebirthHit && hitInfo.distance <= fromDefault.distance) return coderebirthHit;
 
                 if (!reported)
                 {
@@ -135,7 +135,7 @@ namespace DraneNex
             {
                 Plugin.Log.LogWarning("Could not check the laser turret's line of fire against the Default layer, "
                     + "so this shot behaves as CodeRebirth wrote it: " + ex.Message);
-                return underCoderebirth;
+                return coderebirthHit;
             }
         }
 

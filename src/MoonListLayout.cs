@@ -81,8 +81,8 @@ namespace DraneNex
 
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase __originalMethod)
         {
-            var list   = new List<CodeInstruction>(instructions);
-            var method = __originalMethod?.DeclaringType?.FullName ?? "the moons catalogue";
+            var list     = new List<CodeInstruction>(instructions);
+            var typeName = __originalMethod?.DeclaringType?.FullName ?? "the moons catalogue";
 
             // The group size is the single "3" that is directly followed by a remainder.
             var hits = new List<int>();
@@ -94,7 +94,7 @@ namespace DraneNex
             // Finding none and finding several both mean the code has changed.
             if (hits.Count != 1)
             {
-                Plugin.Log.LogWarning("Expected exactly one hard-coded group size in " + method + ".GetNodeText and found "
+                Plugin.Log.LogWarning("Expected exactly one hard-coded group size in " + typeName + ".GetNodeText and found "
                     + hits.Count + ". That mod has changed how it groups the moons catalogue, so it is left as it "
                     + "shipped rather than being rewritten blind.");
                 return list;
@@ -108,7 +108,7 @@ namespace DraneNex
             list[hits[0]].operand = AccessTools.Method(typeof(MoonListLayout), nameof(GroupSize));
 
             // Anything not declared under TerminalFormatter is counted as TerminalUtils.
-            string mod = method.StartsWith("TerminalFormatter", StringComparison.Ordinal) ? "TerminalFormatter" : "TerminalUtils";
+            string mod = typeName.StartsWith("TerminalFormatter", StringComparison.Ordinal) ? "TerminalFormatter" : "TerminalUtils";
             if (!Rewritten.Contains(mod)) Rewritten.Add(mod);
 
             return list;

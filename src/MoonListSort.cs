@@ -99,16 +99,16 @@ namespace DraneNex
             // A null moon or a blank risk level ranks like a level named "Unknown".
             string name = level == null || string.IsNullOrWhiteSpace(level.riskLevel) ? "Unknown" : level.riskLevel.Trim();
 
-            int ahead = 0, behind = 0;
+            int plus = 0, minus = 0;
             var letters = new System.Text.StringBuilder(name.Length);
             foreach (char c in name)
             {
-                if (c == '+') ahead++;
-                else if (c == '-') behind++;
+                if (c == '+') plus++;
+                else if (c == '-') minus++;
                 else letters.Append(c);
             }
             // Example: "S++" gives a sign of 2, and "A-" gives -1.
-            sign = ahead - behind;
+            sign = plus - minus;
 
             string part = letters.ToString().Trim();
             // A level made only of signs, such as "+++", also ranks as "Unknown".

@@ -69,12 +69,12 @@ internal static class OxidizerActivation
         Release(__instance);
     }
 
-    private static void Release(GrabbableObject __instance)
+    private static void Release(GrabbableObject item)
     {
         try
         {
             if (!Cfg.FixOxidizerActivation.Value) return;
-            var owner = __instance?.playerHeldBy;
+            var owner = item?.playerHeldBy;
             if (owner == null) return;
             // Only the client that set the lock has to clear it.
             if (owner != GameNetworkManager.Instance?.localPlayerController) return;

@@ -15,7 +15,7 @@ public sealed class Plugin : BaseUnityPlugin
     public const string Name = "CYVETIA's Modpack Integration";
     public const string Version = "1.5.1";
 
-    private const string CodeRebirth = "CodeRebirth";
+    private const string CodeRebirthGuid = "CodeRebirth";
 
     internal static ManualLogSource Log;
     internal static Harmony HarmonyInstance;
@@ -83,7 +83,7 @@ public sealed class Plugin : BaseUnityPlugin
 
         // A live CodeRebirth instance means it has already awoken. As the error says, its content
         // is then registered before these patches, so the handlers below are skipped.
-        if (Chainloader.PluginInfos.TryGetValue(CodeRebirth, out PluginInfo crInfo) && crInfo.Instance != null)
+        if (Chainloader.PluginInfos.TryGetValue(CodeRebirthGuid, out PluginInfo crInfo) && crInfo.Instance != null)
         {
             Log.LogError(
                 "CodeRebirth loaded before this mod, so its content was registered before the patch was in place and nothing here will take effect. "

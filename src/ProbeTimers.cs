@@ -23,7 +23,7 @@ internal static class ProbeTimers
     internal static void Apply()
     {
         if (!Cfg.FrameProbeTimers.Value) return;
-        var sw0 = Stopwatch.StartNew();
+        var clock = Stopwatch.StartNew();
         // Priority keeps other patches inside the measurement: the opening read runs first
         // and the closing one last.
         int n = 0, skipped = 0;
@@ -56,7 +56,7 @@ internal static class ProbeTimers
         }
         // With nothing wrapped, _on stays false, and Pre, Post and Report do nothing.
         _on = n > 0;
-        Plugin.Log.LogWarning("[timers] wrapped " + n + " per-frame methods in " + sw0.ElapsedMilliseconds + "ms"
+        Plugin.Log.LogWarning("[timers] wrapped " + n + " per-frame methods in " + clock.ElapsedMilliseconds + "ms"
             + (skipped > 0 ? " (" + skipped + " could not be wrapped)" : "")
             + ". This is a diagnostic - set Diagnostics / FrameProbeTimers = false when the answer is in.");
     }

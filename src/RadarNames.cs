@@ -33,7 +33,7 @@ internal static class RadarNames
             // The first occurrence of a name keeps it plain, and later ones get a number
             // counting which one they are, so players with the same name stay apart.
             var occurrence = new Dictionary<string, int>();
-            int moved = 0;
+            int renamed = 0;
             string first = null;
             foreach (var t in targets)
             {
@@ -41,21 +41,21 @@ internal static class RadarNames
                 if (t == null || t.transform == null || t.isNonPlayer) continue;
                 var p = t.transform.GetComponent<GameNetcodeStuff.PlayerControllerB>();
                 if (p == null || string.IsNullOrEmpty(p.playerUsername)) continue;
-                string should = p.playerUsername;
+                string wanted = p.playerUsername;
                 int seen;
                 // Example: three players named Sam become Sam, Sam1 and Sam2 in list order.
-                if (occurrence.TryGetValue(should, out seen)) { occurrence[should] = seen + 1; should = should + seen; }
-                else occurrence[should] = 1;
+                if (occurrence.TryGetValue(wanted, out seen)) { occurrence[wanted] = seen + 1; wanted = wanted + seen; }
+                else occurrence[wanted] = 1;
                 // Entries that are already right are neither renamed nor counted.
-                if (t.name == should) continue;
-                if (first == null) first = "'" + t.name + "' -> '" + should + "'";
-                moved++;
-                t.name = should;
+                if (t.name == wanted) continue;
+                if (first == null) first = "'" + t.name + "' -> '" + wanted + "'";
+                renamed++;
+                t.name = wanted;
             }
             // The log line appears once a session, but the repair runs on every call.
-            if (moved <= 0 || reported) return;
+            if (renamed <= 0 || reported) return;
             reported = true;
-            Plugin.Log.LogInfo("The ship monitor had " + moved
+            Plugin.Log.LogInfo("The ship monitor had " + renamed
                 + " radar name(s) on the wrong crewmate (" + first
                 + "), which is what the game does once anything reorders the radar list. Corrected; said once a session.");
         }

@@ -115,7 +115,7 @@ internal static class SluggerPointBlank
             if (direction.sqrMagnitude < 1e-6f) return hitCount;
 
             // Players are left out, so you and crewmates inside the sphere are never added.
-            bool Ours(Collider c) =>
+            bool IsTarget(Collider c) =>
                 c.TryGetComponent<IHittable>(out var hittable) &&
                 hittable is not PlayerControllerB;
 
@@ -128,7 +128,7 @@ internal static class SluggerPointBlank
             for (int i = 0; i < overlaps && hitCount < results.Length; i++)
             {
                 var collider = Overlapping[i];
-                if (collider == null || !Ours(collider)) continue;
+                if (collider == null || !IsTarget(collider)) continue;
 
                 //Already found by the cast, or behind you and not touching: neither is a point blank target.
                 if (AlreadyFound(results, hitCount, collider)) continue;

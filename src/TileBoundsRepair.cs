@@ -63,8 +63,8 @@ namespace DraneNex
                     return;
                 }
 
-                IndoorMapType[] tilesets = round?.dungeonFlowTypes;
-                if (tilesets == null)
+                IndoorMapType[] flowTypes = round?.dungeonFlowTypes;
+                if (flowTypes == null)
                 {
                     return;
                 }
@@ -74,7 +74,7 @@ namespace DraneNex
                 List<string> repaired = new List<string>();
                 int flows = 0;
 
-                foreach (IndoorMapType type in tilesets)
+                foreach (IndoorMapType type in flowTypes)
                 {
                     DungeonFlow flow = type?.dungeonFlow;
                     // A flow is marked checked before its tiles are walked, so it is never walked

@@ -376,7 +376,7 @@ namespace DraneNex
         private static long Consume(GrabbableObject unlocker)
         {
             // Times only the jingle; the despawn is started afterwards and not counted.
-            var looked = Stopwatch.StartNew();
+            var clock = Stopwatch.StartNew();
             try
             {
                 Smooth(unlocker);
@@ -395,7 +395,7 @@ namespace DraneNex
             {
                 Plugin.Log.LogWarning("The unlocker's jingle could not be played: " + e.Message);
             }
-            looked.Stop();
+            clock.Stop();
 
             try
             {
@@ -409,7 +409,7 @@ namespace DraneNex
             {
                 Plugin.Log.LogWarning("The unlocker was used but could not be destroyed: " + e.Message);
             }
-            return looked.ElapsedMilliseconds;
+            return clock.ElapsedMilliseconds;
         }
 
         private static void Smooth(GrabbableObject unlocker)
