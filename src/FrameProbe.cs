@@ -152,7 +152,7 @@ internal sealed class FrameProbeBehaviour : MonoBehaviour
             double waitMs = Math.Max(0, frameMs - cpuMs);
 
             Plugin.Log.LogWarning(string.Format(
-                "[probe] {0} | {1:0.0} fps | frame {2:0.0}ms (best {3:0.0} worst {4:0.0}) | " +
+                PREFIX + "{0} | {1:0.0} fps | frame {2:0.0}ms (best {3:0.0} worst {4:0.0}) | " +
                 "main thread {5:0.0}ms | waiting {6:0.0}ms = {7:0}% | gc0 {8} | heap {9:0}MB",
                 Where(), fps, frameMs, _bestFrame * 1000.0, _worstFrame * 1000.0, cpuMs, waitMs,
                 waitMs / frameMs * 100.0,

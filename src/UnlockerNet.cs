@@ -84,14 +84,14 @@ namespace DraneNex
                 {
                     if (net.IsServer)
                     {
-                        // 0UL is the host's own client id, which Relay already leaves out, so
+                        // The host's own client id, which Relay already leaves out, so
                         // every other client is told.
-                        Relay(writer, 0UL);
+                        Relay(writer, NetworkManager.ServerClientId);
                     }
                     else
                     {
                         // Clients send to the host only; the host shows the notice and relays it.
-                        net.CustomMessagingManager.SendNamedMessage(MsgUnlocked, 0UL, writer, NetworkDelivery.ReliableSequenced);
+                        net.CustomMessagingManager.SendNamedMessage(MsgUnlocked, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
                     }
                 }
             }
