@@ -555,7 +555,7 @@ internal sealed class Ablation
     /// Paused rather than stopped, and only systems that were playing, so Play resumes them from
     /// where they were.
     /// </summary>
-    private static System.Action PauseParticles()
+    private static Action PauseParticles()
     {
         ParticleSystem[] all = UnityEngine.Object.FindObjectsByType<ParticleSystem>(
             FindObjectsInactive.Exclude, FindObjectsSortMode.None);
@@ -569,7 +569,7 @@ internal sealed class Ablation
         return () => { foreach (ParticleSystem ps in paused) if (ps != null) ps.Play(); };
     }
 
-    private static System.Action Disable<T>() where T : Behaviour
+    private static Action Disable<T>() where T : Behaviour
     {
         T[] all = UnityEngine.Object.FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
         var turnedOff = new List<T>(all.Length);
@@ -585,7 +585,7 @@ internal sealed class Ablation
     /// <summary>
     /// LODGroup is not a Behaviour, so Disable&lt;T&gt; cannot take it.
     /// </summary>
-    private static System.Action DisableLodGroups()
+    private static Action DisableLodGroups()
     {
         LODGroup[] all = UnityEngine.Object.FindObjectsByType<LODGroup>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
         var turnedOff = new List<LODGroup>(all.Length);

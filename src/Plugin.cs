@@ -126,8 +126,7 @@ public sealed class Plugin : BaseUnityPlugin
         // A bundle that was seen needs no warning.
         if (MerchantContent.SawBundle) return;
         // Looked up by name, so no hard reference is needed. Null means CodeRebirth is not loaded.
-        var crType = AccessTools.TypeByName("CodeRebirth.src.Plugin");
-        if (crType == null)
+        if (AccessTools.TypeByName("CodeRebirth.src.Plugin") == null)
         {
             Log.LogInfo("CodeRebirth is not installed, so there is nothing for this mod to do.");
             return;

@@ -75,7 +75,7 @@ internal static class ProbeTimers
                 || n.StartsWith("BepInEx", StringComparison.Ordinal)) continue;
             Type[] ts;
             try { ts = a.GetTypes(); }
-            catch (ReflectionTypeLoadException e) { ts = Array.FindAll(e.Types, (Type x) => x != null); }
+            catch (ReflectionTypeLoadException e) { ts = Array.FindAll(e.Types, x => x != null); }
             catch { continue; }
             foreach (var t in ts)
             {
@@ -116,7 +116,7 @@ internal static class ProbeTimers
         // Cleared on every report, so each line covers only the frames since the previous one.
         Totals.Clear();
         Open.Clear();
-        list.Sort((KeyValuePair<MethodBase, Tally> a, KeyValuePair<MethodBase, Tally> b) => b.Value.Ticks.CompareTo(a.Value.Ticks));
+        list.Sort((a, b) => b.Value.Ticks.CompareTo(a.Value.Ticks));
         var sb = new StringBuilder("[timers] ms per frame:");
         // Stopwatch ticks are not 100ns units on Unity's Mono: convert via the frequency.
         double msPer = 1000.0 / Stopwatch.Frequency / frames;

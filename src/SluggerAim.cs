@@ -83,8 +83,8 @@ namespace DraneNex
             if (hits.Count != 1)
             {
                 Plugin.Log.LogWarning("Expected exactly one body-forward aim in " + SluggerTypeName +
-                                      ".ItemActivate and " + $"found {hits.Count}. CodeRebirth has changed this method since 1.6.9, " +
-                                      "so the " + "Rail Slugger keeps the aim it ships with rather than being patched blind.");
+                                      $".ItemActivate and found {hits.Count}. CodeRebirth has changed this method since 1.6.9, " +
+                                      "so the Rail Slugger keeps the aim it ships with rather than being patched blind.");
                 return code;
             }
 
@@ -107,7 +107,7 @@ namespace DraneNex
             try
             {
                 // Read on every shot, so toggling FixSluggerAim takes effect without repatching.
-                if (DraneNex.Cfg.FixSluggerAim.Value && holder != null &&
+                if (Cfg.FixSluggerAim.Value && holder != null &&
                     holder.TryGetComponent<PlayerControllerB>(out var player) &&
                     player.gameplayCamera != null)
                 {

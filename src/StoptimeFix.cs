@@ -60,8 +60,7 @@ internal static class StoptimeFix
 
     private static System.Reflection.MethodInfo Method(Type type, string name, params Type[] parameters)
     {
-        var method = AccessTools.Method(type, name, parameters);
-        return method ?? throw new MissingMethodException(type.FullName, name);
+        return AccessTools.Method(type, name, parameters) ?? throw new MissingMethodException(type.FullName, name);
     }
 
     /// <summary>Logs the speed the effect started from and queues the correction for when it ends.</summary>
