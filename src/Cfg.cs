@@ -21,10 +21,10 @@ internal static class Cfg
 
     /// <summary>
     /// Several fields are not named like their config keys: Components is key "Weights", Floors is
-    /// "MinimumRates", FloorSkipMoons is "MinimumRatesSkipMoons", Removed is "Removed". Players see
-    /// the key and the section, and BepInEx identifies a stored value by that pair. Renaming a key
-    /// or moving it to another section therefore drops every player's edited value back to the
-    /// default. Renaming the field is harmless.
+    /// "MinimumRates", FloorSkipMoons is "MinimumRatesSkipMoons", UnlockerPool is "Pool" and
+    /// UnlockerExclude is "Exclude". Players see the key and the section, and BepInEx identifies a
+    /// stored value by that pair. Renaming a key or moving it to another section therefore drops
+    /// every player's edited value back to the default. Renaming the field is harmless.
     /// </summary>
     public static ConfigEntry<string>? Stock;
     public static ConfigEntry<string>? CrateOnly;
@@ -480,7 +480,7 @@ internal static class Cfg
 
     /// <summary>
     /// A const, so using it in Bind above its declaration is fine. The descriptions use bare '\n'
-    /// line breaks; two of them write the escape out directly instead.
+    /// line breaks; one of them writes the escape out directly instead.
     /// </summary>
     private const string NL = "\n";
 
@@ -782,8 +782,8 @@ internal static class Cfg
     }
 
     /// <summary>
-    /// The shared comma splitter. It is lazy: the setting is read once when enumeration starts, and
-    /// nothing is split until then. Null, empty and whitespace-only all yield nothing.
+    /// The shared comma splitter. It is lazy: nothing is split until enumeration starts. Null, empty
+    /// and whitespace-only all yield nothing.
     /// </summary>
     internal static IEnumerable<string> Split(string list)
     {

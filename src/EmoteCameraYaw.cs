@@ -44,7 +44,7 @@ namespace DraneNex
             {
                 var controller = AccessTools.TypeByName(ControllerTypeName);
                 if (controller == null)
-                    return; // TMES not installed, or not loaded as a named assembly
+                    return; // TooManyEmotes not installed, or not loaded as a named assembly
 
                 var keybinds = AccessTools.TypeByName(KeybindsTypeName);
                 var settings = AccessTools.TypeByName(SettingsTypeName);
@@ -143,7 +143,7 @@ namespace DraneNex
         }
 
         /// <summary>
-        /// Which keybind state is live mirrors TMES's own rule: hold by default,
+        /// Which keybind state is live mirrors TooManyEmotes' own rule: hold by default,
         /// toggle when the setting says so.
         /// </summary>
         private static bool Rotating()

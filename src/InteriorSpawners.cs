@@ -9,9 +9,6 @@ namespace DraneNex
     // otherwise the spawn is skipped.
     internal static class InteriorSpawners
     {
-        /// <summary>
-        /// Without JLL, Apply returns here: nothing is patched and nothing is logged.
-        /// </summary>
         private const string SpawnerTypeName = "JLL.Components.ItemSpawner";
 
         private static HashSet<string> _parts;
@@ -21,6 +18,7 @@ namespace DraneNex
             try
             {
                 Type spawner = AccessTools.TypeByName(SpawnerTypeName);
+                // Without JLL, Apply returns here: nothing is patched and nothing is logged.
                 if (spawner == null) return;
 
                 var target = AccessTools.FirstMethod(spawner,

@@ -99,7 +99,6 @@ public sealed class Plugin : BaseUnityPlugin
         LethalContent.Items.BeforeFreeze += LaserTurretWalls.Apply;
         LethalContent.Items.BeforeFreeze += SnailCatOwner.Apply;
         LethalContent.Items.BeforeFreeze += StoptimeFix.Apply;
-        // Like the other handlers from here on, this runs only past the CodeRebirth check above.
         LethalContent.Items.BeforeFreeze += OxidizerActivation.Apply;
         LethalContent.Items.BeforeFreeze += InteractLock.Apply;
         LethalContent.Items.BeforeFreeze += UnlockerRoll.Apply;

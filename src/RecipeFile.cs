@@ -30,7 +30,7 @@ namespace DraneNex
             "# CYVETIA's Modpack Integration - keep this line and these are never written again.";
 
         // The name this marker had while the mod was built on the original Merchant+Salvage. Still used to
-        // recognise a list that file has already had written into it.
+        // recognise a file that already has the list written into it.
         private const string LegacyMarker =
             "# MerchantSalvage - keep this line and these are never written again.";
 

@@ -26,9 +26,10 @@ namespace DraneNex
         // Items already reported as unknown, so a typo logs once and not every round.
         private static readonly HashSet<string> _reported = new(StringComparer.OrdinalIgnoreCase);
 
+        // The moon's scrap list the _added entries went into, so PutBack removes them from that list.
+        private static List<SpawnableItemWithRarity> _list;
         // Name against item, built once the game has its item list and dropped when a scene change means
         // the list has been unloaded rather than asking a dead object for its name.
-        private static List<SpawnableItemWithRarity> _list;
         private static Dictionary<string, Item> _byName;
 
         /// <summary>

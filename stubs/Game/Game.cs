@@ -302,7 +302,7 @@ public class TimeOfDay : NetworkBehaviour
 public class StartOfRound : NetworkBehaviour
 {
     public static StartOfRound Instance { get; set; }
-    /// <summary>Stand-in only: raised for every teleported player; the webs' teleport listeners (J26) hang on it.</summary>
+    /// <summary>Stand-in only: raised for every teleported player; the webs' teleport listeners hang on it.</summary>
     public static event Action<PlayerControllerB> PlayerTeleported;
 
     public PlayerControllerB localPlayerController;
