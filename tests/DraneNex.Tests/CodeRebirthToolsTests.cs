@@ -9,7 +9,7 @@ namespace DraneNex.Tests
     public class CodeRebirthToolsTests
     {
         [Fact]
-        public void J15_FixStoptimeWatch_LeavesSpeedAndHoldSpeedAsTheyWere()
+        public void FixStoptimeWatch_LeavesSpeedAndHoldSpeedAsTheyWere()
         {
             var player = Game.Player;
             float start = player.movementSpeed;
@@ -43,7 +43,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J16_FixOxidizerActivation_ClearsTheLocalHoldersLockOnReleaseAndPocket()
+        public void FixOxidizerActivation_ClearsTheLocalHoldersLockOnReleaseAndPocket()
         {
             var local = Game.Player;
             var other = new GameObject("Crewmate").AddComponent<PlayerControllerB>();

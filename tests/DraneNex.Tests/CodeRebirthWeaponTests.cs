@@ -41,7 +41,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J13_FixSluggerAim_ShotFollowsTheCameraDownToALowEnemy()
+        public void FixSluggerAim_ShotFollowsTheCameraDownToALowEnemy()
         {
             var gun = Slugger(new Vector3(1000, 0, 0));
             var enemy = Enemy(new Vector3(1000, 0.3f, 4));
@@ -57,7 +57,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J14_FixSluggerPointBlank_HitsAnEnemyTouchingTheMuzzleButNoCrewmate()
+        public void FixSluggerPointBlank_HitsAnEnemyTouchingTheMuzzleButNoCrewmate()
         {
             var gun = Slugger(new Vector3(1100, 0, 0));
             var at = new Vector3(1100, 1.6f, 0.8f);
@@ -78,7 +78,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J17_FixEazyBakeReach_BakesAnEnemyWhoseHitBoxIsOnItsParentButNotThroughAWall()
+        public void FixEazyBakeReach_BakesAnEnemyWhoseHitBoxIsOnItsParentButNotThroughAWall()
         {
             var at = new Vector3(2000, 0, 0);
             var oven = new GameObject("EazyBake").AddComponent<EazyBake>();
@@ -112,7 +112,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J18_FixLaserTurretWalls_AWallOnDefaultStopsTheBeam()
+        public void FixLaserTurretWalls_AWallOnDefaultStopsTheBeam()
         {
             var player = Game.Player;
             var p = player.transform.position;

@@ -23,7 +23,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J31_RestorePoseAfterEmote_PutsTheItemAndBonesBackAndReplaysTheHold()
+        public void RestorePoseAfterEmote_PutsTheItemAndBonesBackAndReplaysTheHold()
         {
             _ = Game.Player;
             var body = new GameObject("Emoter");
@@ -73,7 +73,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J32_SteadyEmoteCamera_ClearsThePivotYawOnlyWhileWalkingWithoutRotating()
+        public void SteadyEmoteCamera_ClearsThePivotYawOnlyWhileWalkingWithoutRotating()
         {
             _ = Game.Player;
             var player = new GameObject("Looker").AddComponent<PlayerControllerB>();
@@ -111,7 +111,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J33_RepairRadarNames_NamesEachPlayerEntryAfterThePlayerItShows()
+        public void RepairRadarNames_NamesEachPlayerEntryAfterThePlayerItShows()
         {
             _ = Game.Player;
             var round = StartOfRound.Instance;
@@ -144,7 +144,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J34_SyncRadarTarget_PointsTheClientMonitorAtTheHostsTarget()
+        public void SyncRadarTarget_PointsTheClientMonitorAtTheHostsTarget()
         {
             _ = Game.Player;
             var round = StartOfRound.Instance;
@@ -216,7 +216,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J35_SpeedUpFairAiTurrets_CachedAnswersMatchAndFollowConfigEdits()
+        public void SpeedUpFairAiTurrets_CachedAnswersMatchAndFollowConfigEdits()
         {
             _ = Game.Player;
             Assert.Contains(Game.Log, l => l.Contains("Sped up Fair AI's turret work (7 of 7 helpers cached)"));

@@ -23,7 +23,7 @@ namespace DraneNex.Tests
             Chainloader.PluginInfos[Plugin.Guid].Instance.gameObject.AddComponent(typeof(Plugin).Assembly.GetType("DraneNex.FrameProbeBehaviour"));
 
         [Fact]
-        public void J42_FrameProbe_LogsTheMoonFpsAndFrameTimesThenTheSettingsOnce()
+        public void FrameProbe_LogsTheMoonFpsAndFrameTimesThenTheSettingsOnce()
         {
             Assert.Contains(Run.Value, l => l.EndsWith("Frame probe on: a timing line every 1s. This is a diagnostic - set Diagnostics / FrameProbe = false when the measurement is done."));
             var probes = Lines("[probe] 41 Experimentation");
@@ -57,7 +57,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J43_FrameProbeTimers_NameTheHeaviestScriptFirst()
+        public void FrameProbeTimers_NameTheHeaviestScriptFirst()
         {
             Assert.Single(Lines("[timers] wrapped "));
             var last = Regex.Match(Lines("[timers] ms per frame:").Last(), @"^\[timers\] ms per frame: DraneNex\.Example\.HeavyScript\.Update=([\d.]+)ms/1calls");
@@ -66,7 +66,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J44_FrameProbeAblation_AfterLandingCountsTheSceneThenTimesEachPhase()
+        public void FrameProbeAblation_AfterLandingCountsTheSceneThenTimesEachPhase()
         {
             var lines = Lines("[ablate] ");
             Assert.Equal("[ablate] starting on 41 Experimentation - sound, particles and traps will behave oddly for about a minute. This is the measurement.", lines[0]);

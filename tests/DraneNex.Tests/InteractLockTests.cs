@@ -8,7 +8,7 @@ namespace DraneNex.Tests
     public class InteractLockTests
     {
         [Fact]
-        public void J36_ReportInteractLocks_NamesWhatRefusedAPressOrAHold()
+        public void ReportInteractLocks_NamesWhatRefusedAPressOrAHold()
         {
             var player = Game.Player;
             void Press() => AccessTools.Method(player.GetType(), "Interact_performed").Invoke(player, new object[] { new InputAction.CallbackContext { performed = true } });
@@ -38,7 +38,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J37_ClearStuckActivation_ClearsTheFlagOnlyWithAnEmptyHand()
+        public void ClearStuckActivation_ClearsTheFlagOnlyWithAnEmptyHand()
         {
             var player = Game.Player;
             var held = new GameObject("Shovel").AddComponent<GrabbableObject>();
@@ -66,7 +66,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J38_ClearStuckEnemyAnimation_ReleasesAfterFifteenSecondsOrWhenTheEnemyDies()
+        public void ClearStuckEnemyAnimation_ReleasesAfterFifteenSecondsOrWhenTheEnemyDies()
         {
             var player = Game.Player;
             var dog = new GameObject("Eyeless dog").AddComponent<EnemyAI>();

@@ -39,7 +39,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J23_GuardChameleonDoorFixer_KeepsTheDoorsFixedBeforeTheBadOneAndSwallowsTheThrow()
+        public void GuardChameleonDoorFixer_KeepsTheDoorsFixedBeforeTheBadOneAndSwallowsTheThrow()
         {
             _ = Game.Player;
             var doors = new[] { "DoorMetal", "DoorMetal", null, "DoorMetal" }.Select(material =>
@@ -62,7 +62,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J24_RestoreArmoryApparatusEvents_FlipsOnlyTheClosersSpawnedTeleporters()
+        public void RestoreArmoryApparatusEvents_FlipsOnlyTheClosersSpawnedTeleporters()
         {
             _ = Game.Player;
             var closer = new GameObject("EntranceCloser (2)").transform;
@@ -91,7 +91,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J25_NarrowSpiderWallSearch_PutsTheWallSearchBackAfterArachnophilia()
+        public void NarrowSpiderWallSearch_PutsTheWallSearchBackAfterArachnophilia()
         {
             _ = Game.Player;
             Assert.Contains(Game.Log, l => l.Contains("The bunker spider looks for a wall within 10m again, not 100m"));
@@ -117,7 +117,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J26_FixStuckWebSlowdown_OnlyYourOwnTeleportReleasesTheWeb()
+        public void FixStuckWebSlowdown_OnlyYourOwnTeleportReleasesTheWeb()
         {
             var player = Game.Player;
             var crewmate = new GameObject("Crewmate").AddComponent<PlayerControllerB>();
@@ -143,7 +143,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J27_RepairEmptyTileBounds_MeasuresEmptyOverridesAtTheLobbyAndAtLateFlows()
+        public void RepairEmptyTileBounds_MeasuresEmptyOverridesAtTheLobbyAndAtLateFlows()
         {
             _ = Game.Player;
             static Tile TileOf(IndoorMapType type) => type.dungeonFlow.Nodes[0].TileSets[0].TileWeights.Weights[0].Value.GetComponent<Tile>();
@@ -167,7 +167,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J28_SilenceDeadRadarBlips_SkipsTheUpdateOfAnObjectWhoseIconIsGone()
+        public void SilenceDeadRadarBlips_SkipsTheUpdateOfAnObjectWhoseIconIsGone()
         {
             _ = Game.Player;
             var ship = new GameObject("HangarShip");
@@ -192,7 +192,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J29_GuardBodyCamSunlight_LendsTheDirectLightOnlyForEachStep()
+        public void GuardBodyCamSunlight_LendsTheDirectLightOnlyForEachStep()
         {
             _ = Game.Player;
             var time = TimeOfDay.Instance;
@@ -220,7 +220,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J30_DespawnOfficeElevator_DespawnsTheElevatorOnTheHostAndTellsItOfTheApparatus()
+        public void DespawnOfficeElevator_DespawnsTheElevatorOnTheHostAndTellsItOfTheApparatus()
         {
             _ = Game.Player;
             var parts = new Component[] { Spawned<ElevatorSystem>("ElevatorSystem (old)"), Spawned<ElevatorSystem>("ElevatorSystem"), Spawned<ElevatorStorage>("ElevatorStorage") };

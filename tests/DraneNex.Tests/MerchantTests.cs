@@ -47,7 +47,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J2_Stock_SellsTheNamedItemsAtTheirPrices()
+        public void Stock_SellsTheNamedItemsAtTheirPrices()
         {
             Game.With("Shop", "Stock", "Oxidizer=250, Guardsman=90, Golden Spork=5", () => Restored(terminal =>
             {
@@ -61,7 +61,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J3_RemoveCoinEconomy_RegistersTheCoinPiecesNowhereUnlessSwitchedOff()
+        public void RemoveCoinEconomy_RegistersTheCoinPiecesNowhereUnlessSwitchedOff()
         {
             _ = Game.Player;
             var round = StartOfRound.Instance;
@@ -84,7 +84,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J4_Weights_AreWhatDawnLibRegisters()
+        public void Weights_AreWhatDawnLibRegisters()
         {
             _ = Game.Player;
             string Weights(string name) => LethalContent.Items.Registered.Last(d => d.EntityNameReference == name).Config.MoonSpawnWeights.Value;
@@ -107,7 +107,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J5_BundleOff_IsWarnedAboutAtTheFreeze()
+        public void BundleOff_IsWarnedAboutAtTheFreeze()
         {
             Assert.DoesNotContain(Game.Log, l => l.Contains("never loaded") || l.Contains("CodeRebirth is not installed"));
             var off = Game.RunExample(prepare: folder =>
@@ -120,7 +120,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J6_CrateOnly_PutsTheItemInTheCratePoolOnce()
+        public void CrateOnly_PutsTheItemInTheCratePoolOnce()
         {
             Game.With("Shop", "Stock", "Oxidizer=250", () => Game.With("Shop", "CrateOnly", "Rocket Launcher, Golden Spork", () => Restored(terminal =>
             {
@@ -142,7 +142,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J7_StoreAliases_GiveAShadowedItemASecondWordOnce()
+        public void StoreAliases_GiveAShadowedItemASecondWordOnce()
         {
             Game.With("Shop", "Stock", "Rail Slugger=400", () => Restored(terminal =>
             {
@@ -159,7 +159,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J8_Recipes_AreWrittenOnceAfterTheLeadingComments()
+        public void Recipes_AreWrittenOnceAfterTheLeadingComments()
         {
             const string Marker = "# CYVETIA's Modpack Integration - keep this line and these are never written again.";
             string Recipes(string folder) => Path.Combine(folder, "BepInEx", "config", "CraftingLibrary", "recipes.txt");

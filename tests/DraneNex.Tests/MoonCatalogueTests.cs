@@ -10,7 +10,7 @@ namespace DraneNex.Tests
     public class MoonCatalogueTests
     {
         [Fact]
-        public void J39_MoonListGroupSize_RegroupsBothCatalogues()
+        public void MoonListGroupSize_RegroupsBothCatalogues()
         {
             _ = Game.Player;
             var node = ScriptableObject.CreateInstance<TerminalNode>();
@@ -25,7 +25,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J40_SortUnrankedMoonsByLetter_SortsByTheLetterAmongTerminalUtilsTiers()
+        public void SortUnrankedMoonsByLetter_SortsByTheLetterAmongTerminalUtilsTiers()
         {
             _ = Game.Player;
             var levels = new[] { "B+", "Bx", "B-", "S++", "A", "???" }.Select(risk =>
@@ -40,7 +40,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J41_MoonListWeather_ShortensAndColoursTheWeatherColumn()
+        public void MoonListWeather_ShortensAndColoursTheWeatherColumn()
         {
             _ = Game.Player;
             var level = ScriptableObject.CreateInstance<SelectableLevel>();

@@ -50,7 +50,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J9_MinimumRates_AddsTheMissingPartForOneDropAndLeavesSkippedMoonsAlone()
+        public void MinimumRates_AddsTheMissingPartForOneDropAndLeavesSkippedMoonsAlone()
         {
             Item drill = Game.NewItem("Hand Drill"), saw = Game.NewItem("Saw Blade"), fish = Game.NewItem("Plastic fish");
             WithItems(new[] { drill, saw }, () => Game.With("Components", "MinimumRates", "Hand Drill : 8 | Saw Blade : 8 | Drane test gizmo : 4", () =>
@@ -86,7 +86,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J9_MinimumRates_PutsARaisedWeightBackAndCountsAFloodedInteriorsExtraPieces()
+        public void MinimumRates_PutsARaisedWeightBackAndCountsAFloodedInteriorsExtraPieces()
         {
             Item drill = Game.NewItem("Hand Drill"), mirror = Game.NewItem("Mirror"), fish = Game.NewItem("Plastic fish");
             WithItems(new[] { drill, mirror }, () => Game.With("Components", "MinimumRates", "Hand Drill : 8 | Mirror : 8", () =>
@@ -105,7 +105,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J10_WeatherNameRates_AddsTheItemForTheDropUnderAMatchingCombinedWeatherOnly()
+        public void WeatherNameRates_AddsTheItemForTheDropUnderAMatchingCombinedWeatherOnly()
         {
             Item ruby = Game.NewItem("Ruby Crystal"), bolt = Game.NewItem("Bolt");
             var level = Moon("Weather moon", 30, 30, new SpawnableItemWithRarity(bolt, 1));
@@ -139,7 +139,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J11_InteriorSpawnerChance_SkipsTheListedPartsOnlyAtZeroAndPlacesEverythingAtOne()
+        public void InteriorSpawnerChance_SkipsTheListedPartsOnlyAtZeroAndPlacesEverythingAtOne()
         {
             _ = Game.Player;
             Assert.Contains(Game.Log, l => l.EndsWith("Interiors that place their own crafting parts now do so 25% of the time."));
@@ -165,7 +165,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J12_ClampFloorOffsets_RestsAnItemWithAnAbsurdOffsetOnTheFloor()
+        public void ClampFloorOffsets_RestsAnItemWithAnAbsurdOffsetOnTheFloor()
         {
             _ = Game.Player;
             var floor = new GameObject("Floor");

@@ -8,7 +8,7 @@ namespace DraneNex.Tests
     public class StartTests
     {
         [Fact]
-        public void J1_PluginStart_WritesEveryKeyReadsTheFileAndInstallsThePatches()
+        public void PluginStart_WritesEveryKeyReadsTheFileAndInstallsThePatches()
         {
             _ = Game.Player;
             var file = File.ReadAllText(Path.Combine(Game.Folder, "BepInEx", "config", Plugin.Guid + ".cfg"));

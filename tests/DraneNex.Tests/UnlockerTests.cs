@@ -54,7 +54,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J20_RerollShipUnlocker_RollsOnlyThePoolThenLeavesTheRestToCodeRebirth()
+        public void RerollShipUnlocker_RollsOnlyThePoolThenLeavesTheRestToCodeRebirth()
         {
             _ = Game.Player;
             Assert.Contains(Game.Log, l => l.EndsWith("The Ship Upgrade Unlocker now rolls from upgrades, lategame."));
@@ -101,7 +101,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J21_Announce_ShowsTheStyleAndRelaysAClientsNoticeThroughTheHost()
+        public void Announce_ShowsTheStyleAndRelaysAClientsNoticeThroughTheHost()
         {
             _ = Game.Player;
             var hud = HUDManager.Instance;
@@ -167,7 +167,7 @@ namespace DraneNex.Tests
         }
 
         [Fact]
-        public void J19_FixSnailCatOwner_ACatHeldByNobodySpawnsWithoutThrowing()
+        public void FixSnailCatOwner_ACatHeldByNobodySpawnsWithoutThrowing()
         {
             var player = Game.Player;
             Assert.Contains(Game.Log, l => l.EndsWith("A snail cat held by nobody no longer throws when it spawns."));

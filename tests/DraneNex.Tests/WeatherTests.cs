@@ -15,7 +15,7 @@ namespace DraneNex.Tests
             "Earthquakes + Heatwave|Earthquakes + Meteor Shower").Split('|');
 
         [Fact]
-        public void J22_WeatherCombos_RegistersTheSkippedFourTheTornadoSixAndWesleysNineteenOnce()
+        public void WeatherCombos_RegistersTheSkippedFourTheTornadoSixAndWesleysNineteenOnce()
         {
             _ = Game.Player;
             var names = WeatherManager.Weathers.Select(w => w.Name).ToList();
